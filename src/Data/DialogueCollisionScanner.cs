@@ -243,7 +243,7 @@ namespace MiroRo.Data
             };
 
             QuizRunner.Instance.Run(def,
-                onComplete: answers =>
+                onConfirm: answers =>
                 {
                     // The card is fetched again by id because it may have been removed while the
                     // quiz was open.
@@ -274,7 +274,7 @@ namespace MiroRo.Data
                     FinalizeDifferentiator(data, AutoAssignDifferentiator(dialogueId));
                 },
                 kind: QuizKind.Differentiate,
-                dialogueId: dialogueId);
+                elementId: dialogueId);
         }
 
         private static bool StillCollides(string dialogueId, Dictionary<string, string> answers, string priorStepId)

@@ -186,7 +186,7 @@ namespace MiroRo.Data
 
         private void InitializeLayoutMakerData()
         {
-            if (elementType == ElementType.Background ||
+            if (elementType == ElementType.Frame ||
                 elementType == ElementType.Dialogue ||
                 elementType == ElementType.Choice)
             {
@@ -199,7 +199,7 @@ namespace MiroRo.Data
         public bool IsOrphaned => string.IsNullOrEmpty(sheetId);
 
         public bool IsCard =>
-            elementType == ElementType.Background ||
+            elementType == ElementType.Frame ||
             elementType == ElementType.Dialogue ||
             elementType == ElementType.Sound ||
             elementType == ElementType.Action ||
@@ -220,13 +220,13 @@ namespace MiroRo.Data
 
         /// <summary>Rider-ness from TYPE alone.</summary>
         public static bool IsRiderType(ElementType type)
-            => type == ElementType.Background || type == ElementType.Sound;
+            => type == ElementType.Frame || type == ElementType.Sound;
         /// <summary>A slot that anchors its bundle.</summary>
         public bool IsHost => !IsRider;
         /// <summary>Alias of IsFork.</summary>
         public bool IsSplit => IsFork;
         public bool HasLayoutMakerVisuals =>
-            elementType == ElementType.Background ||
+            elementType == ElementType.Frame ||
             elementType == ElementType.Dialogue ||
             elementType == ElementType.Choice;
 

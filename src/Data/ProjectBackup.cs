@@ -23,8 +23,8 @@ namespace MiroRo.Data
             {
                 // These folder names become part of the backup path. Renaming them orphans
                 // existing backups and their latest-hash.txt.
-                string rootFolder = root == ProjectFolderManager.ProjectRoot.YourStories ? "Your Stories" : "Other People's Stories";
-                string baseProjectPath = root == ProjectFolderManager.ProjectRoot.YourStories
+                string rootFolder = root == ProjectFolderManager.ProjectRoot.Yours ? "Your Stories" : "Other People's Stories";
+                string baseProjectPath = root == ProjectFolderManager.ProjectRoot.Yours
                     ? ProjectFolderManager.YourStoriesPath
                     : ProjectFolderManager.OtherPeoplesStoriesPath;
                 string banksPath = Path.Combine(baseProjectPath, projectName, "Banks");

@@ -234,7 +234,7 @@ namespace MiroRo.Data
         /// reports it.</summary>
         public static string RootPath(ProjectFolderManager.ProjectRoot root)
         {
-            return root == ProjectFolderManager.ProjectRoot.Mine
+            return root == ProjectFolderManager.ProjectRoot.Yours
                 ? ProjectFolderManager.YourStoriesPath
                 : ProjectFolderManager.OtherPeoplesStoriesPath;
         }
@@ -243,7 +243,7 @@ namespace MiroRo.Data
         {
             // These labels are folder names in the backups tree, so changing them strands existing
             // backups.
-            return root == ProjectFolderManager.ProjectRoot.Mine ? "Your Stories" : "Other People's Stories";
+            return root == ProjectFolderManager.ProjectRoot.Yours ? "Your Stories" : "Other People's Stories";
         }
     }
 }

@@ -60,7 +60,7 @@ namespace MiroRo.Flow
             };
 
             // Cancelling does nothing, so the sound keeps its old fade.
-            QuizRunner.Instance.Run(def, onApply: answers =>
+            QuizRunner.Instance.Run(def, onConfirm: answers =>
             {
                 // Look the sound up again at apply time, because it may have been removed while
                 // the quiz was open. In that case the answer is dropped.
@@ -121,7 +121,7 @@ namespace MiroRo.Flow
                 }
             };
 
-            QuizRunner.Instance.Run(def, onApply: answers =>
+            QuizRunner.Instance.Run(def, onConfirm: answers =>
             {
                 var d = BankManager.Instance?.Beginnings.Get(elementId);
                 if (d == null) return;
@@ -185,7 +185,7 @@ namespace MiroRo.Flow
                 }
             };
 
-            QuizRunner.Instance.Run(def, onApply: answers =>
+            QuizRunner.Instance.Run(def, onConfirm: answers =>
             {
                 var d = BankManager.Instance?.Eocs.Get(elementId);
                 if (d == null) return;
@@ -227,7 +227,7 @@ namespace MiroRo.Flow
                 }
             };
 
-            QuizRunner.Instance.Run(def, onApply: answers =>
+            QuizRunner.Instance.Run(def, onConfirm: answers =>
             {
                 var d = BankManager.Instance?.Actions.Get(elementId);
                 if (d == null) return;
@@ -345,9 +345,9 @@ namespace MiroRo.Flow
 
             // Only Sketch frames can count as having art. With art, the toolbar is dimmed and the
             // swatches are hidden, and the swatches show only for a Sketch without art.
-            bool hasArt = member.elementType == ElementType.Sketch && HasArtFor(frameId);
+            bool hasArt = member.elementType == ElementType.Frame && HasArtFor(frameId);
             inst._toolbar.SetDimmed(hasArt);
-            inst.ShowSwatches(member.elementType == ElementType.Sketch && !hasArt);
+            inst.ShowSwatches(member.elementType == ElementType.Frame && !hasArt);
 
             var bubble = inst.FindBubbleForFrame(frameId);
             // The bubble is hidden while art covers the frame.

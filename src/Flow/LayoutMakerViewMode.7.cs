@@ -363,7 +363,7 @@ namespace MiroRo.Flow
             };
 
             QuizRunner.Instance.Run(def,
-                onSubmit: answers =>
+                onConfirm: answers =>
                 {
                     // The frame is looked up again on submit, because it can be removed while the
                     // quiz is open. If it is gone, no answer is applied.
@@ -548,7 +548,7 @@ namespace MiroRo.Flow
             var persist = new Dictionary<string, string> { ["thought"] = (dd.bubble_type == "thought") ? "true" : "false" };
 
             QuizRunner.Instance.Run(def,
-                onSubmit: _ => { },
+                onConfirm: _ => { },
                 onCancel: () => { },
                 kind: QuizKind.DialogueText, elementId: dialogueId, singleStepId: null,
                 storedAnswers: persist, persistentValues: null);
@@ -605,7 +605,7 @@ namespace MiroRo.Flow
                 Steps = new List<QuizStep> { characterStep, colorStep },
             };
             QuizRunner.Instance.Run(rdef,
-                onSubmit: _ => { },
+                onConfirm: _ => { },
                 onCancel: () => { },
                 kind: QuizKind.DialogueCharacter, elementId: dialogueId, singleStepId: null,
                 storedAnswers: null, persistentValues: null);

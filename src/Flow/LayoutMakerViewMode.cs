@@ -525,7 +525,7 @@ namespace MiroRo.Flow
                 _markInk = FadeOf(layer.ElementId) * _markedFade;
                 // Nearly invisible marks are skipped so they take no bars from the pool.
                 if (_markInk < 0.03f) continue;
-                if (layer.ElementType == MiroRo.Data.ElementType.Illustration && !ArtBeatsQuad(layer))
+                if (layer.ElementType == MiroRo.Data.ElementType.Frame && !ArtBeatsQuad(layer))
                 {
                     FrameData data = BankManager.Instance?.Frames?.Get(layer.ElementId);
                     if (data != null && !string.IsNullOrEmpty(data.quad)

@@ -115,12 +115,12 @@ namespace MiroRo.Flow
             switch (e.elementType)
             {
                 case ElementType.Beginning:
-                case ElementType.Block:
+                case ElementType.Frame:
                 case ElementType.Evaluate:
                 case ElementType.Risk:
                 case ElementType.Choice:
-                case ElementType.Find:
-                case ElementType.Terminal:
+                case ElementType.Sound:
+                case ElementType.Dialogue:
                 case ElementType.ChoiceCase:
                 case ElementType.EvaluateCase:
                 case ElementType.RiskCase:   return true;

@@ -252,7 +252,7 @@ namespace MiroRo.Flow
             Element fork = StoryRegistry.Instance?.GetElement(_pendingPlacementId);
             // _pendingPlacementId holds a case here, so its type is mapped back to the fork type
             // for the color; Boolean is the fallback when the element is gone.
-            Color peek = Palette.GetTriple(fork != null ? ForkComputer.CaseTypeToForkType(fork.elementType) : ElementType.Boolean).Highlight;
+            Color peek = Palette.GetTriple(fork != null ? ForkComputer.CaseTypeToForkType(fork.elementType) : ElementType.Evaluate).Highlight;
             int extras = _pendingForkExtras.Count;
             // Back cards are added from the farthest (i = extras) to the nearest so later siblings
             // draw on top; the front card is added last and ends up frontmost. With no extras only

@@ -186,7 +186,7 @@ namespace MiroRo.Flow
                 Dictionary<long, string> seen = new Dictionary<long, string>();
                 foreach (Element q in registry.GetAllElements()) {
                     if (q == null || !q.IsActiveData || q.sheetId != _renderBubble.syntheticSheetId) continue;
-                    if (q.elementType != ElementType.Bubble && q.elementType != ElementType.Choice && q.elementType != ElementType.Case
+                    if (q.elementType != ElementType.Dialogue && q.elementType != ElementType.Choice && q.elementType != ElementType.ChoiceCase
                         && q.elementType != ElementType.Risk && q.elementType != ElementType.Evaluate) continue;
                     // x is bucketed to four decimals. 1.23456 becomes 12346, so positions closer
                     // than about 0.00005 count as a tie.

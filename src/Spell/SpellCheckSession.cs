@@ -194,7 +194,7 @@ namespace MiroRo.Spell
         }
 
         static bool CarriesStoryText(ElementType t) =>
-            t == ElementType.Cover || t == ElementType.Dialogue || t == ElementType.Description
+            t == ElementType.Frame || t == ElementType.Dialogue || t == ElementType.Description
             || t == ElementType.Action || t == ElementType.Choice || t == ElementType.ChoiceCase
             || t == ElementType.Risk || t == ElementType.RiskCase;
 
@@ -279,14 +279,14 @@ namespace MiroRo.Spell
                 _view = null;
                 // A plain submit leaves _pendingMove at 0, which counts as moving forward.
                 Move(_pendingMove < 0 ? -1 : 1);
-            }, onClose: () =>
+            }, onCancel: () =>
             {
                 // Closed without submitting: keep the latest text, and the
                 // check is over.
                 Commit(stop.Id, _latestText, original);
                 _view = null;
                 End("stopped");
-            }, kind: QuizKind.SpellCheck, highlightElementId: stop.Id);
+            }, kind: QuizKind.SpellCheck, elementId: stop.Id);
         }
 
         /// <summary>One checkpoint per stop that changed, then the

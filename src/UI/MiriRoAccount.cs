@@ -93,7 +93,7 @@ namespace MiroRo.UI
             };
 
             QuizRunner.Instance.Run(quiz,
-                onComplete: answers =>
+                onConfirm: answers =>
                 {
                     answers.TryGetValue("action", out var action);
                     // Anything other than the sign-out option, including a missing answer, leaves
@@ -103,9 +103,9 @@ namespace MiroRo.UI
                     ForgetSession();
                     ZipShareToast.ShowSuccess("Signed out. Publishing needs a sign-in again.");
                 },
-                onCancelled: () => { },
+                onCancel: () => { },
                 kind: QuizKind.Publish,
-                projectName: "account");
+                elementId: "account");
         }
 
         // ── sign in ────────────────────────────────────────────────────────────────
@@ -136,7 +136,7 @@ namespace MiroRo.UI
             };
 
             QuizRunner.Instance.Run(quiz,
-                onComplete: answers =>
+                onConfirm: answers =>
                 {
                     answers.TryGetValue("code", out var raw);
                     // Codes are trimmed and upper-cased, so a pasted code with stray spaces or in
@@ -149,9 +149,9 @@ namespace MiroRo.UI
                 },
                 // Cancelled mid-flow — clear any deferred continuation so whatever was waiting on it
                 // doesn't run later, on an unrelated sign-in (Open() never sets one).
-                onCancelled: () => _onSignedIn = null,
+                onCancel: () => _onSignedIn = null,
                 kind: QuizKind.Publish,
-                projectName: "account");
+                elementId: "account");
         }
 
         static void Redeem(string code)

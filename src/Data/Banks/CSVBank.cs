@@ -94,9 +94,9 @@ namespace MiroRo.Data.Banks
 
             try
             {
-                // Lines are split before quotes are looked at, so a quoted value containing a
-                // newline, which EscapeCsvValue does write, is broken across two rows.
-                string[] lines = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
+                // Records are split outside quotes only, so a quoted value holding a newline,
+                // which EscapeCsvValue writes for multi-line text, stays one row.
+                string[] lines = SplitRecords(text);
                 if (lines.Length == 0)
                 {
                     _isDirty = false;
@@ -436,6 +436,32 @@ namespace MiroRo.Data.Banks
             }
         }
 
+        /// <summary>
+        /// Splits CSV text into records at line breaks that are not inside a quoted value. Quotes
+        /// are kept, for ParseCsvLine to read; "" inside quotes toggles twice and so stays inside.
+        /// </summary>
+        private static string[] SplitRecords(string text)
+        {
+            var records = new List<string>();
+            var current = new StringBuilder();
+            bool inQuotes = false;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (c == '"') inQuotes = !inQuotes;
+                if (!inQuotes && (c == '\n' || c == '\r'))
+                {
+                    if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
+                    records.Add(current.ToString());
+                    current.Clear();
+                    continue;
+                }
+                current.Append(c);
+            }
+            records.Add(current.ToString());
+            return records.ToArray();
+        }
+
         private string[] ParseCsvLine(string line)
         {
             var result = new List<string>();
@@ -586,10 +612,12 @@ namespace MiroRo.Data.Banks
 
             if (targetType == typeof(string)) return value;
             if (targetType == typeof(bool)) return value.ToLower() == "true" || value == "1";
-            // Values that cannot be parsed turn into 0 without any message; float parsing follows
-            // the current culture.
+            // Values that cannot be parsed turn into 0 without any message.
             if (targetType == typeof(int)) return int.TryParse(value, out int i) ? i : 0;
-            if (targetType == typeof(float)) return float.TryParse(value, out float f) ? f : 0f;
+            // Floats are written in the invariant culture so a shared story reads the same on
+            // every machine; files written before that may use the machine's own decimal mark.
+            if (targetType == typeof(float)) return float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f)
+                || float.TryParse(value, out f) ? f : 0f;
             if (targetType.IsEnum)
             {
                 try
@@ -614,8 +642,8 @@ namespace MiroRo.Data.Banks
             if (value == null) return "";
             if (value is bool b) return b ? "true" : "false";
             if (value is Enum e) return e.ToString();
-            // Floats are written with ToString(), which follows the current culture, and
-            // ConvertValue reads them back the same way.
+            // Numbers are written in the invariant culture ("1.5" everywhere).
+            if (value is IFormattable f) return f.ToString(null, System.Globalization.CultureInfo.InvariantCulture);
             return value.ToString();
         }
 

@@ -338,8 +338,8 @@ namespace MiroRo.Data.Banks
 
                 // Queue bank for save now so the new ID is persisted even before
                 // the user fills in any fields.
-                if (Core.BankManagerBehaviour.Instance != null)
-                    Core.BankManagerBehaviour.Instance.MarkDirty();
+                if (BankManagerBehaviour.Instance != null)
+                    BankManagerBehaviour.Instance.MarkDirty();
 
                 UnityEngine.Debug.Log($"[ElementBankBridge] Created bank data for {id}");
             }

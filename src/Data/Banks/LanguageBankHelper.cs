@@ -345,5 +345,30 @@ namespace MiroRo.Data.Banks
 
             return result;
         }
+
+        /// <summary>
+        /// True when a speaker name is typed that no registered character with a colour goes by,
+        /// in its source name or any translation; the quiz then asks for a nametag colour. An
+        /// empty name is never asked about.
+        /// </summary>
+        public static bool CharacterHasNoColor(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            var bm = BankManager.Instance;
+            if (bm?.LegendCharacters == null) return true;
+
+            string key = name.Trim();
+            foreach (var lc in bm.LegendCharacters.GetActive())
+            {
+                if (string.IsNullOrEmpty(lc.color_hex)) continue;
+                if (string.Equals((lc.source_name ?? "").Trim(), key, System.StringComparison.OrdinalIgnoreCase)) return false;
+                if (bm.LegendCharacterTranslations == null) continue;
+                foreach (var tr in bm.LegendCharacterTranslations.GetByParent(lc.id))
+                {
+                    if (string.Equals((tr.translated_name ?? "").Trim(), key, System.StringComparison.OrdinalIgnoreCase)) return false;
+                }
+            }
+            return true;
+        }
     }
 }

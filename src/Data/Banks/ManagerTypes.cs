@@ -3,6 +3,22 @@ using System;
 namespace MiroRo.Data.Banks
 {
     /// <summary>
+    /// Base of every manager row (globals, sheets, positions, chapter config...). Like
+    /// ElementData, the lowercase fields id and active are the first two CSV columns, and the
+    /// properties give the bank the same values.
+    /// </summary>
+    [Serializable]
+    public abstract class ManagerData : IBankData
+    {
+        public string id;
+        /// <summary>New rows start active; a row saved with active false stays in the bank.</summary>
+        public bool active = true;
+
+        public string Id { get => id; set => id = value; }
+        public bool Active { get => active; set => active = value; }
+    }
+
+    /// <summary>
     /// Volume defaults to 1 and tag to "music".
     /// </summary>
     [Serializable]
@@ -247,6 +263,38 @@ namespace MiroRo.Data.Banks
         public static readonly string[] CsvColumns = new[]
         {
             "id", "active", "version_number", "release_date", "creators", "story_id"
+        };
+    }
+
+    /// <summary>
+    /// One row per chapter (ids "ch_N"). The language fields hold canonical names ("English")
+    /// once LanguageMigrator has run; supported_languages is a ';' list. They are fields, not
+    /// properties, because LanguageMigrator rewrites them by ref.
+    /// </summary>
+    [Serializable]
+    public class ChapterConfigData : ManagerData
+    {
+        public const string IdPrefix = "ch";
+
+        public string name = "";
+        public string start_element_id = "";
+        public string supported_languages = "";
+        public string default_language = "";
+        public string selected_language = "";
+        public string source_language = "";
+        public string series_name = "";
+        public string export_root = "";
+        public string last_sheet_id = "";
+        /// <summary>A TimelineDirection name; empty reads as left to right.</summary>
+        public string timeline_direction = "";
+
+        public ChapterConfigData() { }
+
+        public static readonly string[] CsvColumns = new[]
+        {
+            "id", "active", "name", "start_element_id", "supported_languages", "default_language",
+            "selected_language", "source_language", "series_name", "export_root", "last_sheet_id",
+            "timeline_direction"
         };
     }
 }

@@ -118,7 +118,7 @@ namespace MiroRo.Data.Undo
             // Belt-and-braces for the gesture drop flag. If the input
             // system missed a mouse-up (focus loss, OS modal, etc.),
             // reopen checkpoints so the editor isn't permanently frozen.
-            if (_gestureActive && !Input.GetMouseButton(0))
+            if (_gestureActive && !UnityEngine.Input.GetMouseButton(0))
             {
                 // Only the left mouse button is checked, so a gesture held on another button is
                 // closed here on the next frame.
