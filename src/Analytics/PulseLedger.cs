@@ -18,7 +18,11 @@ namespace MiroRo.Analytics
 
         public static void Note(string what) => Add("", what);
 
-        public static void Consume(string action) => Add("> ", action);
+        public static void Consume(string action)
+        {
+            Add("> ", action);
+            ScreenRing.After(action);
+        }
 
         /// <summary>The trail as text, one entry a line.</summary>
         public static string Trail()

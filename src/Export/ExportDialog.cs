@@ -10,6 +10,8 @@ using TMPro;
 
 namespace MiroRo.Export
 {
+    using Input = UnityEngine.Input;
+
     /// <summary>
     /// T703: Modal dialog for exporting the story to PSD.
     /// Shows language/artist checkboxes and Export button.

@@ -18,6 +18,8 @@ using R = MiroRo.Core.WriterArt;
 
 namespace MiroRo.Flow
 {
+    using Input = UnityEngine.Input;
+
     /// <summary>
     /// The chapter level on a parchment board styled after the sheet pane's blackboard.
     /// A chapter is a BEGINNING → ENDING arrow between two pieces of parchment. Unlike

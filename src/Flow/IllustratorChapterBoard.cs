@@ -235,8 +235,8 @@ namespace MiroRo.Flow
             {
                 var p = kv.Value;
                 float rh = heights[kv.Key] * 0.5f;
-                _extentMin = Vector2.Min(_extentMin, new Vector2(p.cx - hw, p.cy - rh));
-                _extentMax = Vector2.Max(_extentMax, new Vector2(p.cx + hw, p.cy + rh));
+                _extentMin = Vector2.Min(_extentMin, new Vector2(p.x - hw, p.y - rh));
+                _extentMax = Vector2.Max(_extentMax, new Vector2(p.x + hw, p.y + rh));
             }
             _hasExtent = true;
 
@@ -249,8 +249,8 @@ namespace MiroRo.Flow
             {
                 float rh = heights[kv.Key];
                 cards[kv.Key] = new Rect(
-                    kv.Value.cx - origin.x - hw,
-                    kv.Value.cy - origin.y - rh * 0.5f,
+                    kv.Value.x - origin.x - hw,
+                    kv.Value.y - origin.y - rh * 0.5f,
                     NODE_W, rh);
             }
 
@@ -260,15 +260,15 @@ namespace MiroRo.Flow
                 if (!pos.TryGetValue(kv.Key.fromId, out var fp)) continue;
                 if (!pos.TryGetValue(kv.Key.toId, out var tp)) continue;
                 DrawArrow(
-                    new Vector2(fp.cx, fp.cy) - origin,
-                    new Vector2(tp.cx, tp.cy) - origin,
+                    new Vector2(fp.x, fp.y) - origin,
+                    new Vector2(tp.x, tp.y) - origin,
                     kv.Value, kv.Key.fromId, kv.Key.toId, cards);
             }
 
             foreach (var kv in pos)
             {
                 if (!shown.TryGetValue(kv.Key, out var node)) continue;
-                DrawNode(node, new Vector2(kv.Value.cx, kv.Value.cy) - origin,
+                DrawNode(node, new Vector2(kv.Value.x, kv.Value.y) - origin,
                     heights[kv.Key], kv.Key == currentSheetId);
             }
 
@@ -278,7 +278,7 @@ namespace MiroRo.Flow
 
             // A null current id becomes an empty key, which finds no card and skips recentring.
             if (recentre && pos.TryGetValue(currentSheetId ?? "", out var cur))
-                _gestures.Nav.Pan = -(new Vector2(cur.cx, cur.cy) - origin) * _gestures.Nav.Zoom;
+                _gestures.Nav.Pan = -(new Vector2(cur.x, cur.y) - origin) * _gestures.Nav.Zoom;
             ApplyNav();
         }
         void ApplyNav()

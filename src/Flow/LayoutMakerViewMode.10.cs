@@ -70,7 +70,7 @@ namespace MiroRo.Flow
         }
         private void OpenRiskWeightQuiz(string caseId)
         {
-            InputHandler.Instance?.ElementCreator?.RunWeightQuiz(caseId);
+            InputHandler.Instance?.ElementCreator?.RunWeightQuiz(caseId, null);
         }
         private void OpenRiskColorQuiz(string caseId)
         {

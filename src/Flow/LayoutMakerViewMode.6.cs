@@ -46,7 +46,7 @@ namespace MiroRo.Flow
                 string text = LanguageBankHelper.GetEffectiveText(lang, chData.text_id);
                 // The width, not the centre, comes from the bank. The centre is derived as x plus
                 // half the width.
-                LanguageBankHelper.GetEffectivePosition(lang).Deconstruct(out int effX, out int effY, out int effW);
+                var (effX, effY, effW) = LanguageBankHelper.GetEffectivePosition(lang);
                 // Positions are stored in a 1920x1080 reference space and turned into viewport
                 // fractions here. For example, effX 480, effW 960 and effY 108 give width 0.5,
                 // centerX (480+480)/1920 = 0.5 and centerY 1 - 108/1080 = 0.9.
@@ -60,10 +60,10 @@ namespace MiroRo.Flow
                 LayoutMakerDialogueBubble bubble = LayoutMakerDialogueBubble.Create(
                     _viewportRect, caseId, text,
                     centerX, centerY, normWidth,
-                    font, sprite, OnChoiceCaseDragEnd, wireCaptionDragBegin: true,
-                    sourceElementId: elementId,
-                    editable: false,
-                    editPropertyName: null,
+                    font, sprite, OnChoiceCaseDragEnd, inverted: true,
+                    parentElementId: elementId,
+                    transparent: false,
+                    characterName: null,
                     TextAlignmentOptions.Center,
                     false);
                 layer.AddBubble(bubble);
@@ -125,10 +125,10 @@ namespace MiroRo.Flow
             LayoutMakerDialogueBubble bubble = LayoutMakerDialogueBubble.Create(
                 _viewportRect, frameId, promptText,
                 centerX, centerY, normWidth,
-                font, sprite, OnBubbleDragEnd, wireCaptionDragBegin: false,
-                sourceElementId: null,
-                editable: true,
-                editPropertyName: null,
+                font, sprite, OnBubbleDragEnd, inverted: false,
+                parentElementId: null,
+                transparent: false,
+                characterName: null,
                 TextAlignmentOptions.Center,
                 false);
             // Frame captions go on the shared bubble overlay so they sit above every frame layer.
@@ -340,7 +340,7 @@ namespace MiroRo.Flow
             if (!IsActive) return;
 
             // Rebuild the layers so the new art is picked up.
-            RefreshLayoutMakerContent(rebuildStableLayers: true);
+            RefreshLayoutMakerContent(rebuildAll: true);
         }
         private void BuildArtExchangeCorner()
         {
@@ -521,7 +521,7 @@ namespace MiroRo.Flow
             var annInkDim = annInkGo.AddComponent<CanvasGroup>();
             annInkDim.alpha = 0;
 
-            TextMeshProUGUI annLabel = Words_Label(annInkGo, fontSize: 42f, yOffset: PROMPT_DROP, Palette.OffWhite,
+            TextMeshProUGUI annLabel = Words_Label(annInkGo, size: 42f, minSize: PROMPT_DROP, Palette.OffWhite,
                 TextAlignmentOptions.Center, 70f, 50f);
             // The announcement is built inactive and shown only when needed.
             announceGo.SetActive(value: false);
@@ -540,7 +540,7 @@ namespace MiroRo.Flow
             promptDim.alpha = 0f;
 
             RectTransform promptCut = CutPlate(promptGo.transform);
-            var promptInk = Words_Label(promptGo, fontSize: PROMPT_FONT, yOffset: CARDINAL_SNAP_DEG,
+            var promptInk = Words_Label(promptGo, size: PROMPT_FONT, minSize: CARDINAL_SNAP_DEG,
                 Palette.Blackboard.Ink, TextAlignmentOptions.Center, 22f, 3f);
             promptGo.SetActive(value: false);
             _prompt = new Words
@@ -676,7 +676,7 @@ namespace MiroRo.Flow
             ParkOn(riderId);
             RebuildPathFromNav();
             RefreshViewport();
-            RefreshLayoutMakerContent(rebuildStableLayers: true);
+            RefreshLayoutMakerContent(rebuildAll: true);
             PulseLedger.Note("add a rider from the strip");
         }
     }

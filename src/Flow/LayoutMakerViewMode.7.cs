@@ -9,7 +9,6 @@ using MiroRo.Data.Banks;
 using MiroRo.Grid;
 using MiroRo.Input;
 using MiroRo.LayoutMaker;
-using MiroRo.Render;
 using MiroRo.UI;
 using MiroRo.UI.Quiz;
 

@@ -10,6 +10,8 @@ using UnityEngine.UI;
 
 namespace MiroRo.Flow
 {
+    using Input = UnityEngine.Input;
+
     /// <summary>Voice theater: a true-white page that walks the story from its beginning along the currently
     /// chosen fork cases and lays it out as a scrolling column of beats: prose rows, dialogue bubbles (speaker
     /// tag plus a play button when a recording exists), fork rows with ‹ › case arrows, and a closing line.

@@ -6,6 +6,8 @@ using MiroRo.Data;
 
 namespace MiroRo.Grid
 {
+    using Input = UnityEngine.Input;
+
     /// <summary>
     /// Shows a transparent preview of a deck card hovering over the grid before placement.
     /// Tilts up ~12 degrees and follows the mouse on the data plane.

@@ -10,6 +10,8 @@ using MiroRo.Flow;
 
 namespace MiroRo.UI
 {
+    using Input = UnityEngine.Input;
+
     /// <summary>
     /// Right-hand panel displaying all editable properties of the selected element.
     /// </summary>

@@ -6,6 +6,8 @@ using MiroRo.Core;
 
 namespace MiroRo.UI
 {
+    using Input = UnityEngine.Input;
+
     /// <summary>
     /// Simple multi-line text input popup shown at a world, screen or centered position.
     /// </summary>
@@ -132,7 +134,7 @@ namespace MiroRo.UI
                 panelRect.sizeDelta = new Vector2(inputWidth + 20, boxHeight + 20);
             };
             // The box is sized to between 3 and 6 lines of text.
-            fit.Configure(inputField, text, textArea, minLines: 3, maxLines: 6, heightSample: 20f);
+            fit.Configure(inputField, text, textArea, minLines: 3, maxLines: 6, verticalPad: 20f);
 
             // The panel is built hidden and is shown only by the Show methods.
             inputPanel.SetActive(false);

@@ -43,6 +43,11 @@ namespace UnityEngine
             _vertices = inVertices != null ? inVertices.ToArray() : new Vector3[0];
         }
 
+        public void SetVertices(Vector3[] inVertices)
+        {
+            _vertices = inVertices != null ? (Vector3[])inVertices.Clone() : new Vector3[0];
+        }
+
         public void SetTriangles(List<int> inTriangles, int submesh)
         {
             _triangles = inTriangles != null ? inTriangles.ToArray() : new int[0];
