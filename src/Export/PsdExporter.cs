@@ -516,7 +516,7 @@ namespace MiroRo.Export
                 Debug.LogWarning("[PsdExporter] Stencil at " + pngPath + " is " + tex.width + "x" + tex.height + ", expected 1920x1080");
             }
 
-            byte[] argb = PsdWriter.ConvertPixels32ToARGB(tex.GetPixels32(), tex.width, tex.height, false);
+            byte[] argb = PsdWriter.ConvertPixels32ToARGB(tex.GetPixels32(), tex.width, tex.height, true);
             // Textures are destroyed as soon as their pixels are copied, including when decoding
             // fails, so repeated exports don't build up textures.
             UnityEngine.Object.DestroyImmediate(tex);

@@ -4,11 +4,7 @@ using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Data.Undo;
 using MiroRo.Flow;
-using MiroRo.ImportExport;
-using MiroRo.Wiring;
-using MiroRo.Data.Binding;
 using UnityEngine;
-using MiroRo.Export.PsdFile;
 
 namespace MiroRo.Export
 {

@@ -193,7 +193,7 @@ namespace MiroRo.Flow
                 // Suspended exits are left out.
                 var real = new List<SheetExit>();
                 foreach (var e in n.exits)
-                    if (e.kind == SheetExitKind.SheetTransition
+                    if (e.kind == SheetExitKind.Turn
                         && !e.suspended
                         && !string.IsNullOrEmpty(e.toSheetId)
                         && shown.ContainsKey(e.toSheetId)) real.Add(e);

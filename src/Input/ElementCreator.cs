@@ -861,7 +861,7 @@ namespace MiroRo.Input
                             !string.IsNullOrWhiteSpace(answers["character"]) &&
                             !LegendCharacterScanner.NameInUse(
                                 CurrentLanguage(),
-                                answers["character"].Trim())
+                                answers["character"].Trim(), null)
                     }
                 }
             };
@@ -915,7 +915,7 @@ namespace MiroRo.Input
                         // Register a brand-new character with the Legend, carrying the
                         // color the writer just picked.
                         if (!string.IsNullOrEmpty(character)
-                            && !LegendCharacterScanner.NameInUse(CurrentLanguage(), character.Trim()))
+                            && !LegendCharacterScanner.NameInUse(CurrentLanguage(), character.Trim(), null))
                         {
                             // Checked again at confirm because the quiz's visibility check may
                             // have run before the name was finalised.
@@ -3871,7 +3871,7 @@ namespace MiroRo.Input
                 },
                 onCancel: () => FinishForkCreation(),
                 QuizKind.CreateFork,
-                "again_" + _forkCaseIds.Count.ToString(), null, null, null);
+                null, "again_" + _forkCaseIds.Count.ToString(), null, null);
         }
 
         private void FinishForkCreation()

@@ -1243,7 +1243,7 @@ namespace MiroRo.UI
                 if (Directory.Exists(tempRoot)) Directory.Delete(tempRoot, true);
                 Directory.CreateDirectory(tempRoot);
 
-                if (!exporter.Export(tempRoot, out ValidationReport report, includeCode: true))
+                if (!exporter.Export(tempRoot, out ValidationReport report, scriptMode: true))
                 {
                     error = "The story couldn't be prepared for publishing. Try Play first — if that works, publishing will too.";
                     bundle.Discard();

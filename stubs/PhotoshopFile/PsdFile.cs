@@ -166,7 +166,7 @@ namespace PhotoshopFile
             r.Skip(r.ReadUInt32());                  // blending ranges
 
             int nameLength = r.ReadByte();
-            layer.Name = Encoding.GetEncoding("ISO-8859-1").GetString(r.ReadBytes(nameLength));
+            layer.Name = Encoding.Latin1.GetString(r.ReadBytes(nameLength));
             // The Pascal name, length byte included, is padded to a multiple of four.
             int padded = (nameLength + 1 + 3) & ~3;
             r.Skip(padded - nameLength - 1);

@@ -57,6 +57,13 @@ namespace UnityEngine.UI
             if (IsInteractable() && es != null) es.SetSelectedGameObject(gameObject, eventData);
         }
 
+        /// <summary>Makes this the EventSystem's selected object (Unity does not check interactable here).</summary>
+        public virtual void Select()
+        {
+            EventSystem es = EventSystem.current;
+            if (es != null) es.SetSelectedGameObject(gameObject);
+        }
+
         public virtual void OnPointerUp(PointerEventData eventData) { }
         public virtual void OnPointerEnter(PointerEventData eventData) { }
         public virtual void OnPointerExit(PointerEventData eventData) { }
