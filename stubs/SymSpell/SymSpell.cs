@@ -37,11 +37,13 @@ public class SymSpell
             this.count = count;
         }
 
-        /// <summary>Nearer first, then more frequent.</summary>
+        /// <summary>Nearer first, then more frequent, then in ordinal order so equal words list the same way every time.</summary>
         public int CompareTo(SuggestItem other)
         {
             int d = distance.CompareTo(other.distance);
-            return d != 0 ? d : other.count.CompareTo(count);
+            if (d != 0) return d;
+            int c = other.count.CompareTo(count);
+            return c != 0 ? c : string.CompareOrdinal(term, other.term);
         }
 
         public override string ToString() => term + ":" + distance + ":" + count;
