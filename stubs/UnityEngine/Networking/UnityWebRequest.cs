@@ -1,7 +1,8 @@
-// Stand-in for Unity's UnityWebRequest: HTTP through HttpClient, finishing on the main thread. Part of the engine stand-in (see README).
+// Stand-in for Unity's UnityWebRequest(Multimedia): HTTP through HttpClient, file:// from disk, finishing on the main thread. Part of the engine stand-in (see README).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
@@ -9,6 +10,15 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
+    /// <summary>Requests whose download handler turns the body into media.</summary>
+    public static class UnityWebRequestMultimedia
+    {
+        public static UnityWebRequest GetAudioClip(string uri, AudioType audioType)
+        {
+            return new UnityWebRequest(uri, "GET") { downloadHandler = new DownloadHandlerAudioClip(uri, audioType) };
+        }
+    }
+
     /// <summary>Returned by SendWebRequest; done when the request has finished.</summary>
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
@@ -99,6 +109,11 @@ namespace UnityEngine.Networking
         {
             if (_operation != null) return _operation;
             _operation = new UnityWebRequestAsyncOperation();
+            if (Uri.TryCreate(_url, UriKind.Absolute, out Uri local) && local.IsFile)
+            {
+                Task.Run(() => ReadLocal(local.LocalPath));
+                return _operation;
+            }
             HttpRequestMessage message;
             try
             {
@@ -238,6 +253,24 @@ namespace UnityEngine.Networking
             finally
             {
                 _cancel.Dispose();
+            }
+            _finished.Enqueue(this);
+        }
+
+        /// <summary>A file:// request reads the file; a missing one answers 404, as Unity's does.</summary>
+        private void ReadLocal(string path)
+        {
+            try
+            {
+                _outBody = File.ReadAllBytes(path);
+                _outCode = 200;
+                _outResult = Result.Success;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                _outCode = 404;
+                _outResult = Result.ProtocolError;
+                _outError = "HTTP/1.1 404 Not Found";
             }
             _finished.Enqueue(this);
         }

@@ -73,6 +73,55 @@ namespace MiroRo.Tests.Engine
         }
 
         [Fact]
+        public void AudioPreview_WavFromFileUrl_PlaysForTheClipLength()
+        {
+            EngineLoop.Reset();
+            EngineLoop.Pace = false;
+            EngineLoop.StepSeconds = 0.25;
+            string wav = Path.Combine(Path.GetTempPath(), $"world-clip-{Guid.NewGuid():N}.wav");
+            WriteWav(wav, new short[8000], 8000);    // one second
+            try
+            {
+                AudioClip Load(string uri)
+                {
+                    var www = UnityEngine.Networking.UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.WAV);
+                    var op = www.SendWebRequest();
+                    for (int i = 0; i < 200 && !op.isDone; i++) { Thread.Sleep(5); EngineLoop.RunFrame(); }
+                    Assert.True(op.isDone);
+                    return UnityEngine.Networking.DownloadHandlerAudioClip.GetContent(www);
+                }
+                AudioClip clip = Load(new Uri(wav).AbsoluteUri);
+                Assert.Equal(1f, clip.length, 3);
+                Assert.Null(Load(new Uri(wav + ".missing").AbsoluteUri));
+
+                var source = new GameObject("preview").AddComponent<AudioSource>();
+                source.clip = clip;
+                Assert.False(source.isPlaying);
+                source.Play();
+                EngineLoop.RunFrame();
+                EngineLoop.RunFrame();
+                Assert.True(source.isPlaying);
+                Assert.Equal(0.5f, source.time, 3);
+                EngineLoop.RunFrame();
+                EngineLoop.RunFrame();
+                Assert.False(source.isPlaying);    // reached the end
+                source.loop = true;
+                source.Play();
+                for (int i = 0; i < 5; i++) EngineLoop.RunFrame();
+                Assert.True(source.isPlaying);
+                source.playOnAwake = false;
+                source.gameObject.SetActive(false);
+                source.gameObject.SetActive(true);
+                Assert.False(source.isPlaying);    // going inactive stops it, as in Unity
+            }
+            finally
+            {
+                File.Delete(wav);
+                EngineLoop.Reset();
+            }
+        }
+
+        [Fact]
         public void Camera_Orthographic_ScreenToWorldRoundTripsAndFollowsRoll()
         {
             EngineLoop.Reset();
