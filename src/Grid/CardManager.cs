@@ -302,8 +302,11 @@ namespace MiroRo.Grid
         /// </summary>
         public void UpdateSelection(HashSet<string> selectedIds, bool animate)
         {
+            bool changed = !_selected.SetEquals(selectedIds ?? new HashSet<string>());
             _selected = selectedIds != null ? new HashSet<string>(selectedIds) : new HashSet<string>();
             ApplySelection(animate);
+            // The inspector follows the selection: one element shows its fields, none or several clear it.
+            if (changed) MiroRo.UI.DeetsPanel.Instance?.OnSelectionChanged(_selected.Count == 1 ? System.Linq.Enumerable.First(_selected) : null);
         }
 
         private void ApplySelection(bool animate)

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using MiroRo.Core;
-using MiroRo.Elements;
 
 namespace MiroRo.UI
 {

@@ -187,10 +187,18 @@ namespace MiroRo.Tests.Data
             Assert.False(Directory.Exists(Path.Combine(ProjectFolderManager.YourStoriesPath, "Tale")));
             Assert.True(Directory.Exists(Path.Combine(_root, "Backups", "Your Stories", "Saga")));
 
-            bool binned = SeriesFiles.SendToBin("Saga", yours, out error);
-            // Without a system bin the series must stay where it was, with a reason given.
-            Assert.Equal(binned, !Directory.Exists(Path.Combine(ProjectFolderManager.YourStoriesPath, "Saga")));
-            Assert.Equal(binned, error == null);
+            // The bin is the freedesktop trash of the shell32 stand-in, kept inside this test's folder.
+            MiroRo.Tests.Hosts.HostEnv.Set("XDG_DATA_HOME", _root);
+            try
+            {
+                Assert.True(SeriesFiles.SendToBin("Saga", yours, out error), error);
+            }
+            finally
+            {
+                MiroRo.Tests.Hosts.HostEnv.Set("XDG_DATA_HOME", null);
+            }
+            Assert.False(Directory.Exists(Path.Combine(ProjectFolderManager.YourStoriesPath, "Saga")));
+            Assert.True(Directory.Exists(Path.Combine(_root, "Trash", "files", "Saga")));
         }
 
         [Fact]
