@@ -1041,7 +1041,7 @@ namespace MiroRo.Core
             // Flips between Player and VoiceActor only; any other persona counts as not voice
             // actor and becomes VoiceActor.
             mode.SetPersona(mode.IsVoiceActor
-                ? WriterViewMode.Persona.Player
+                ? WriterViewMode.Persona.Writer
                 : WriterViewMode.Persona.VoiceActor);
             Debug.Log($"[DriveHarness] toggleVoice -> voice={mode.IsVoiceActor}");
         }

@@ -513,7 +513,7 @@ namespace MiroRo.Flow
             if (registry == null || _renderBubble == null) return;
             // Any earlier pending element is resolved first, so only one pending placement exists
             // at a time.
-            CancelPendingPlacement(confirm: true);
+            CancelPendingPlacement(rebuild: true);
             // Created at the origin with no parents. Its real position comes when the pending
             // placement is dropped.
             var def = registry.CreateElementAt(ElementType.ChoiceCase,
@@ -538,7 +538,7 @@ namespace MiroRo.Flow
             // which assumes a screen-space overlay canvas.
             Vector3 wc = _pageStage.TransformPoint(_pageStage.rect.center);
             Vector2 screen = RectTransformUtility.WorldToScreenPoint(null, wc);
-            PlacePendingAt(_renderBubble, _pageStage, screen, primary: true);
+            PlacePendingAt(_renderBubble, _pageStage, screen, requireInBounds: true);
             Debug.Log("[WriterView] DriveDropPending: placed at page centre");
         }
 
@@ -570,7 +570,7 @@ namespace MiroRo.Flow
             { Debug.LogWarning("[WriterView] DriveSpawnFork: no pending case"); return; }
             Vector3 wc = _pageStage.TransformPoint(_pageStage.rect.center);
             Vector2 screen = RectTransformUtility.WorldToScreenPoint(null, wc);
-            PlacePendingAt(_renderBubble, _pageStage, screen, primary: true);
+            PlacePendingAt(_renderBubble, _pageStage, screen, requireInBounds: true);
             Debug.Log("[WriterView] DriveSpawnFork: placed a fork case at page centre");
         }
 

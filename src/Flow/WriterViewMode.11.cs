@@ -271,7 +271,7 @@ namespace MiroRo.Flow {
             CardManager.Instance?.RebuildVisuals();
 
             if (midHand) {
-                StampParkedAssembly(placedId, toStage: false);
+                StampParkedAssembly(placedId, parked: false);
                 RiderSeating.Reconcile();
                 BuildFilmstrip();
             } else if (IsForkCase(el.elementType)) {

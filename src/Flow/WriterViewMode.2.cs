@@ -617,7 +617,7 @@ namespace MiroRo.Flow
                 }
                 // The leaving card is drawn only so it can fade out. It is then taken out of the
                 // card maps, so later lookups by sheet id do not find it.
-                DrawSheetCard(n0, false, leaving: true);
+                DrawSheetCard(n0, false, ghost: true);
                 if (_blackboardCardRT.TryGetValue(id, out RectTransform rt)
                     && rt != null)
                     StartCoroutine(FadeBlackboardCard(rt.gameObject, age, false));

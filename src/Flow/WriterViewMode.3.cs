@@ -68,7 +68,7 @@ public partial class WriterViewMode : MonoBehaviour
         {
             // Only live fork exits get arrows. Suspended forks and other exit kinds are skipped
             // entirely.
-            if (ex.kind != ExitKind.Fork || ex.suspended) continue;
+            if (ex.kind != SheetExitKind.Turn || ex.suspended) continue;
             if (!_blackboardExitRowY.TryGetValue(ExitRowKey(n, ex), out float dy))
                 continue;
             Vector2 tip = new Vector2(n.blackboardPos.x + FORK_TAB_ROOM, n.blackboardPos.y + dy);

@@ -139,7 +139,7 @@ namespace MiroRo.Flow
                     float midY = top - block.h * 0.5f;
                     if (exitBlock.rt != null)
                         exitBlock.rt.anchoredPosition = new Vector2(exitBlock.rt.sizeDelta.x * 0.5f, midY);
-                    if (exitBlock.exit.kind == SheetExitKind.MiriRo)
+                    if (exitBlock.exit.kind == SheetExitKind.Turn)
                     {
                         // Only miriro exits record a row y and a row transform; endings record
                         // a vertical band, and only when they name an element.
@@ -342,7 +342,7 @@ namespace MiroRo.Flow
             foreach (SheetExit exit in n.exits)
             {
                 if (exit.isBasic && exit.reachable && !exit.suspended &&
-                    (exit.kind == SheetExitKind.Ending || exit.kind == SheetExitKind.MiriRo))
+                    (exit.kind == SheetExitKind.Ending || exit.kind == SheetExitKind.Turn))
                     blocks.Add(new BlackboardExitBlock { exit = exit });
             }
             return blocks;
@@ -410,7 +410,7 @@ namespace MiroRo.Flow
                     spans = spans
                 });
                 if (exitByCase.TryGetValue(caseId, out SheetExit exit) && !exit.suspended &&
-                    (exit.kind == SheetExitKind.Ending || exit.kind == SheetExitKind.MiriRo))
+                    (exit.kind == SheetExitKind.Ending || exit.kind == SheetExitKind.Turn))
                     blocks.Add(new BlackboardExitBlock { exit = exit, caseId = caseId });
             }
             if (stemReaches)

@@ -93,7 +93,7 @@ namespace MiroRo.Flow
             if (t != null) t.position = at;
             // A closed end-of-chapter is preferred. The open one is used only when no closed one
             // exists.
-            Element eoc = FindBranchEoc(caseId, open: false) ?? FindBranchEoc(caseId, open: true);
+            Element eoc = FindBranchEoc(caseId, parked: false) ?? FindBranchEoc(caseId, parked: true);
             if (eoc != null) eoc.position = at;
         }
 
@@ -576,10 +576,10 @@ namespace MiroRo.Flow
                 float dx = sideX + TabPokeX(i);
                 float dy = cardTopY + TabStaggerY(i);
                 tabRTs[idx] = AddDeckCard(deckGO.transform, fork, cases[idx], idx, dx, dy,
-                    cardW, CaseCardHeight(cases[idx].id), triple, showBody: false, false);
+                    cardW, CaseCardHeight(cases[idx].id), triple.Highlight, isFront: false, false);
             }
             tabRTs[front] = AddDeckCard(deckGO.transform, fork, cases[front], front,
-                sideX, cardTopY, cardW, frontH, triple, showBody: true, callToAnswer);
+                sideX, cardTopY, cardW, frontH, triple.Highlight, isFront: true, callToAnswer);
             // Cards are indexed by case position in cases, not by draw order. This is the index
             // ComputeCoverTopPx reads cards with.
             _deckCards[fork.id] = new List<RectTransform>(tabRTs);

@@ -754,7 +754,7 @@ namespace MiroRo.Flow
             int count = fork.outgoingConnections.Count;
             if (count >= 2)
             {
-                UndoSystem.Instance?.CheckpointSelection("switch cards", grouped: true);
+                UndoSystem.Instance?.CheckpointSelection("switch cards", coalesce: true);
                 List<RectTransform> cards;
                 // If the cached cards no longer match the branch count, the animation is skipped
                 // and the deck is rebuilt at the next index.

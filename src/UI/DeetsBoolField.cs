@@ -32,6 +32,12 @@ namespace MiroRo.UI
         {
             currentValue = value;
             onValueChanged = onChanged;
+            // The panel's layout keeps each row's own height, so the row sizes itself as the other fields do.
+            var rootRect = (RectTransform)transform;
+            rootRect.anchorMin = Vector2.zero;
+            rootRect.anchorMax = new Vector2(1f, 0f);
+            rootRect.pivot = new Vector2(0.5f, 0f);
+            rootRect.sizeDelta = new Vector2(0f, panel.FieldHeight);
 
             GameObject row = CreateFieldContainer(transform, panel.FieldHeight);
             // The row is a child, so this object takes the row's height in the panel's layout.

@@ -226,6 +226,12 @@ namespace MiroRo.UI
 
         private void Build()
         {
+            // The panel's layout keeps each row's own height, so the row sizes itself as the other fields do.
+            var rootRect = (RectTransform)transform;
+            rootRect.anchorMin = Vector2.zero;
+            rootRect.anchorMax = new Vector2(1f, 0f);
+            rootRect.pivot = new Vector2(0.5f, 0f);
+            rootRect.sizeDelta = new Vector2(0f, panel.FieldHeight);
             var le = gameObject.AddComponent<LayoutElement>();
             le.preferredHeight = panel.FieldHeight;
             le.flexibleWidth = 1f;
