@@ -5,6 +5,7 @@ using MiroRo.Core;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Data.Undo;
+using MiroRo.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -11,6 +11,8 @@ using UnityEngine.UI;
 
 namespace MiroRo.Flow
 {
+using Input = UnityEngine.Input;
+
 public partial class WriterViewMode : MonoBehaviour
 {
     private void PaintBlackboardArrows()

@@ -1,4 +1,4 @@
-// Tests for the engine stand-in's uGUI: raycast order, a click reaching a Button through Input and the EventSystem, a vertical layout.
+// Tests for the engine stand-in's uGUI: raycast order, alpha hit testing, a click reaching a Button through Input and the EventSystem, a vertical layout.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -66,6 +66,25 @@ namespace MiroRo.Tests.Engine
 
             Assert.Equal(new[] { "Top", "Front", "Back" }, HitNames(new Vector2(100f, 100f)));
             Assert.Empty(HitNames(new Vector2(-5f, 100f)));
+        }
+
+        [Fact]
+        public void AlphaHitTest_ClicksPassThroughSeeThroughPartsOfTheSprite()
+        {
+            EngineLoop.Reset();
+            EngineLoop.Pace = false;
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+            Canvas canvas = MakeCanvas("Canvas", 0, true);
+            MakeImage(canvas.transform, "Back");
+            Image bubble = MakeImage(canvas.transform, "Bubble");
+            var tex = new Texture2D(2, 2);    // left column clear, right column opaque
+            tex.SetPixels(new[] { Color.clear, Color.white, Color.clear, Color.white });
+            bubble.sprite = Sprite.Create(tex, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f));
+
+            Assert.Equal(new[] { "Bubble", "Back" }, HitNames(new Vector2(100f, 540f)));
+            bubble.alphaHitTestMinimumThreshold = 0.5f;
+            Assert.Equal(new[] { "Back" }, HitNames(new Vector2(100f, 540f)));
+            Assert.Equal(new[] { "Bubble", "Back" }, HitNames(new Vector2(1800f, 540f)));
         }
 
         [Fact]
