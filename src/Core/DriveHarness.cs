@@ -1038,7 +1038,7 @@ namespace MiroRo.Core
                 if (lmb != null && lmb.IsActive) lmb.Exit();
                 mode.Enter(false);
             }
-            // Flips between Player and VoiceActor only; any other persona counts as not voice
+            // Flips between Writer and VoiceActor only; any other persona counts as not voice
             // actor and becomes VoiceActor.
             mode.SetPersona(mode.IsVoiceActor
                 ? WriterViewMode.Persona.Writer

@@ -402,6 +402,7 @@ namespace MiroRo.Flow
             _draggingElementId = null;
             _dragCarry = null;
             _blackboardDragHandle = null;
+            _blackboardHandleMoved = false;
             _blackboardCardDrag = null;
             if (IsIllustrator) LayoutMakerViewMode.Instance?.Exit();
             _voiceBooth?.StopPlayback();
