@@ -77,7 +77,9 @@ namespace MiroRo.Data
             BankManager.Instance.OnBanksLoaded -= HandleBanksLoaded;
             BankManager.Instance.OnBanksChanged -= HandleBanksChanged;
             Loc.OnChanged -= FollowEditorLanguage;
-            BankManager.Instance.Dispose();
+            // The bank behaviour saves pending edits before it disposes the banks; disposing them
+            // first, while it is still alive, would drop those edits.
+            if (BankManagerBehaviour.Instance == null) BankManager.Instance.Dispose();
         }
         
         #endregion
