@@ -169,7 +169,9 @@ namespace MiroRo.Input
             // The Dev Pointer overlay owns input while it is armed.
             if (DevPointer.IsArmed) return;
 
-            // Enter the Writers' Room once, as soon as the story has bubbles.
+            // Enter the Writers' Room once, as soon as the story has bubbles. The launch screen
+            // entering it counts as that once, so leaving it later isn't undone here.
+            if (WriterViewMode.Instance != null && WriterViewMode.Instance.IsActive) _autoEnteredWriter = true;
             if (!_autoEnteredWriter
                 && WriterViewMode.Instance != null && !WriterViewMode.Instance.IsActive
                 && BubbleManager.Instance != null && BubbleManager.Instance.GetAllBubbles().Count > 0)
