@@ -260,9 +260,11 @@ namespace MiroRo.Data
             chapter.start_element_id = "";
 
             // The new story is written in the language the author chose: default_language and
-            // selected_language both start on it.
+            // selected_language both start on it, and it is the chapter's one supported language
+            // (the export writes the text of the supported languages only).
             if (!string.IsNullOrWhiteSpace(chosenLanguage))
             {
+                chapter.supported_languages = chosenLanguage;
                 chapter.default_language = chosenLanguage;
                 chapter.selected_language = chosenLanguage;
             }

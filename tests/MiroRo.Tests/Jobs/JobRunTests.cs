@@ -3,6 +3,9 @@ using System;
 using System.IO;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
+using MiroRo.Flow;
+using MiroRo.Grid;
+using MiroRo.UI.Quiz;
 using UnityEngine;
 using Xunit;
 
@@ -28,6 +31,7 @@ namespace MiroRo.Tests.Jobs
             EngineLoop.Reset();
             BankManager.Instance.Dispose();
             Environment.SetEnvironmentVariable("PT_DRIVE_PROJECT", null);
+            Environment.SetEnvironmentVariable("PT_MIC_WAV", null);
             Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
@@ -52,6 +56,98 @@ namespace MiroRo.Tests.Jobs
 
             Assert.Contains(id + ",true,Dialogue,sheet_b_1", File.ReadAllText(Path.Combine(banks, "element_positions.csv")));
             Assert.Contains("You came back.", File.ReadAllText(Path.Combine(banks, "chapters", "language_bank_english.csv")));
+        }
+    
+        [Fact]
+        public void VoiceTake_HoldingSpace_RecordsTheMicrophoneIntoTheVoiceoverFolder()
+        {
+            // The stand-in microphone plays a WAV: a 220 Hz tone, 16-bit mono at 22050 Hz.
+            string wav = Path.Combine(_root, "mic.wav");
+            WriteTone(wav, 22050, 3f);
+            Environment.SetEnvironmentVariable("PT_MIC_WAV", wav);
+            StoryRegistry registry = NewSeriesWithLine();
+            Element line = registry.GetElement("d_1");
+            WriterViewMode writer = new GameObject("WriterViewMode").AddComponent<WriterViewMode>();
+            writer.Enter(true);
+            writer.SetPersona(WriterViewMode.Persona.VoiceActor);
+            Assert.Equal(line.id, writer.VoiceTheater.BoothLineId);
+
+            // Space is held for about a second while the frames run, as InputHandler drives the view.
+            Frames(writer, 0.5);
+            UnityEngine.Input.SetKey(KeyCode.Space, true);
+            Frames(writer, 1.0);
+            UnityEngine.Input.SetKey(KeyCode.Space, false);
+            Frames(writer, 1.0);
+
+            DialogueData d = BankManager.Instance.Dialogues.Get(line.id);
+            string path = VoiceFileResolver.ResolvePath(registry.SelectedLanguage, registry.CurrentChapterId, d);
+            Assert.Contains(Path.Combine("voiceover", "english", "ch_1"), path);
+            Assert.True(new FileInfo(path).Length > 44 + 2 * 24000, "about a second of 16-bit samples");
+        }
+
+        [Fact]
+        public void LeavingTheWriterView_IsNotUndoneByTheAutoEntry()
+        {
+            // The series opens in the Writer view (the launch screen enters it); the layout-maker
+            // job leaves it for the whiteboard, and InputHandler must not put it straight back.
+            StoryRegistry registry = NewSeriesWithLine();
+            new GameObject("InputHandler").AddComponent<MiroRo.Input.InputHandler>();
+            WriterViewMode writer = new GameObject("WriterViewMode").AddComponent<WriterViewMode>();
+            BubbleManager.Instance.RecomputeBubbles();
+            Assert.NotEmpty(BubbleManager.Instance.GetAllBubbles());
+            writer.Enter(true);
+            EngineLoop.RunFrame();
+
+            writer.Exit();
+            EngineLoop.RunFrame();
+            EngineLoop.RunFrame();
+
+            Assert.False(writer.IsActive);
+        }
+
+        /// <summary>A new series as the launcher makes it, with one line of dialogue (d_1) on its first page.</summary>
+        private static StoryRegistry NewSeriesWithLine()
+        {
+            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
+            new GameObject("CardManager").AddComponent<CardManager>();
+            new GameObject("ConnectionRenderer").AddComponent<ConnectionRenderer>();
+            new GameObject("ForkManager").AddComponent<ForkManager>();
+            new GameObject("BubbleManager").AddComponent<BubbleManager>();
+            new GameObject("QuizRunner").AddComponent<QuizRunner>();
+            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
+            ChapterFolderManager.InitializeForProject();
+            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
+            Element b = registry.CreateElementAt(ElementType.Beginning, Vector2.zero, null, null);
+            b.sheetId = "sheet_" + b.id;
+            Element line = registry.CreateElementAt(ElementType.Dialogue, new Vector2(2f, 0f), b.sheetId, null);
+            line.writerX = 40f;
+            line.writerY = 120f;
+            registry.SetLocalizedText(line.id, "You came back.");
+            EngineLoop.RunFrame();
+            return registry;
+        }
+
+        private static void Frames(WriterViewMode writer, double seconds)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < end)
+            {
+                EngineLoop.RunFrame();
+                writer.HandleInput();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        private static void WriteTone(string path, int rate, float seconds)
+        {
+            int n = (int)(rate * seconds);
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + n * 2); w.Write("WAVEfmt ".ToCharArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2);
+                w.Write((short)2); w.Write((short)16); w.Write("data".ToCharArray()); w.Write(n * 2);
+                for (int i = 0; i < n; i++) w.Write((short)(8000 * Math.Sin(2 * Math.PI * 220 * i / rate)));
+            }
         }
     }
 }
