@@ -1451,6 +1451,8 @@ namespace MiroRo.Input
                 // Delete selected elements
                 if (selectedElementIds.Count > 0)
                 {
+                    // Taken before anything is removed, so Ctrl+Z brings the cards back.
+                    UndoSystem.Instance?.Checkpoint("delete");
                     // The ids are snapshotted into a list before any removal starts.
                     var toDelete = new List<string>(selectedElementIds);
                     foreach (string id in toDelete)
