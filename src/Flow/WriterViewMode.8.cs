@@ -150,14 +150,14 @@ namespace MiroRo.Flow
             }
             WalkReadingOrder(true,
                 delegate(Element fork) {
-                    // The fork sits one step past its own x. Each case member is seated at that
-                    // fork location plus its own symbol, so members read after their fork.
-                    float f = fork.position.x + 1f;
+                    // The fork stays at its own x, where ForkManager puts it (its cases' centre).
+                    // Each case member is seated at its own symbol, but never before its fork.
+                    float f = fork.position.x - sourceFlow;
                     Seat(fork, f);
                     foreach (string cid in fork.outgoingConnections ?? new List<string>()) {
                         foreach (string mid in MembersOfCase(cid) ?? new List<string>()) {
                             Element e = registry.GetElement(mid);
-                            if (e != null) Seat(e, f + ResolveSymbol(e));
+                            if (e != null) Seat(e, Mathf.Max(ResolveSymbol(e), f + RouteTimeUnit));
                         }
                     }
                 },
