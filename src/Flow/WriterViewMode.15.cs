@@ -485,12 +485,16 @@ namespace MiroRo.Flow
         /// <summary>A unit's page location, in flow steps, from where its top is.</summary>
         private float ResolveSymbol(Element e) => e == null ? 0f : UnitTopY(e) / 60f;
 
-        /// <summary>The unit read last on the page (the lowest), which a cut unit reads after.</summary>
+        /// <summary>
+        /// The lowest other unit not below <paramref name="el"/>, which a cut unit reads after.
+        /// The cut unit itself and those below it don't count: it is seated from this, so it
+        /// would move down on every rebuild.
+        /// </summary>
         private Element PlantedOrderSymbol(Element el)
         {
             StoryRegistry reg = StoryRegistry.Instance;
             Element lowest = null;
-            float lowestTop = float.MinValue;
+            float lowestTop = float.MinValue, ownTop = UnitTopY(el);
             var ids = new List<string>(_unitOrderLabel.Keys);
             ids.AddRange(_deckCards.Keys);
             foreach (string id in ids)
@@ -498,7 +502,7 @@ namespace MiroRo.Flow
                 Element e = reg?.GetElement(id);
                 if (e == null) continue;
                 float t = UnitTopY(e);
-                if (t > lowestTop) { lowestTop = t; lowest = e; }
+                if (e != el && t > lowestTop && t <= ownTop) { lowestTop = t; lowest = e; }
             }
             return lowest ?? el;
         }

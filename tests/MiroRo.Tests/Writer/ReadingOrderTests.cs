@@ -76,5 +76,42 @@ namespace MiroRo.Tests.Writer
             Assert.Equal(firstCase.position.x, fork.position.x, 3);
             Assert.DoesNotContain(_warnings, w => w.Contains("still changing"));
         }
+    
+
+        [Fact]
+        public void LineReadAfterATurningCase_SettlesInsteadOfSlidingDown()
+        {
+            StoryRegistry reg = new GameObject("Story").AddComponent<StoryRegistry>();
+            new GameObject("CardManager").AddComponent<CardManager>();
+            new GameObject("ConnectionRenderer").AddComponent<ConnectionRenderer>();
+            new GameObject("ForkManager").AddComponent<ForkManager>();
+            new GameObject("BubbleManager").AddComponent<BubbleManager>();
+            new GameObject("QuizRunner").AddComponent<QuizRunner>();
+            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
+            ChapterFolderManager.InitializeForProject();
+            reg.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
+            Element b = reg.CreateElementAt(ElementType.Beginning, Vector2.zero, null, null);
+            b.sheetId = "sheet_" + b.id;
+            EngineLoop.RunFrame();
+            WriterViewMode writer = new GameObject("WriterViewMode").AddComponent<WriterViewMode>();
+            writer.Enter(true);
+            writer.DriveSpawnFork();
+            writer.DriveAddContentToFork();
+            // A line below the fork, as the map writes it: no writer row of its own.
+            Element line = reg.CreateElementAt(ElementType.Dialogue, new Vector2(18f, 0f), b.sheetId, null);
+
+            writer.BuildFilmstrip();
+            writer.DriveToggleLeafTurn();
+            for (int i = 0; i < 4; i++)
+            {
+                EngineLoop.RunFrame();
+                writer.HandleInput();
+            }
+            float settled = line.position.x;
+            writer.BuildFilmstrip();
+
+            Assert.Equal(settled, line.position.x, 3);
+            Assert.DoesNotContain(_warnings, w => w.Contains("still changing"));
+        }
     }
 }
