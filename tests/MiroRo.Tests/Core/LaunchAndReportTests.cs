@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using MiroRo.Analytics;
 using MiroRo.Core;
-using MiroRo.Data.Banks;
 using MiroRo.UI;
 using UnityEngine;
 using Xunit;
@@ -12,26 +11,14 @@ using Xunit;
 namespace MiroRo.Tests.Core
 {
     [Collection("Engine")]
-    public class LaunchAndReportTests : IDisposable
+    public class LaunchAndReportTests : EngineTest
     {
-        private readonly string _root;
+        public LaunchAndReportTests() : base("launch") { }
 
-        public LaunchAndReportTests()
+        public override void Dispose()
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            _root = Path.Combine(Path.GetTempPath(), "miroro-launch-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
-
-        public void Dispose()
-        {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
+            base.Dispose();
             UnityEngine.Input.SetMouseButton(0, false);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
         /// <summary>The scene as the start builds it.</summary>

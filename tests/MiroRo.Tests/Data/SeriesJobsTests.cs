@@ -14,40 +14,20 @@ using Xunit;
 namespace MiroRo.Tests.Data
 {
     [Collection("Engine")]
-    public class SeriesJobsTests : IDisposable
+    public class SeriesJobsTests : EngineTest
     {
-        private readonly string _root;
         private readonly string _oldHome;
 
-        public SeriesJobsTests()
+        public SeriesJobsTests() : base("data")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-data-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
             Environment.SetEnvironmentVariable("PT_DRIVE_PROJECT", null);
             _oldHome = Environment.GetEnvironmentVariable("HOME");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
+            base.Dispose();
             Environment.SetEnvironmentVariable("HOME", _oldHome);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        /// <summary>A new series "Tale" made the way the launch screen makes one.</summary>
-        private static StoryRegistry CreateTale(GameObject host = null)
-        {
-            host = host ?? new GameObject("Story");
-            StoryRegistry registry = host.AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            return registry;
         }
 
         private static string Banks(string file) => Path.Combine(ProjectFolderManager.BanksPath, file);

@@ -21,28 +21,17 @@ using Xunit;
 namespace MiroRo.Tests.Export
 {
     [Collection("Engine")]
-    public class PsdJobTests : IDisposable
+    public class PsdJobTests : EngineTest
     {
         private const int W = 1920;
         private const int H = 1080;
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "miroro-psdjob-" + Guid.NewGuid().ToString("N"));
 
-        public PsdJobTests()
-        {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
+        public PsdJobTests() : base("psdjob") { }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
+            base.Dispose();
             HostEnv.Set("PT_PICK_FILE", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
         /// <summary>A 1920x1080 picture, transparent but for a block of one colour.</summary>

@@ -1,11 +1,9 @@
 // Tests for the theater export: a bundle exported from a small series and its JSON read back, and validation errors
 // that stop the export before anything is written.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MiroRo.Data;
-using MiroRo.Data.Banks;
 using MiroRo.Export;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -14,35 +12,13 @@ using Xunit;
 namespace MiroRo.Tests.Export
 {
     [Collection("Engine")]
-    public class TheaterExportTests : IDisposable
+    public class TheaterExportTests : EngineTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "miroro-export-" + Guid.NewGuid().ToString("N"));
         private readonly string _exportRoot;
 
-        public TheaterExportTests()
+        public TheaterExportTests() : base("export")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            Directory.CreateDirectory(_root);
             _exportRoot = Path.Combine(_root, "local-assets");
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
-
-        public void Dispose()
-        {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        private static StoryRegistry CreateTale()
-        {
-            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            return registry;
         }
 
         private static TheaterExporter Exporter() => new GameObject("Exporter").AddComponent<TheaterExporter>();
@@ -50,12 +26,7 @@ namespace MiroRo.Tests.Export
         [Fact]
         public void Bundle_FromASmallSeries_ReadsBack()
         {
-            StoryRegistry registry = CreateTale();
-            string beginning = registry.CreateElementAt(ElementType.Beginning, new Vector2(0, 0)).id;
-            string dialogue = registry.CreateElementAt(ElementType.Dialogue, new Vector2(0, -2)).id;
-            registry.UpdateElementConnections(beginning, new List<string> { dialogue });
-            registry.SetLocalizedText(dialogue, "Once upon a time");
-            registry.SaveAll();
+            StoryRegistry registry = CreateSmallTale();
 
             bool ok = Exporter().Export(_exportRoot, out ValidationReport report);
 

@@ -2,7 +2,6 @@
 // element through the preview panel, and the frame stacking of a sheet, in a series under a
 // temporary persistentDataPath.
 using System;
-using System.IO;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Flow;
@@ -13,36 +12,15 @@ using Xunit;
 namespace MiroRo.Tests.Grid
 {
     [Collection("Engine")]
-    public class MapInputTests : IDisposable
+    public class MapInputTests : EngineTest
     {
-        private readonly string _root;
+        public MapInputTests() : base("grid") { }
 
-        public MapInputTests()
-        {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-grid-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             UnityEngine.Input.SetMouseButton(0, false);
             UnityEngine.Input.SetKey(KeyCode.Return, false);
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        private static StoryRegistry CreateTale()
-        {
-            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            return registry;
+            base.Dispose();
         }
 
         private static void Frame(Vector2 mouse, bool down)

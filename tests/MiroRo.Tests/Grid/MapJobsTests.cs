@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using MiroRo.Core;
 using MiroRo.Data;
-using MiroRo.Data.Banks;
 using MiroRo.Flow;
 using MiroRo.Grid;
 using MiroRo.Input;
@@ -19,32 +18,22 @@ using Xunit;
 namespace MiroRo.Tests.Grid
 {
     [Collection("Engine")]
-    public class MapJobsTests : IDisposable
+    public class MapJobsTests : EngineTest
     {
-        private readonly string _root;
         private StoryRegistry _registry;
 
-        public MapJobsTests()
+        public MapJobsTests() : base("map")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
             EngineLoop.StepSeconds = 0.05;      // steady frames: the ghost's drop and the double-click window
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-map-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             foreach (KeyCode k in new[] { KeyCode.Mouse0, KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.Delete, KeyCode.Z })
                 UnityEngine.Input.SetKey(k, false);
             EngineLoop.RunFrame();
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
+            base.Dispose();
             Environment.SetEnvironmentVariable("PT_DRIVE_PROJECT", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
         private static string Here([CallerFilePath] string path = "") => path;

@@ -4,55 +4,28 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using MiroRo.UI;
 using MiroRo.UI.Quiz;
-using StandIn.Services;
 using UnityEngine;
 using Xunit;
 
 namespace MiroRo.Tests.Hosts
 {
     [Collection("Engine")]
-    public class AccountTests : IDisposable
+    public class AccountTests : ServicesTest
     {
-        private readonly string _root;
         private readonly QuizRunner _runner;
-        private ServiceStandIn _services;
 
-        public AccountTests()
+        public AccountTests() : base("account")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            _root = Path.Combine(Path.GetTempPath(), "miroro-account-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-            _services = StartServices(Path.Combine(_root, "svc"));
             MiriRoAccount.ForgetSession();
             _runner = new GameObject("QuizRunner").AddComponent<QuizRunner>();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             MiriRoAccount.ForgetSession();
-            EngineLoop.Reset();
-            _services.Dispose();
-            Environment.SetEnvironmentVariable("PT_SERVICE_HOST", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        /// <summary>The services stand-in on a free port, with requests for the outside hosts sent to it.</summary>
-        internal static ServiceStandIn StartServices(string data)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var services = new ServiceStandIn(port, "K7Q2-9XZM", data);
-            services.Start();
-            Environment.SetEnvironmentVariable("PT_SERVICE_HOST", services.BaseUrl);
-            return services;
+            base.Dispose();
         }
 
         internal static void RunFramesUntil(Func<bool> done, double seconds = 10)

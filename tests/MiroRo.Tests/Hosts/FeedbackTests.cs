@@ -5,47 +5,23 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using MiroRo.Data;
-using MiroRo.Data.Banks;
 using MiroRo.UI;
 using MiroRo.UI.Quiz;
 using Newtonsoft.Json.Linq;
-using StandIn.Services;
 using UnityEngine;
 using Xunit;
 
 namespace MiroRo.Tests.Hosts
 {
     [Collection("Engine")]
-    public class FeedbackTests : IDisposable
+    public class FeedbackTests : ServicesTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "miroro-feedback-" + Guid.NewGuid().ToString("N"));
-        private readonly ServiceStandIn _services;
-
-        public FeedbackTests()
-        {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-            _services = AccountTests.StartServices(Path.Combine(_root, "svc"));
-        }
-
-        public void Dispose()
-        {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            _services.Dispose();
-            Environment.SetEnvironmentVariable("PT_SERVICE_HOST", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
+        public FeedbackTests() : base("feedback") { }
 
         [Fact]
         public void SendFeedback_WithTheProjectsTextFiles()
         {
-            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
+            StoryRegistry registry = CreateTale();
             registry.SaveAll();
             QuizRunner runner = new GameObject("QuizRunner").AddComponent<QuizRunner>();
 

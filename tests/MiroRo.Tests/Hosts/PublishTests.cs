@@ -3,57 +3,35 @@
 // MiriRoAccount in the build (moved here from /work/notes/pending-tests/Hosts when they are).
 using System;
 using System.IO;
-using System.Collections.Generic;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Export;
 using MiroRo.UI;
 using MiroRo.UI.Quiz;
 using Newtonsoft.Json.Linq;
-using StandIn.Services;
 using UnityEngine;
 using Xunit;
 
 namespace MiroRo.Tests.Hosts
 {
     [Collection("Engine")]
-    public class PublishTests : IDisposable
+    public class PublishTests : ServicesTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "miroro-publish-" + Guid.NewGuid().ToString("N"));
-        private readonly ServiceStandIn _services;
-
-        public PublishTests()
+        public PublishTests() : base("publish")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-            _services = AccountTests.StartServices(Path.Combine(_root, "svc"));
             MiriRoAccount.ForgetSession();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             MiriRoAccount.ForgetSession();
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            _services.Dispose();
-            Environment.SetEnvironmentVariable("PT_SERVICE_HOST", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         [Fact]
         public void PublishThroughTheForm_ThenTakeItDown()
         {
-            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            string beginning = registry.CreateElementAt(ElementType.Beginning, new Vector2(0, 0)).id;
-            string dialogue = registry.CreateElementAt(ElementType.Dialogue, new Vector2(0, -2)).id;
-            registry.UpdateElementConnections(beginning, new List<string> { dialogue });
-            registry.SetLocalizedText(dialogue, "Once upon a time");
-            registry.SaveAll();
+            StoryRegistry registry = CreateSmallTale();
             new GameObject("Exporter").AddComponent<TheaterExporter>();
             QuizRunner runner = new GameObject("QuizRunner").AddComponent<QuizRunner>();
 

@@ -12,31 +12,20 @@ using Xunit;
 namespace MiroRo.Tests.Hosts
 {
     [Collection("Engine")]
-    public class WindowsHostsTests : IDisposable
+    public class WindowsHostsTests : EngineTest
     {
-        private readonly string _root;
-
-        public WindowsHostsTests()
+        public WindowsHostsTests() : base("hosts", "data")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-hosts-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", Path.Combine(_root, "data"));
             HostEnv.Set("XDG_DATA_HOME", Path.Combine(_root, "share"));
             HostEnv.Set("PT_PICK_FILE", null);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
+            base.Dispose();
             HostEnv.Set("PT_PICK_FILE", null);
             HostEnv.Set("XDG_DATA_HOME", null);
             HostEnv.Set("PT_EXPLORER_LOG", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
         private string File(string name, string text = "x")
@@ -87,9 +76,7 @@ namespace MiroRo.Tests.Hosts
         [Fact]
         public void DeleteSeries_PutsItInTheBin_WithItsTrashInfo()
         {
-            new GameObject("Story").AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            StoryRegistry.Instance.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
+            CreateTale();
             BankManager.Instance.Dispose();
             string series = Path.Combine(ProjectFolderManager.YourStoriesPath, "Tale");
 

@@ -4,36 +4,21 @@ using System.IO;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Flow;
-using MiroRo.Grid;
-using MiroRo.UI.Quiz;
 using UnityEngine;
 using Xunit;
 
 namespace MiroRo.Tests.Jobs
 {
     [Collection("Engine")]
-    public class JobRunTests : IDisposable
+    public class JobRunTests : EngineTest
     {
-        private readonly string _root;
+        public JobRunTests() : base("jobs") { }
 
-        public JobRunTests()
+        public override void Dispose()
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-jobs-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
-
-        public void Dispose()
-        {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
+            base.Dispose();
             Environment.SetEnvironmentVariable("PT_DRIVE_PROJECT", null);
             Environment.SetEnvironmentVariable("PT_MIC_WAV", null);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
         [Fact]
@@ -108,17 +93,7 @@ namespace MiroRo.Tests.Jobs
         /// <summary>A new series as the launcher makes it, with one line of dialogue (d_1) on its first page.</summary>
         private static StoryRegistry NewSeriesWithLine()
         {
-            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            new GameObject("CardManager").AddComponent<CardManager>();
-            new GameObject("ConnectionRenderer").AddComponent<ConnectionRenderer>();
-            new GameObject("ForkManager").AddComponent<ForkManager>();
-            new GameObject("BubbleManager").AddComponent<BubbleManager>();
-            new GameObject("QuizRunner").AddComponent<QuizRunner>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            ChapterFolderManager.InitializeForProject();
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            Element b = registry.CreateElementAt(ElementType.Beginning, Vector2.zero, null, null);
-            b.sheetId = "sheet_" + b.id;
+            StoryRegistry registry = CreateTaleForWriter(out Element b);
             Element line = registry.CreateElementAt(ElementType.Dialogue, new Vector2(2f, 0f), b.sheetId, null);
             line.writerX = 40f;
             line.writerY = 120f;

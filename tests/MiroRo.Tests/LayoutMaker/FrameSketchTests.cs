@@ -12,32 +12,14 @@ using Xunit;
 namespace MiroRo.Tests.LayoutMaker
 {
     [Collection("Engine")]
-    public class FrameSketchTests : IDisposable
+    public class FrameSketchTests : EngineTest
     {
         private const string QUAD = "0.1,0.1,0.4,0.1,0.4,0.5,0.1,0.5,E5484D";
-        private readonly string _root;
 
-        public FrameSketchTests()
+        public FrameSketchTests() : base("lm")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-lm-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
             Environment.SetEnvironmentVariable("PT_DRIVE_PROJECT", null);
-            var host = new GameObject("Story");
-            host.AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            StoryRegistry.Instance.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-        }
-
-        public void Dispose()
-        {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
+            CreateTale();
         }
 
         private static Element NewFrame(string stencil, string quad = QUAD)

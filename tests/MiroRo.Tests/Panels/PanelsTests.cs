@@ -20,34 +20,14 @@ using Xunit;
 namespace MiroRo.Tests.Panels
 {
     [Collection("Engine")]
-    public class PanelsTests : IDisposable
+    public class PanelsTests : EngineTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "miroro-panels-" + Guid.NewGuid().ToString("N"));
+        public PanelsTests() : base("panels") { }
 
-        public PanelsTests()
-        {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             TheaterServer.Stop();
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
-
-        private static StoryRegistry CreateTale()
-        {
-            StoryRegistry registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            return registry;
+            base.Dispose();
         }
 
         private static GlobalVariableData Global(string name, GlobalType type)

@@ -2,41 +2,27 @@
 // its case's units between two places on every rebuild.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using MiroRo.Data;
-using MiroRo.Data.Banks;
 using MiroRo.Flow;
-using MiroRo.Grid;
-using MiroRo.UI.Quiz;
 using UnityEngine;
 using Xunit;
 
 namespace MiroRo.Tests.Writer
 {
     [Collection("Engine")]
-    public class ReadingOrderTests : IDisposable
+    public class ReadingOrderTests : EngineTest
     {
-        private readonly string _root;
         private readonly List<string> _warnings = new List<string>();
 
-        public ReadingOrderTests()
+        public ReadingOrderTests() : base("order")
         {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-order-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
             Application.logMessageReceived += OnLog;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Application.logMessageReceived -= OnLog;
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
+            base.Dispose();
         }
 
         private void OnLog(string message, string stack, LogType type)
@@ -47,17 +33,7 @@ namespace MiroRo.Tests.Writer
         [Fact]
         public void ForkWithAUnitOnItsCase_SettlesAtItsCasesPlace()
         {
-            StoryRegistry reg = new GameObject("Story").AddComponent<StoryRegistry>();
-            new GameObject("CardManager").AddComponent<CardManager>();
-            new GameObject("ConnectionRenderer").AddComponent<ConnectionRenderer>();
-            new GameObject("ForkManager").AddComponent<ForkManager>();
-            new GameObject("BubbleManager").AddComponent<BubbleManager>();
-            new GameObject("QuizRunner").AddComponent<QuizRunner>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            ChapterFolderManager.InitializeForProject();
-            reg.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            Element b = reg.CreateElementAt(ElementType.Beginning, Vector2.zero, null, null);
-            b.sheetId = "sheet_" + b.id;
+            StoryRegistry reg = CreateTaleForWriter(out _);
             EngineLoop.RunFrame();
             WriterViewMode writer = new GameObject("WriterViewMode").AddComponent<WriterViewMode>();
             writer.Enter(true);
@@ -81,17 +57,7 @@ namespace MiroRo.Tests.Writer
         [Fact]
         public void LineReadAfterATurningCase_SettlesInsteadOfSlidingDown()
         {
-            StoryRegistry reg = new GameObject("Story").AddComponent<StoryRegistry>();
-            new GameObject("CardManager").AddComponent<CardManager>();
-            new GameObject("ConnectionRenderer").AddComponent<ConnectionRenderer>();
-            new GameObject("ForkManager").AddComponent<ForkManager>();
-            new GameObject("BubbleManager").AddComponent<BubbleManager>();
-            new GameObject("QuizRunner").AddComponent<QuizRunner>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            ChapterFolderManager.InitializeForProject();
-            reg.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            Element b = reg.CreateElementAt(ElementType.Beginning, Vector2.zero, null, null);
-            b.sheetId = "sheet_" + b.id;
+            StoryRegistry reg = CreateTaleForWriter(out Element b);
             EngineLoop.RunFrame();
             WriterViewMode writer = new GameObject("WriterViewMode").AddComponent<WriterViewMode>();
             writer.Enter(true);

@@ -6,7 +6,6 @@ using System.IO;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Flow;
-using MiroRo.Grid;
 using MiroRo.UI.Quiz;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -15,44 +14,17 @@ using Xunit;
 namespace MiroRo.Tests.Writer
 {
     [Collection("Engine")]
-    public class WriterJobsTests : IDisposable
+    public class WriterJobsTests : EngineTest
     {
-        private readonly string _root;
         private StoryRegistry _registry;
         private string _beginning, _sheet;
 
-        public WriterJobsTests()
-        {
-            EngineLoop.Reset();
-            EngineLoop.Pace = false;
-            BankManager.Instance.Dispose();
-            _root = Path.Combine(Path.GetTempPath(), "miroro-writer-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", _root);
-        }
-
-        public void Dispose()
-        {
-            EngineLoop.Reset();
-            BankManager.Instance.Dispose();
-            Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
-            try { Directory.Delete(_root, true); } catch (IOException) { }
-        }
+        public WriterJobsTests() : base("writer") { }
 
         /// <summary>A new series as the launcher makes it (a beginning on its own sheet), with the view's helpers.</summary>
         private WriterViewMode NewSeries()
         {
-            _registry = new GameObject("Story").AddComponent<StoryRegistry>();
-            new GameObject("CardManager").AddComponent<CardManager>();
-            new GameObject("ConnectionRenderer").AddComponent<ConnectionRenderer>();
-            new GameObject("ForkManager").AddComponent<ForkManager>();
-            new GameObject("BubbleManager").AddComponent<BubbleManager>();
-            new GameObject("QuizRunner").AddComponent<QuizRunner>();
-            ProjectFolderManager.InitializeProject("Chapter 1", "Tale", ProjectFolderManager.ProjectRoot.Yours);
-            ChapterFolderManager.InitializeForProject();
-            _registry.InitializeNew(ProjectFolderManager.BanksPath, "Tale", "English");
-            Element b = _registry.CreateElementAt(ElementType.Beginning, Vector2.zero, null, null);
-            b.sheetId = "sheet_" + b.id;
+            _registry = CreateTaleForWriter(out Element b);
             _beginning = b.id;
             _sheet = b.sheetId;
             EngineLoop.RunFrame();
