@@ -245,6 +245,8 @@ namespace MiroRo.Data
                 : defaultLanguages;
 
             BankManager.Instance.Initialize(storyPath, languages);
+            // The series open before this one must not lend it its start.
+            _startElementId = null;
 
             // Flat project credits - write-once, not version-tracked.
             var credits = BankManager.Instance.ProjectCredits.Create();

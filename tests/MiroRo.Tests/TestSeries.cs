@@ -12,6 +12,7 @@ using MiroRo.Grid;
 using MiroRo.UI.Quiz;
 using StandIn.Services;
 using UnityEngine;
+using Xunit;
 
 namespace MiroRo.Tests
 {
@@ -42,6 +43,21 @@ namespace MiroRo.Tests
             BankManager.Instance.Dispose();
             Environment.SetEnvironmentVariable("PT_PERSISTENT_DATA_PATH", null);
             try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        /// <summary>A file of the open series' Banks folder.</summary>
+        protected static string Banks(string file) => Path.Combine(ProjectFolderManager.BanksPath, file);
+
+        /// <summary>Frames on the real clock until <paramref name="done"/> holds; fails after <paramref name="seconds"/>.</summary>
+        protected static void RunFramesUntil(Func<bool> done, double seconds = 6)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done() && DateTime.UtcNow < end)
+            {
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.True(done(), "timed out");
         }
 
         /// <summary>A new series "Tale" made the way the launch screen makes one.</summary>

@@ -104,6 +104,8 @@ namespace MiroRo.Data.Banks
         /// </summary>
         private readonly Dictionary<string, string> _knownHashes = new Dictionary<string, string>();
         private bool _changedOutside;
+        /// <summary>True while banks are read in (an open, an outside reload): their change events are not edits.</summary>
+        private bool _reading;
         /// <summary>Normalized base names of the art PNGs; built on first use.</summary>
         private HashSet<string> _artSet;
 
@@ -124,6 +126,7 @@ namespace MiroRo.Data.Banks
         public void Initialize(string basePath, List<string> languages)
         {
             if (IsInitialized) Dispose();
+            _reading = true;
 
             BasePath = basePath;
             string projectPath = Path.GetDirectoryName(basePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
@@ -197,6 +200,7 @@ namespace MiroRo.Data.Banks
 
             Debug.Log($"[BankManager] Loaded {_all.Count} banks from {basePath} ({string.Join(", ", SupportedLanguages)})");
             OnBanksLoaded?.Invoke();
+            _reading = false;
         }
 
         /// <summary>Stops watching and closes the banks; nothing is saved here.</summary>
@@ -207,6 +211,7 @@ namespace MiroRo.Data.Banks
             IsInitialized = false;
             IsRestoring = false;
             IsApplyingDerivedWrite = false;
+            _reading = false;
             _all.Clear();
             _knownHashes.Clear();
             _languageBanks.Clear();
@@ -254,6 +259,18 @@ namespace MiroRo.Data.Banks
             bank.Load();
             _all.Add(bank);
             RememberDisk(bank.FilePath);
+            bank.OnBankChanged += ScheduleEditSave;
+            bank.OnEntryChanged += _ => ScheduleEditSave();
+        }
+
+        /// <summary>
+        /// Every edit of a bank row reaches disk through the auto-save; reading banks in, undo
+        /// restores and derived writes ask for none.
+        /// </summary>
+        private void ScheduleEditSave()
+        {
+            if (_reading || IsRestoring || IsApplyingDerivedWrite) return;
+            BankManagerBehaviour.Instance?.ScheduleSave();
         }
 
         /// <summary>
@@ -337,6 +354,10 @@ namespace MiroRo.Data.Banks
 
         private void Save(bool dirtyOnly)
         {
+            // Element setters change position rows in place, telling the bank nothing, so the
+            // positions are written whenever they differ from what was last read or written.
+            if (ElementPositions != null && _knownHashes.TryGetValue(ElementPositions.FilePath, out string known)
+                && Hash(ElementPositions.SaveToBytes()) != known) ElementPositions.MarkDirty();
             foreach (IUndoableBank bank in _all)
             {
                 if (dirtyOnly && !bank.IsDirty) continue;
@@ -371,10 +392,14 @@ namespace MiroRo.Data.Banks
         public void ProcessFileChanges()
         {
             if (!IsInitialized || _watcher == null) return;
+            _reading = true;
             _watcher.ProcessPendingReloads();
-            if (!_changedOutside) return;
-            _changedOutside = false;
-            OnBanksChanged?.Invoke();
+            if (_changedOutside)
+            {
+                _changedOutside = false;
+                OnBanksChanged?.Invoke();
+            }
+            _reading = false;
         }
 
         private void ReloadFromOutside(IUndoableBank bank)

@@ -16,8 +16,8 @@ namespace MiroRo.Data.Banks
         /// </summary>
         private FileSystemWatcher _watcher;
         /// <summary>
-        /// Keyed by bare file name, so two watched files with the same name in different
-        /// subdirectories share one entry and one callback.
+        /// Keyed by the file's path relative to the watched directory, as the watcher's events
+        /// name it, so files in subdirectories (chapters/) are found too.
         /// </summary>
         private HashSet<string> _watchedFiles = new HashSet<string>();
         /// <summary>
@@ -80,7 +80,7 @@ namespace MiroRo.Data.Banks
             // the file's current state is never taken as a change.
             lock (_lockObject)
             {
-                string fileName = Path.GetFileName(filePath);
+                string fileName = Path.GetRelativePath(_directory, filePath);
                 _watchedFiles.Add(fileName);
                 _reloadCallbacks[fileName] = reloadCallback;
 
@@ -98,7 +98,7 @@ namespace MiroRo.Data.Banks
         {
             lock (_lockObject)
             {
-                string fileName = Path.GetFileName(filePath);
+                string fileName = Path.GetRelativePath(_directory, filePath);
                 _watchedFiles.Remove(fileName);
                 _reloadCallbacks.Remove(fileName);
                 _lastWriteTimes.Remove(fileName);
@@ -154,7 +154,7 @@ namespace MiroRo.Data.Banks
             // ignores it.
             lock (_lockObject)
             {
-                string fileName = Path.GetFileName(filePath);
+                string fileName = Path.GetRelativePath(_directory, filePath);
                 if (File.Exists(filePath))
                 {
                     // Update last write time so we don't reload our own save
@@ -165,8 +165,7 @@ namespace MiroRo.Data.Banks
 
         private void OnWatcherChanged(object sender, FileSystemEventArgs e)
         {
-            // e.Name is the path relative to the watched directory, so a file in a subdirectory
-            // does not match the bare names in _watchedFiles.
+            // e.Name is the path relative to the watched directory, the key _watchedFiles uses.
             HandleFileChange(e.Name);
         }
 
@@ -184,8 +183,6 @@ namespace MiroRo.Data.Banks
                     return;
                 }
 
-                // Rebuilt from the root directory, which matches the real file only when it sits
-                // directly in that directory.
                 string filePath = Path.Combine(_directory, fileName);
                 if (!File.Exists(filePath))
                 {

@@ -30,19 +30,6 @@ namespace MiroRo.Tests.Data
             Environment.SetEnvironmentVariable("HOME", _oldHome);
         }
 
-        private static string Banks(string file) => Path.Combine(ProjectFolderManager.BanksPath, file);
-
-        private static void RunFramesUntil(Func<bool> done, double seconds = 6)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < end)
-            {
-                EngineLoop.RunFrame();
-                System.Threading.Thread.Sleep(20);
-            }
-            Assert.True(done(), "timed out");
-        }
-
         [Fact]
         public void CreateSeries_WritesFoldersChapterAndStarterGlobals()
         {
