@@ -72,13 +72,15 @@ namespace MiroRo.UI
             BankManager bm = BankManager.Instance;
             var cast = bm?.LegendCharacters?.GetActive()
                 .OrderBy(c => c.source_name, StringComparer.OrdinalIgnoreCase).ToList();
+            AddRow("Add a character", null, () => { Close(); LegendCharacterScanner.OpenCreateQuiz(); });
             if (cast == null || cast.Count == 0) { AddNote("No characters yet."); return; }
             foreach (LegendCharacterData character in cast)
             {
                 int translations = bm.LegendCharacterTranslations?.CountByParent(character.id) ?? 0;
                 string detail = string.IsNullOrEmpty(character.color_hex) ? "no colour" : "#" + character.color_hex.TrimStart('#');
                 if (translations > 0) detail += translations == 1 ? " · 1 translation" : $" · {translations} translations";
-                AddRow(string.IsNullOrEmpty(character.source_name) ? character.id : character.source_name, detail, null);
+                AddRow(string.IsNullOrEmpty(character.source_name) ? character.id : character.source_name, detail,
+                    () => { Close(); LegendCharacterScanner.OpenEditQuiz(character.id); });
             }
         }
 
