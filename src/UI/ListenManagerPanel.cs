@@ -77,6 +77,7 @@ namespace MiroRo.UI
         {
             var bank = BankManager.Instance?.AudioManager;
             var sounds = bank?.GetActive().OrderBy(a => a.description, StringComparer.OrdinalIgnoreCase).ToList();
+            AddRow("+", "Add a sound", AddSound);
             if (sounds == null || sounds.Count == 0) { AddNote("No sounds yet."); return; }
             foreach (AudioManagerData sound in sounds)
             {
@@ -94,6 +95,21 @@ namespace MiroRo.UI
                 AddRowButton(row, "Used", () =>
                     ReferencesPanel.EnsureExists().Open($"Where \"{sound.description}\" is played", DependencyChecker.FindAudioReferences(id)));
             }
+        }
+
+        /// <summary>"+": copies the sound file the user picks into the story's audio folder and lists it under its name.</summary>
+        private void AddSound()
+        {
+            string file = NativeFilePicker.PickSingleAudio("Add a sound");
+            if (string.IsNullOrEmpty(file)) return;
+            Directory.CreateDirectory(Path.Combine(BankManager.Instance.AssetsPath, "audio"));
+            File.Copy(file, SoundPath(Path.GetFileName(file)), true);
+            AudioManagerData sound = StoryRegistry.Instance.CreateAudioManagerEntry();
+            sound.description = Path.GetFileNameWithoutExtension(file);
+            sound.uri = Path.GetFileName(file);
+            BankManager.Instance.AudioManager.Update(sound);
+            BankManager.Instance.SaveDirty();
+            Refresh();
         }
 
         /// <summary>The file of a sound's uri, inside the story's audio folder ("" when it leaves it).</summary>
