@@ -1264,7 +1264,7 @@ namespace MiroRo.UI
                     return null;
                 }
 
-                foreach (string dir in new string[0])
+                foreach (string dir in new[] { "images", "audio", "vo" })
                 {
                     string source = Path.Combine(projectDir, dir);
                     if (!Directory.Exists(source)) continue;
