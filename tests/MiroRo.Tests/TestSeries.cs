@@ -49,7 +49,7 @@ namespace MiroRo.Tests
         protected static string Banks(string file) => Path.Combine(ProjectFolderManager.BanksPath, file);
 
         /// <summary>Frames on the real clock until <paramref name="done"/> holds; fails after <paramref name="seconds"/>.</summary>
-        protected static void RunFramesUntil(Func<bool> done, double seconds = 6)
+        protected static void RunFramesUntil(Func<bool> done, double seconds = 10)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (!done() && DateTime.UtcNow < end)

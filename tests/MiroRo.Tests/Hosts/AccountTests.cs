@@ -28,16 +28,6 @@ namespace MiroRo.Tests.Hosts
             base.Dispose();
         }
 
-        internal static void RunFramesUntil(Func<bool> done, double seconds = 10)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < end)
-            {
-                EngineLoop.RunFrame();
-                System.Threading.Thread.Sleep(5);
-            }
-        }
-
         [Fact]
         public void SignInWithTheSiteCode_ThenSignOut()
         {

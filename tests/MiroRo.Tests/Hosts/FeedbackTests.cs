@@ -32,7 +32,7 @@ namespace MiroRo.Tests.Hosts
             runner.DriveSelectOption("Send it to MiriRo");
 
             string kept = Path.Combine(_root, "svc", "feedback");
-            AccountTests.RunFramesUntil(() => Directory.Exists(kept) && Directory.GetFiles(kept).Length > 0);
+            RunFramesUntil(() => Directory.Exists(kept) && Directory.GetFiles(kept).Length > 0);
             JObject complaint = JObject.Parse(File.ReadAllText(Directory.GetFiles(kept)[0]));
             Assert.Equal("The fork button hides behind the map.", (string)complaint["text"]);
             Assert.Equal("Tale", (string)complaint["project"]);

@@ -42,7 +42,7 @@ namespace MiroRo.Tests.Hosts
             // Not signed in yet: the sign-in comes first and the publish form follows it.
             Assert.Contains("step 'code'", runner.DriveDescribeStep());
             runner.SubmitTextValue("K7Q2-9XZM", null);
-            AccountTests.RunFramesUntil(() => runner.DriveDescribeStep().Contains("step 'story'"));
+            RunFramesUntil(() => runner.DriveDescribeStep().Contains("step 'story'"));
             runner.SubmitTextValue("My Tale", null);
             runner.SubmitTextValue("Mo Ro", null);
             runner.DriveSelectOption("Add it");
@@ -51,16 +51,16 @@ namespace MiroRo.Tests.Hosts
 
             string record = Path.Combine(ProjectFolderManager.CurrentProjectPath, "publish.json");
             string kept = Path.Combine(_root, "svc", "stories", BankManager.Instance.GetOrCreateStoryId());
-            AccountTests.RunFramesUntil(() => File.Exists(record) && File.ReadAllText(Path.Combine(kept, "story.json")).Contains("blurb"));
+            RunFramesUntil(() => File.Exists(record) && File.ReadAllText(Path.Combine(kept, "story.json")).Contains("blurb"));
             Assert.Equal("https://reader-site.example/s/mo-ro/my-tale", (string)JObject.Parse(File.ReadAllText(record))["url"]);
             Assert.True(File.Exists(Path.Combine(kept, "chapters", "ch_1.json")));
             Assert.Equal("For fans of tea.", (string)JObject.Parse(File.ReadAllText(Path.Combine(kept, "story.json")))["blurb"]);
 
             StoryPublisher.Open();
-            AccountTests.RunFramesUntil(() => runner.DriveDescribeStep().Contains("step 'action'"));
+            RunFramesUntil(() => runner.DriveDescribeStep().Contains("step 'action'"));
             runner.DriveSelectOption("Unpublish");
             runner.DriveSelectOption("Take it down");
-            AccountTests.RunFramesUntil(() => !File.Exists(record));
+            RunFramesUntil(() => !File.Exists(record));
 
             Assert.False(File.Exists(record));
             Assert.False(Directory.Exists(kept));

@@ -1,5 +1,5 @@
-// The entry points issue 18 joined: the legend's character quizzes, the Listen manager's "+", and publishing a
-// story's pictures and voice takes to the services stand-in.
+// The legend's character quizzes, the Listen manager's "+", and publishing a story's pictures and voice takes
+// to the services stand-in, each reached the way its panel or menu reaches it.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -105,7 +105,7 @@ namespace MiroRo.Tests.Panels
             runner.DriveSelectOption("Continue to publish publicly");
             runner.DriveSelectOption("Continue to publish publicly");
             runner.SubmitTextValue("K7Q2-9XZM", null);
-            AccountTests.RunFramesUntil(() => runner.DriveDescribeStep().Contains("step 'story'"));
+            RunFramesUntil(() => runner.DriveDescribeStep().Contains("step 'story'"));
             runner.SubmitTextValue("My Tale", null);
             runner.SubmitTextValue("Mo Ro", null);
             runner.DriveSelectOption("Add it");
@@ -113,7 +113,7 @@ namespace MiroRo.Tests.Panels
             runner.DriveSelectOption("Share it!");
 
             string media = Path.Combine(_root, "svc", "media");
-            AccountTests.RunFramesUntil(() => File.Exists(Path.Combine(ProjectFolderManager.CurrentProjectPath, "publish.json")));
+            RunFramesUntil(() => File.Exists(Path.Combine(ProjectFolderManager.CurrentProjectPath, "publish.json")));
             Assert.Contains(Directory.GetFiles(media), f => f.EndsWith(".webp"));
             Assert.Contains(Directory.GetFiles(media), f => f.EndsWith(".wav"));
         }
