@@ -85,8 +85,8 @@ namespace MiroRo.Flow
         private const float FORK_ADD_COVERED = 0.2f;
         private const float DESK_GRADIENT_ALPHA = 0.28f;
         private const float PAN_KEY_SPEED_PX = 900f;
-        /// <summary>Below the chapters popup (135) and the crown cursor (990).</summary>
-        private const int SORTING_ORDER = 120;
+        /// <summary>Below the embedded layout maker (120), the chapters popup (135) and the crown cursor (990).</summary>
+        private const int SORTING_ORDER = 115;
 
         /// <summary>The blackboard's explicit "no sheet": distinct from null, which means no pick.</summary>
         private const string NO_SHEET_SELECTED = "\u0000none";
