@@ -63,10 +63,12 @@ namespace MiroRo.Flow
         private const float CARET_WIDTH_PX = 560f;
         private const float DEBUG_LINE_PX = 6f;
         private const float CROWN_HIT_PX = 48f;
-        private const float JAR_BUTTON_H = 150f;
-        private const float JAR_SLOT_H = 170f;
-        private const float BIN_W = 420f;
-        private const float BIN_H = 560f;
+        // The six jars end 200 above the bottom edge. The bin, centred under them with its bottom 259.2
+        // below that edge, stays under the last jar and right of the page, so it takes no click of theirs.
+        private const float JAR_BUTTON_H = 120f;
+        private const float JAR_SLOT_H = 136f;
+        private const float BIN_W = 325f;
+        private const float BIN_H = 440f;
         private const float BIN_CONTENT_SCALE = 0.3f;
         private const float BOOK_Y_OFFSET = 64f;
         /// <summary>The deck card height when a case has none of its own.</summary>
