@@ -472,17 +472,18 @@ namespace MiroRo.Flow
 
         // ───────────────────────── SHEET NAMES ─────────────────────────
 
-        /// <summary>The sheet's own name, else "Sheet N" by reading order (N given, or looked up).</summary>
+        /// <summary>The sheet's own name, else "Sheet N" by reading order (N given, or looked up). A name equal
+        /// to the sheet's id is no name: new sheets are stored so.</summary>
         public static string SheetTitleText(string sheetId, int sheetNum = 0)
         {
             string name = StoryRegistry.Instance?.GetSheet(sheetId)?.name;
-            if (!string.IsNullOrWhiteSpace(name)) return name.Trim();
+            if (!string.IsNullOrWhiteSpace(name) && name != sheetId) return name.Trim();
             int n = sheetNum > 0 ? sheetNum : RouteNumbering.GetSheetIndex(sheetId);
             return n > 0 ? Loc.F("Sheet {0}", n) : Loc.T("New sheet");
         }
 
         private static bool SheetIsNamed(string sheetId) =>
-            !string.IsNullOrWhiteSpace(StoryRegistry.Instance?.GetSheet(sheetId)?.name);
+            StoryRegistry.Instance?.GetSheet(sheetId)?.name is string name && !string.IsNullOrWhiteSpace(name) && name != sheetId;
 
         private static string SheetNumberOf(string sheetId) =>
             RouteNumbering.GetSheetNumber(sheetId) ?? SheetTitleText(sheetId);

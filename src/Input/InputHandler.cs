@@ -1422,6 +1422,7 @@ namespace MiroRo.Input
                         BankManagerBehaviour.Instance?.ScheduleSave();
                         Flow.BubbleManager.Instance?.RecomputeBubbles();
                         registry?.NotifyChanged();
+                        if (WriterViewMode.Instance != null && WriterViewMode.Instance.IsActive) WriterViewMode.Instance.BuildFilmstrip();
                     }
                 },
                 () =>
