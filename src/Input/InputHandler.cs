@@ -118,6 +118,10 @@ namespace MiroRo.Input
         // One-shot auto-entry to the Writers' Room when the story opens.
         private bool _autoEnteredWriter = false;
 
+        // Whether an editor owned input last frame. A quiz or text entry reads its keys before this
+        // Update, so the Enter that has just closed it is still down here: it was theirs, not a hotkey.
+        private bool _editorOwnedInput;
+
         // Shared infrastructure injected into behaviours on RefreshDependencies
         private TurnCreationController turnController;
         private MarqueeController marqueeController;
@@ -334,7 +338,8 @@ namespace MiroRo.Input
             bool writerEditing = writerActive && WriterViewMode.Instance.IsEditingText;
             // Any of these editors owning input suppresses all later hotkeys. Escape is checked
             // before this point, so it can still cancel them.
-            bool anyEditor = textEditing || previewOpen || quizActive || writerEditing;
+            bool anyEditor = textEditing || previewOpen || quizActive || writerEditing || _editorOwnedInput;
+            _editorOwnedInput = textEditing || previewOpen || quizActive || writerEditing;
 
             // Esc routes to the in-app cancel cascade.
             if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) && TryHandleEscape()) return;
