@@ -478,6 +478,7 @@ namespace MiroRo.Flow
                 {
                     UndoSystem.Instance?.Checkpoint("edit the line");
                     reg.SetLocalizedText(id, answer);
+                    DialogueCollisionScanner.CheckAndResolve(id);
                     PulseLedger.Consume("edit a line of dialogue on the page");
                 });
         }
@@ -501,6 +502,8 @@ namespace MiroRo.Flow
                         BankManager.Instance.GetLanguageBank(lang).Update(entry);
                     }
                     reg.MarkDirty();
+                    LegendCharacterScanner.EnsureRegistered(answer);
+                    DialogueCollisionScanner.CheckAndResolve(id);
                     PulseLedger.Consume("change who speaks a line on the page");
                 }, suggestCharacters: true);
         }
