@@ -63,10 +63,12 @@ namespace MiroRo.Flow
         private const float CARET_WIDTH_PX = 560f;
         private const float DEBUG_LINE_PX = 6f;
         private const float CROWN_HIT_PX = 48f;
-        private const float JAR_BUTTON_H = 150f;
-        private const float JAR_SLOT_H = 170f;
-        private const float BIN_W = 420f;
-        private const float BIN_H = 560f;
+        // The six jars end 200 above the bottom edge. The bin, centred under them with its bottom 259.2
+        // below that edge, stays under the last jar and right of the page, so it takes no click of theirs.
+        private const float JAR_BUTTON_H = 120f;
+        private const float JAR_SLOT_H = 136f;
+        private const float BIN_W = 325f;
+        private const float BIN_H = 440f;
         private const float BIN_CONTENT_SCALE = 0.3f;
         private const float BOOK_Y_OFFSET = 64f;
         /// <summary>The deck card height when a case has none of its own.</summary>
@@ -85,8 +87,8 @@ namespace MiroRo.Flow
         private const float FORK_ADD_COVERED = 0.2f;
         private const float DESK_GRADIENT_ALPHA = 0.28f;
         private const float PAN_KEY_SPEED_PX = 900f;
-        /// <summary>Below the chapters popup (135) and the crown cursor (990).</summary>
-        private const int SORTING_ORDER = 120;
+        /// <summary>Below the embedded layout maker (120), the chapters popup (135) and the crown cursor (990).</summary>
+        private const int SORTING_ORDER = 115;
 
         /// <summary>The blackboard's explicit "no sheet": distinct from null, which means no pick.</summary>
         private const string NO_SHEET_SELECTED = "\u0000none";
@@ -470,17 +472,18 @@ namespace MiroRo.Flow
 
         // ───────────────────────── SHEET NAMES ─────────────────────────
 
-        /// <summary>The sheet's own name, else "Sheet N" by reading order (N given, or looked up).</summary>
+        /// <summary>The sheet's own name, else "Sheet N" by reading order (N given, or looked up). A name equal
+        /// to the sheet's id is no name: new sheets are stored so.</summary>
         public static string SheetTitleText(string sheetId, int sheetNum = 0)
         {
             string name = StoryRegistry.Instance?.GetSheet(sheetId)?.name;
-            if (!string.IsNullOrWhiteSpace(name)) return name.Trim();
+            if (!string.IsNullOrWhiteSpace(name) && name != sheetId) return name.Trim();
             int n = sheetNum > 0 ? sheetNum : RouteNumbering.GetSheetIndex(sheetId);
             return n > 0 ? Loc.F("Sheet {0}", n) : Loc.T("New sheet");
         }
 
         private static bool SheetIsNamed(string sheetId) =>
-            !string.IsNullOrWhiteSpace(StoryRegistry.Instance?.GetSheet(sheetId)?.name);
+            StoryRegistry.Instance?.GetSheet(sheetId)?.name is string name && !string.IsNullOrWhiteSpace(name) && name != sheetId;
 
         private static string SheetNumberOf(string sheetId) =>
             RouteNumbering.GetSheetNumber(sheetId) ?? SheetTitleText(sheetId);
