@@ -140,6 +140,8 @@ namespace MiroRo.UI.Quiz
             Action cancel = _onCancel;
             Debug.Log($"[QuizRunner] Cancelled {_kind}");
             Close();
+            // A value picker the open step put up goes with the quiz; it would block every click.
+            if (ValuePickerPanel.Instance != null) ValuePickerPanel.Instance.Close();
             cancel?.Invoke();
         }
 

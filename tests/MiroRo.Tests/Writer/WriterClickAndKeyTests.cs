@@ -136,5 +136,23 @@ namespace MiroRo.Tests.Writer
 
             Assert.Contains("step 'differentiator_1'", QuizRunner.Instance.DriveDescribeStep());
         }
+
+        [Fact]
+        public void EscOnAHistoryCheckValueStep_TakesThePickerAwayWithTheQuiz()
+        {
+            // What the History Check jar arms; its quiz picks the value to check from the Logic manager's values.
+            Open(false);
+            new GameObject("LogicManagerPanel").AddComponent<MiroRo.UI.LogicManagerPanel>();
+            InputHandler.Instance.SetPendingElementType(ElementType.EvaluateCase);
+            EngineLoop.RunFrame();
+            Assert.True(MiroRo.UI.ValuePickerPanel.Instance.IsOpen);
+
+            UnityEngine.Input.SetKey(KeyCode.Escape, true);
+            EngineLoop.RunFrame();
+            UnityEngine.Input.SetKey(KeyCode.Escape, false);
+
+            Assert.False(QuizRunner.Instance.IsActive);
+            Assert.False(MiroRo.UI.ValuePickerPanel.Instance.IsOpen);
+        }
     }
 }
