@@ -1105,7 +1105,6 @@ namespace MiroRo.Flow
                     // The link is removed by the outlet's element id. Loose outlets have none,
                     // which is why this only runs when IsWired is true.
                     BankManager.Instance?.RemoveChapterLinksFor(tapped.outlet.eocElementId);   // back to loose by design
-                    BankManagerBehaviour.Instance?.ScheduleSave();
                 }
                 Refresh();
                 return;

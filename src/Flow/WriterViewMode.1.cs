@@ -472,18 +472,24 @@ namespace MiroRo.Flow
 
         // ───────────────────────── SHEET NAMES ─────────────────────────
 
-        /// <summary>The sheet's own name, else "Sheet N" by reading order (N given, or looked up). A name equal
-        /// to the sheet's id is no name: new sheets are stored so.</summary>
+        /// <summary>The sheet's own name, else "Sheet N" by reading order (N given, or looked up).</summary>
         public static string SheetTitleText(string sheetId, int sheetNum = 0)
         {
-            string name = StoryRegistry.Instance?.GetSheet(sheetId)?.name;
-            if (!string.IsNullOrWhiteSpace(name) && name != sheetId) return name.Trim();
+            string name = SheetOwnName(sheetId);
+            if (name != null) return name;
             int n = sheetNum > 0 ? sheetNum : RouteNumbering.GetSheetIndex(sheetId);
             return n > 0 ? Loc.F("Sheet {0}", n) : Loc.T("New sheet");
         }
 
-        private static bool SheetIsNamed(string sheetId) =>
-            StoryRegistry.Instance?.GetSheet(sheetId)?.name is string name && !string.IsNullOrWhiteSpace(name) && name != sheetId;
+        /// <summary>The sheet's own name, or null when it has none. A name equal to the sheet's id is no name:
+        /// new sheets are stored so.</summary>
+        private static string SheetOwnName(string sheetId)
+        {
+            string name = StoryRegistry.Instance?.GetSheet(sheetId)?.name;
+            return !string.IsNullOrWhiteSpace(name) && name != sheetId ? name.Trim() : null;
+        }
+
+        private static bool SheetIsNamed(string sheetId) => SheetOwnName(sheetId) != null;
 
         private static string SheetNumberOf(string sheetId) =>
             RouteNumbering.GetSheetNumber(sheetId) ?? SheetTitleText(sheetId);

@@ -338,8 +338,9 @@ namespace MiroRo.Input
             bool writerEditing = writerActive && WriterViewMode.Instance.IsEditingText;
             // Any of these editors owning input suppresses all later hotkeys. Escape is checked
             // before this point, so it can still cancel them.
-            bool anyEditor = textEditing || previewOpen || quizActive || writerEditing || _editorOwnedInput;
-            _editorOwnedInput = textEditing || previewOpen || quizActive || writerEditing;
+            bool editorNow = textEditing || previewOpen || quizActive || writerEditing;
+            bool anyEditor = editorNow || _editorOwnedInput;
+            _editorOwnedInput = editorNow;
 
             // Esc routes to the in-app cancel cascade.
             if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) && TryHandleEscape()) return;

@@ -63,9 +63,7 @@ namespace MiroRo.Tests.Data
         [Fact]
         public void OutsideEditUnderChapters_ReachesTheRegistry()
         {
-            var host = new GameObject("Story");
-            host.AddComponent<BankManagerBehaviour>();
-            StoryRegistry registry = CreateTale(host);
+            StoryRegistry registry = OpenTale();
             string line = registry.CreateElementAt(ElementType.Dialogue, new Vector2(0, 0)).id;
             registry.SetLocalizedText(line, "Once upon a time");
             registry.SaveAll();
