@@ -34,6 +34,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>Overrides the sizes of the other layout elements on its object (priority 1), or leaves it out of layout.</summary>
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour, ILayoutElement
     {
         public bool ignoreLayout { get; set; }
@@ -47,6 +48,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>Arranges the active, non-ignored child RectTransforms; its own sizes come from theirs.</summary>
+    [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour, ILayoutElement
     {
         public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
