@@ -930,6 +930,8 @@ namespace MiroRo.UI
         {
             // The banks are saved only when a bank manager exists. The quit happens either way.
             Data.Banks.BankManagerBehaviour.Instance?.SaveAll();
+            // A drawing changed since its stencil was last written goes to disk with the banks.
+            Data.Undo.FrameSketchCanvasRegistry.SaveAllDirty();
             Application.Quit();
         }
 
