@@ -162,6 +162,13 @@ namespace MiroRo.Flow
         private bool _dragging;
         private Vector3 _dragLastMouse, _dragDownMouse;
         private bool _building, _buildingForReconcile, _rebuildAfterReconcile, _reconcileBreakerTripped;
+        // The registry changed since the last build (a CSV edited outside, say): HandleInput
+        // redraws once nothing is held.
+        private bool _registryChanged;
+        private void MarkRegistryChanged() => _registryChanged = true;
+        // A rebuild destroys the blackboard and its drag and edit state (see ClearFilmstrip).
+        private bool NothingHeld => _draggingElementId == null && _editingElementId == null
+            && _blackboardCardDrag == null && _blackboardDragHandle == null;
         private int _reconcileRebuilds;
         private Bubble _renderBubble;
         private RectTransform _stage, _pageStage;
@@ -355,6 +362,7 @@ namespace MiroRo.Flow
         {
             if (Instance != this) return;
             Instance = null;
+            if (StoryRegistry.Instance != null) StoryRegistry.Instance.OnRegistryChanged -= MarkRegistryChanged;
             if (IsActive) WorldAsleep = false;
         }
 
@@ -378,6 +386,11 @@ namespace MiroRo.Flow
             WorldAsleep = true;
             if (!wasActive) PulseLedger.Note("enter writer view");
             SyncVoiceStory(false);
+            if (StoryRegistry.Instance != null)
+            {
+                StoryRegistry.Instance.OnRegistryChanged -= MarkRegistryChanged;
+                StoryRegistry.Instance.OnRegistryChanged += MarkRegistryChanged;
+            }
             BuildFilmstrip();
             if (skipEntryAnimation || wasActive)
             {
@@ -412,6 +425,7 @@ namespace MiroRo.Flow
             // Each entry starts as the writer; the personas are a lens on one visit.
             ActivePersona = Persona.Writer;
             ClearFilmstrip();
+            if (StoryRegistry.Instance != null) StoryRegistry.Instance.OnRegistryChanged -= MarkRegistryChanged;
             if (_canvas != null) _canvas.gameObject.SetActive(false);
             IsActive = false;
             WorldAsleep = false;

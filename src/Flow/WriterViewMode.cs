@@ -42,8 +42,8 @@ namespace MiroRo.Flow
             // A rebuild destroys the blackboard and its drag and edit state (see ClearFilmstrip),
             // so the follow-up rebuild waits until no card, handle or element drag and no inline
             // edit is live.
-            if (_rebuildAfterReconcile && _draggingElementId == null && _editingElementId == null
-                && _blackboardCardDrag == null && _blackboardDragHandle == null)
+            if (_registryChanged && NothingHeld) BuildFilmstrip();
+            if (_rebuildAfterReconcile && NothingHeld)
             {
                 // A reconcile pass left spacing to settle on content the build couldn't
                 // see; rebuild again, but at most twice in a row.
@@ -495,6 +495,7 @@ namespace MiroRo.Flow
             // No fade: the objects were just created and should appear in their final state at
             // once.
             ApplyPersonaState(false);
+            _registryChanged = false;
         }
 
         private void BuildFilmstripCore()
