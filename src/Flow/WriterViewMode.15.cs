@@ -74,12 +74,17 @@ namespace MiroRo.Flow
                 WriterUnit? u = BuildUnitFor(e);
                 if (u != null) units.Add(u.Value);
             }
-            // Decks lie under the units placed on them; a bumped unit rises above the rest.
+            // Decks lie under the units placed on them, however high the deck was bumped; a bumped
+            // unit rises above the rest.
+            float Z(Element e)
+            {
+                float z = _writerZ.TryGetValue(e.id, out float a) ? a : e.IsFork ? 0f : 1f;
+                Element deck = CaseBelowFork(e) ? reg.GetElement(reg.GetElement(e.branchId).forkId) : null;
+                return deck != null ? Mathf.Max(z, Z(deck) + 1f) : z;
+            }
             units.Sort((p, q) =>
             {
-                float zp = _writerZ.TryGetValue(p.Element.id, out float a) ? a : p.Element.IsFork ? 0f : 1f;
-                float zq = _writerZ.TryGetValue(q.Element.id, out float c) ? c : q.Element.IsFork ? 0f : 1f;
-                int byZ = zp.CompareTo(zq);
+                int byZ = Z(p.Element).CompareTo(Z(q.Element));
                 return byZ != 0 ? byZ : CompareByFlow(p.Element, q.Element);
             });
 
@@ -100,6 +105,9 @@ namespace MiroRo.Flow
                 PlaceWriterUnit(stage, u, LeftPxOf(anchor), TopPxOf(anchor));
                 if (u.Element.parked) SetUnitOnSheet(u.Element.id, false);
             }
+            // Each front card grows to hold what is placed on it above its ending row.
+            FitDeckCardsToContent();
+            ReapplyElementBounds();
 
             // The labels were just made blank, so the numbering must run even if nothing moved.
             _lastOrderSignature = null;
