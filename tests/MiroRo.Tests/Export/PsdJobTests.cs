@@ -15,6 +15,7 @@ using MiroRo.UI;
 using MiroRo.UI.Quiz;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -42,6 +43,28 @@ namespace MiroRo.Tests.Export
                 for (int x = 800; x < 1100; x++)
                     px[y * W + x] = colour;
             return px;
+        }
+
+        [Fact]
+        public void ExportDialog_CancelClicked_ExportsNothing()
+        {
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+            CreateTale();
+            QuizRunner runner = new GameObject("QuizRunner").AddComponent<QuizRunner>();
+            ArtExchange.Open();
+            runner.DriveSelectOption("Export a .psd template to start drawing");
+            EngineLoop.RunFrame();
+
+            var cancel = (RectTransform)UnityEngine.Object.FindObjectOfType<ExportDialog>().GetComponentsInChildren<Button>()
+                .First(b => b.GetComponentInChildren<TextMeshProUGUI>()?.text == "Cancel").transform;
+            UnityEngine.Input.SetMousePosition(RectTransformUtility.WorldToScreenPoint(null, cancel.TransformPoint(cancel.rect.center)));
+            UnityEngine.Input.SetMouseButton(0, true);
+            EngineLoop.RunFrame();
+            UnityEngine.Input.SetMouseButton(0, false);
+            EngineLoop.RunFrame();
+
+            Assert.Null(UnityEngine.Object.FindObjectOfType<ExportDialog>());
+            Assert.False(Directory.Exists(Path.Combine(ProjectFolderManager.CurrentProjectPath, "PSD for Artists")));
         }
 
         [Fact]

@@ -2,10 +2,12 @@
 // reloaded and undone; and the rules of the stencil names and paths.
 using System;
 using System.IO;
+using System.Reflection;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Data.Undo;
 using MiroRo.LayoutMaker;
+using MiroRo.UI;
 using UnityEngine;
 using Xunit;
 
@@ -89,6 +91,21 @@ namespace MiroRo.Tests.LayoutMaker
             reloaded.SaveToDisk();
             Assert.Equal(0xE5, PixelAt(path, 0.2f, 0.3f).r);
             Assert.Equal(0, PixelAt(path, 0.8f, 0.3f).a);
+        }
+
+        [Fact]
+        public void ExitToDesktop_WritesARecolouredSketch()
+        {
+            Element frame = NewFrame("Lamp");
+            FrameSketchCanvas canvas = FrameSketchCanvas.Create(Viewport(), frame.id);
+            canvas.SaveToDisk();
+            canvas.RecolorQuad("3366FF");
+
+            // The project menu's "Exit to desktop".
+            var launch = new GameObject("ProjectLaunchUI").AddComponent<ProjectLaunchUI>();
+            typeof(ProjectLaunchUI).GetMethod("QuitToDesktop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(launch, null);
+
+            Assert.Equal(0x33, PixelAt(FrameSketchCanvas.GetSketchPath(frame.id), 0.2f, 0.3f).r);
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 // The Writer view and the illustrator with the mouse and keys: what a click at a control reaches, the sheet
-// tags, the Enter that ends a quiz, and a line edited on the page.
+// tags, the Enter that ends a quiz, a line edited on the page or outside, and a line on a fork's card.
 using System.Collections.Generic;
+using System.IO;
 using MiroRo.Data;
+using MiroRo.Data.Banks;
 using MiroRo.Flow;
 using MiroRo.Input;
 using MiroRo.UI.Quiz;
@@ -135,6 +137,43 @@ namespace MiroRo.Tests.Writer
             QuizRunner.Instance.SubmitTextValue("Hello there", null);
 
             Assert.Contains("step 'differentiator_1'", QuizRunner.Instance.DriveDescribeStep());
+        }
+
+        [Fact]
+        public void LineRewrittenOutside_RedrawsItsBubble()
+        {
+            new GameObject("Banks").AddComponent<BankManagerBehaviour>();
+            WriterViewMode writer = Open();
+            Element line = Line("Once upon a time", 120f);
+            _registry.SaveAll();
+            writer.BuildFilmstrip();
+            EngineLoop.RunFrame();
+
+            // A write within 100 ms of the editor's own save would pass for that save.
+            System.Threading.Thread.Sleep(200);
+            string file = Banks(Path.Combine("chapters", "language_bank_english.csv"));
+            File.WriteAllText(file, File.ReadAllText(file).Replace("Once upon a time", "Long ago"));
+
+            RunFramesUntil(() => GameObject.Find("Unit_" + line.id).GetComponentInChildren<TMP_Text>().text.Contains("Long ago"));
+        }
+
+        [Fact]
+        public void LinePlacedLowOnAForksCard_TakesTheClick_AndTheCardGrowsToHoldIt()
+        {
+            WriterViewMode writer = Open();
+            writer.DriveSpawnFork();
+            EngineLoop.RunFrames(5);
+            Element front = _registry.GetElement(_registry.GetAllElements().Find(e => e.IsFork).outgoingConnections[0]);
+            writer.DrivePlaceAt(120f, front.writerY + 300f);
+            EngineLoop.RunFrame();
+            Element line = _registry.GetAllElements().Find(e => e.branchId == front.id);
+
+            var hits = new List<RaycastResult>();
+            EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = Centre("Unit_" + line.id) }, hits);
+            Assert.Equal("BubbleShell", hits[0].gameObject.name);
+            var unit = (RectTransform)GameObject.Find("Unit_" + line.id).transform;
+            var endings = (RectTransform)GameObject.Find("LeafFlow").transform;
+            Assert.True(endings.TransformPoint(endings.rect.max).y < unit.TransformPoint(unit.rect.min).y);
         }
 
         [Fact]
