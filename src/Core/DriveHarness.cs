@@ -594,6 +594,7 @@ namespace MiroRo.Core
                                       $"\t{e.position.x:0.###}\t{e.position.y:0.###}" +
                                       $"\t{e.branchId}\t{(e.parked ? "PARKED" : "")}\t{(e.suspended ? "SUSPENDED" : "")}");
                     string path = Path.Combine(_dir, $"graph-{a.label ?? "dump"}.tsv");
+                    Directory.CreateDirectory(_dir);
                     File.WriteAllText(path, sb.ToString());
                     Debug.Log($"[DriveHarness] dumpgraph -> {path}");
                     break;
@@ -652,6 +653,7 @@ namespace MiroRo.Core
                 case "dumptrail":
                 {
                     string p = Path.Combine(_dir, $"trail-{a.label ?? "dump"}.txt");
+                    Directory.CreateDirectory(_dir);
                     File.WriteAllText(p, PulseLedger.Trail());
                     Debug.Log($"[DriveHarness] dumptrail -> {p}");
                     break;
@@ -663,6 +665,7 @@ namespace MiroRo.Core
                     string report = DiagnosticReport.Header("drive-loop dump") + "\n" +
                                     DiagnosticReport.Snapshot() + "\n" + DiagnosticReport.ProjectTables();
                     string p = Path.Combine(_dir, $"report-{a.label ?? "dump"}.txt");
+                    Directory.CreateDirectory(_dir);
                     File.WriteAllText(p, report);
                     Debug.Log($"[DriveHarness] dumpreport -> {p}");
                     break;
@@ -714,6 +717,7 @@ namespace MiroRo.Core
 
                     // Watch length defaults to 3 seconds when seconds is zero or negative.
                     float watch = a.seconds > 0f ? a.seconds : 3f;
+                    Directory.CreateDirectory(_dir);
 
                     // Ask for 48000, clamped into the range the device reports.
                     Microphone.GetDeviceCaps(micDevice, out int minFreq, out int maxFreq);
