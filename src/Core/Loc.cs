@@ -33,6 +33,7 @@ namespace MiroRo.Core
         static Dictionary<string, string> _table;       // English → translation, current language
         static Dictionary<string, string> _endonyms;    // canonical → its own name for itself
         static Dictionary<string, string> _fonts;       // canonical → the language's font choice
+        static Dictionary<string, string> _paths;       // canonical → the file the scan found
         static List<string> _available;                 // English + what ships
         static string _current;
 
@@ -150,7 +151,7 @@ namespace MiroRo.Core
             _endonyms = new Dictionary<string, string> { [DEFAULT] = DEFAULT };
             _fonts = new Dictionary<string, string>();
 
-            var found = new Dictionary<string, string>(); // canonical → path
+            var found = _paths = new Dictionary<string, string>(); // canonical → path
             try
             {
                 if (Directory.Exists(Folder))
@@ -195,7 +196,7 @@ namespace MiroRo.Core
 
             _current = canon;
             _table = canon == DEFAULT ? null
-                : Read(Path.Combine(Folder, PREFIX + LanguageCodes.FilenameForm(canon) + ".csv"));
+                : Read(_paths[canon]);
         }
 
         // CSV escaping: fields with commas/quotes are wrapped in double quotes;
