@@ -165,6 +165,10 @@ namespace MiroRo.Data.Banks
 
         private void OnDestroy()
         {
+            // A duplicate that removed itself in Awake leaves the shared banks to the live instance
+            if (Instance != this)
+                return;
+
             // Force save any pending changes
             if (_hasPendingSave)
             {
