@@ -121,12 +121,16 @@ namespace MiroRo.Data
 
             // Sanitize folder name (remove invalid characters)
             var safeFolderName = SanitizeFolderName(folderName);
-            // Two names that differ only in invalid characters map to the same folder, and the
-            // second write replaces the first chapter's .chapter_id marker.
+            // Names that are equal after sanitizing map to the same folder; when that folder
+            // already belongs to another chapter, the chapter ID is appended to the name.
             var chapterPath = Path.Combine(projectPath, safeFolderName);
 
             try
             {
+                var existingMarkerPath = Path.Combine(chapterPath, MARKER_FILENAME);
+                if (File.Exists(existingMarkerPath) && File.ReadAllText(existingMarkerPath).Trim() != chapterId)
+                    chapterPath = Path.Combine(projectPath, SanitizeFolderName(folderName + "_" + chapterId));
+
                 // Create chapter folder
                 EnsureDirectoryExists(chapterPath);
 
