@@ -282,9 +282,9 @@ namespace MiroRo.Data
                 string[] files = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
                 if (files.Length > 0)
                 {
-                    // The raw chapter and sheet names and a seconds-resolution timestamp name the
+                    // The sanitized chapter and sheet names and a seconds-resolution timestamp name the
                     // folder, e.g. "Ch1_Sheet2_20240101_120000".
-                    string orphanedPath = Path.Combine(OrphanedPath, $"{chapterName}_{sheetName}_{DateTime.Now:yyyyMMdd_HHmmss}");
+                    string orphanedPath = Path.Combine(OrphanedPath, $"{SanitizeFolderName(chapterName)}_{SanitizeFolderName(sheetName)}_{DateTime.Now:yyyyMMdd_HHmmss}");
                     EnsureDirectoryExists(orphanedPath);
                     
                     foreach (string file in files)
