@@ -74,6 +74,7 @@ namespace MiroRo.Data
 
         private void OnDestroy()
         {
+            if (Instance != this) return;
             BankManager.Instance.OnBanksLoaded -= HandleBanksLoaded;
             BankManager.Instance.OnBanksChanged -= HandleBanksChanged;
             Loc.OnChanged -= FollowEditorLanguage;
@@ -382,10 +383,10 @@ namespace MiroRo.Data
                 if (string.IsNullOrEmpty(_currentChapterId) ||
                     !configs.Any(c => c.Id == _currentChapterId))
                     _currentChapterId = configs[0].Id;
-                // The start element and selected language are taken from the first chapter's row,
-                // whichever chapter is current.
-                _startElementId = configs[0].start_element_id;
-                var lang = configs[0].selected_language;
+                // The start element and selected language are taken from the current chapter's row.
+                var currentConfig = configs.First(c => c.Id == _currentChapterId);
+                _startElementId = currentConfig.start_element_id;
+                var lang = currentConfig.selected_language;
                 // A stored language outside the supported list is ignored, leaving the getter's
                 // fallback to choose.
                 if (!string.IsNullOrEmpty(lang) && SupportedLanguages.Contains(lang))
@@ -565,7 +566,7 @@ namespace MiroRo.Data
             if (elementData == null) return null;
             // Only ElementData rows carry a chapter; other data types fall back to the current
             // chapter in the in-memory index only.
-            if (!string.IsNullOrEmpty(chapterId) && elementData is ElementData ed) ed.chapter = chapterId;
+            if (elementData is ElementData ed) ed.chapter = string.IsNullOrEmpty(chapterId) ? _currentChapterId : chapterId;
             // Defaults are applied after the chapter is set and then written back, so the
             // persisted row holds both.
             ElementBankBridge.ApplyDefaults(elementData, elementType);
