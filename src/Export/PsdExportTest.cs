@@ -151,10 +151,11 @@ namespace MiroRo.Export
             byte[] choiceText2 = TextRasterizer.RenderText("Follow the light", font, 660, 800, 384, "center", Palette.OffWhite);
             writer.AddRasterLayer("Follow the light_(co_5)_(english)", choiceText2);
 
-            // This closes "Follow the light", and the next line closes "Choice_(c_3)" rather than
-            // "Choices". With two more EndGroup calls after it, the begin and end counts still
-            // match.
+            // This closes "Follow the light", and the next line closes "Choice_(c_3)". The three
+            // EndGroup calls after those close "Choices", "Sheet 1" and "Text Test", so the begin
+            // and end counts match.
             writer.EndGroup();
+            writer.EndGroup(); // Choice_(c_3)
             writer.EndGroup(); // Choices
             writer.EndGroup(); // Sheet 1
             writer.EndGroup(); // Text Test
