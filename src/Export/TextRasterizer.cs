@@ -297,7 +297,7 @@ namespace MiroRo.Export
             // The block height adds the inset above and below. For example, 2 lines measuring 90
             // px become 90 + 76 = 166 px, centred vertically on bankY by the 0.5 pivot.
             float textBlockHeight = textH + (textInset * 2f);
-            rt.sizeDelta = new Vector2(0f, textBlockHeight);
+            rt.sizeDelta = new Vector2(rt.sizeDelta.x, textBlockHeight);
 
             return new TextResult { go = go, tmp = tmp, rect = rt };
         }
