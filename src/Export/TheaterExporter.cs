@@ -228,10 +228,11 @@ namespace MiroRo.Export
             WarnUnmatchedArt(chapterConfigs, report);
 
             // Pass 3: write files.
+            _jsonWriteFailed = false;
             foreach (var (chapter, cj) in chapterJsonByChapterId)
                 WriteJson(Path.Combine(bundleRoot, "chapters", chapter.id + ".json"), cj);
-            // WriteJson logs its failures instead of throwing, so a failed write still ends in
-            // success and a version bump.
+            // WriteJson logs its failures instead of throwing and flags them, so a failed write
+            // ends the export as failed before the version bump.
             WriteJson(Path.Combine(bundleRoot, "globals.json"), globals);
             EmitCharactersJson(bundleRoot, chapterConfigs, allSupportedLanguages);
             EmitLanguageBanks(bundleRoot, chapterConfigs, allSupportedLanguages);
@@ -264,6 +265,12 @@ namespace MiroRo.Export
                 report.Warning("UNKNOWN_VALUE_REF",
                     $"\"{{{unknown}}}\" doesn't match any tracked value — exported as plain text.",
                     "", "");
+
+            if (_jsonWriteFailed)
+            {
+                report.Error("IO_ERROR", "Couldn't write every file this export needs.", "", "");
+                return false;
+            }
 
             Debug.Log($"[TheaterExporter] Export complete -> {bundleRoot}");
 
@@ -1579,6 +1586,9 @@ namespace MiroRo.Export
 
         private readonly System.Collections.Generic.HashSet<string> _unknownValueRefs = new System.Collections.Generic.HashSet<string>();
 
+        /// <summary>Set when any WriteJson call of the running export fails.</summary>
+        private static bool _jsonWriteFailed;
+
         private static void WriteJson(string path, object obj)
         {
             try
@@ -1588,7 +1598,7 @@ namespace MiroRo.Export
                 var json = JsonConvert.SerializeObject(obj, JsonSettings);
                 File.WriteAllText(path, json);
             }
-            catch (Exception e) { Debug.LogError($"[TheaterExporter] Failed to write {path}: {e.Message}"); }
+            catch (Exception e) { _jsonWriteFailed = true; Debug.LogError($"[TheaterExporter] Failed to write {path}: {e.Message}"); }
         }
 
         private static List<string> SplitLanguages(string supported)
