@@ -116,9 +116,13 @@ namespace MiroRo.Flow
         /// </summary>
         static Element FindMergeTarget(Element fork, List<Element> stem)
         {
-            foreach (var e in stem)
-                if (!IsExitTurn(e) && CompareOrder(e, fork) > 0)
+            int at = stem.IndexOf(fork);
+            for (int i = 0; i < stem.Count; i++)
+            {
+                var e = stem[i];
+                if (!IsExitTurn(e) && (at >= 0 ? i > at : CompareOrder(e, fork) > 0))
                     return e;
+            }
             // Null when the fork is last in its column or only exit turns follow it.
             return null;
         }
