@@ -112,10 +112,11 @@ namespace MiroRo.Flow
                         if (onPathChapters.Contains(link.toChapter))
                         {
                             // The links that are in the cycle itself: from the link
-                            // that entered it, through to this one. The walk's own
-                            // start was entered by no link, so then the whole path is.
-                            int at = onPath.FindIndex(w => w.toChapter == link.toChapter);
-                            var found = at >= 0 ? onPath.GetRange(at, onPath.Count - at) : new List<Link>(onPath);
+                            // that leaves the re-entered chapter, through to this one.
+                            // No path link leaves the current chapter, so a link back
+                            // onto it is a loop by itself.
+                            int at = onPath.FindIndex(w => w.fromChapter == link.toChapter);
+                            var found = at >= 0 ? onPath.GetRange(at, onPath.Count - at) : new List<Link>();
                             found.Add(link);
                             return found;
                         }
