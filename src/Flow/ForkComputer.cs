@@ -60,13 +60,13 @@ namespace MiroRo.Flow
             if (allElements == null) return new List<Fork>();
 
             var byId = new Dictionary<string, Element>();
-            // The null check here does not cover the next loop, which reads IsCase on every
-            // element.
+            // The next loop, which reads IsCase on every element, repeats the null check made
+            // here.
             foreach (var e in allElements) if (e != null) byId[e.id] = e;
 
             var caseElements = new List<Element>();
             foreach (var e in allElements)
-                if (e.IsCase) caseElements.Add(e);
+                if (e != null && e.IsCase) caseElements.Add(e);
 
             if (caseElements.Count == 0)
                 return new List<Fork>();
