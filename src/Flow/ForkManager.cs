@@ -860,10 +860,10 @@ namespace MiroRo.Flow
             // of it.
             float fzBorder = -0.008f; // border rides on top of the body
 
-            var blB = new Vector2(botLeft, farLeftX);
-            var brB = new Vector2(botRight, farLeftX);
-            var trB = new Vector2(botY, cardLeftX);
-            var tlB = new Vector2(topY, cardLeftX);
+            var blB = new Vector2(farLeftX, botLeft);
+            var brB = new Vector2(farLeftX, botRight);
+            var trB = new Vector2(cardLeftX, botY);
+            var tlB = new Vector2(cardLeftX, topY);
 
             var baseEdges = new[] { blB, brB, trB, tlB };
             var baseMesh = Grid.MeshBuilder.CreateFlatPolygonMesh(baseEdges);
