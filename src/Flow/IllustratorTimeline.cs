@@ -312,18 +312,11 @@ namespace MiroRo.Flow
         /// </summary>
         private void BuildRail()
         {
-            var (cx, cy) = TimelineLayout.ToLocal(0f, RAIL_CROSS, _direction, 0f);
-            var (rw, rh) = TimelineLayout.ToSize(0f, RAIL_HIT_PX, _direction);
-
-            bool v = TimelineLayout.IsVertical(_direction);
             var host = new GameObject("Rail");
             host.transform.SetParent(_root, false);
             var rt = host.AddComponent<RectTransform>();
-            rt.anchorMin = v ? new Vector2(0.5f, 0f) : new Vector2(0f, 0.5f);
-            rt.anchorMax = v ? new Vector2(0.5f, 1f) : new Vector2(1f, 0.5f);
             rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = new Vector2(rw, rh);
-            rt.anchoredPosition = new Vector2(cx, cy);
+            ApplyRailAxis(rt);
 
             var hit = host.AddComponent<Cutout>();
             hit.color = Palette.Transparent;
@@ -417,6 +410,20 @@ namespace MiroRo.Flow
         {
             _direction = direction;
             ApplyChartInset();
+            if (_handleRect != null) ApplyRailAxis(_handleRect.parent as RectTransform);
+        }
+
+        /// <summary>Lays the rail across the band for the current direction.</summary>
+        private void ApplyRailAxis(RectTransform rt)
+        {
+            if (rt == null) return;
+            var (cx, cy) = TimelineLayout.ToLocal(0f, RAIL_CROSS, _direction, 0f);
+            var (rw, rh) = TimelineLayout.ToSize(0f, RAIL_HIT_PX, _direction);
+            bool v = TimelineLayout.IsVertical(_direction);
+            rt.anchorMin = v ? new Vector2(0.5f, 0f) : new Vector2(0f, 0.5f);
+            rt.anchorMax = v ? new Vector2(0.5f, 1f) : new Vector2(1f, 0.5f);
+            rt.sizeDelta = new Vector2(rw, rh);
+            rt.anchoredPosition = new Vector2(cx, cy);
         }
 
         public void SetShown(float alpha, bool interactive)
