@@ -233,10 +233,12 @@ namespace MiroRo.Flow
                 AssignEntryPointLabels(bubble, sheetNum);
 
                 // Letters restart at "A" on every sheet.
+                int savedLetterCounter = _letterCounter;
                 _letterCounter = 0;
 
                 Element root = _registry.GetElement(bubble.rootId);
                 if (root != null) DfsElement(root, bubble);
+                _letterCounter = savedLetterCounter;
             }
 
             /// <summary>
