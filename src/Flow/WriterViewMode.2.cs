@@ -447,6 +447,7 @@ namespace MiroRo.Flow
             // These are added after the frame art, so they draw above it.
             BuildZoomButtons(go.transform);
             BuildChaptersButton(go.transform);
+            UpdateChaptersButtonLabel();
 
             // The play corner lives on the frame, not on the viewport the
             // graph moves in.
