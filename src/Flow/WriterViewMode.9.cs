@@ -793,7 +793,7 @@ namespace MiroRo.Flow
         private static float SCurve(float p)
         {
             p = Mathf.Clamp01(p);
-            return p * p * p * (p * (p * 6f - BLACKBOARD_ARROW_HEAD) + 10f);
+            return p * p * p * (p * (p * 6f - 15f) + 10f);
         }
 
         /// <summary>
