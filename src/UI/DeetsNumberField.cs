@@ -129,6 +129,14 @@ namespace MiroRo.UI
             dragEnd.callback.AddListener((data) => OnDragEnd((PointerEventData)data));
             trigger.triggers.Add(dragEnd);
 
+            var click = new EventTrigger.Entry();
+            click.eventID = EventTriggerType.PointerClick;
+            click.callback.AddListener((data) =>
+            {
+                if (!((PointerEventData)data).dragging) OpenTextInput();
+            });
+            trigger.triggers.Add(click);
+
             // Get element color for fill bar
             fillColor = panel.CurrentElementColor;
             if (fillColor.a < 0.01f) fillColor = Core.Palette.Selection.Standard;
