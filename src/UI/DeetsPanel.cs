@@ -995,6 +995,7 @@ namespace MiroRo.UI
                         // The panel rebuilds itself after assigning, which the other pickers leave
                         // to their own data path.
                         RebuildFields();
+                        UpdateHeader();
                     });
                 });
             }
@@ -1062,6 +1063,7 @@ namespace MiroRo.UI
                 // Toggling rebuilds the whole panel, because the fields of a section are only
                 // created while it is expanded.
                 RebuildFields();
+                UpdateHeader();
             }, this);
             activeFields.Add(header);
 
