@@ -70,13 +70,17 @@ namespace MiroRo.UI
             // but never the shifted hover position.
             if (_t <= 0f)
             {
+                if (target.localScale.x != 1f)
+                {
+                    if (scaleFromCenter && _restKnown)
+                    {
+                        target.anchoredPosition = _restPos;
+                    }
+                    target.localScale = Vector3.one;
+                }
                 // Idle: track wherever the rect is currently resting.
                 _restPos = target.anchoredPosition;
                 _restKnown = true;
-                if (target.localScale.x != 1f)
-                {
-                    target.localScale = Vector3.one;
-                }
                 return;
             }
 
