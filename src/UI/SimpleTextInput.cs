@@ -335,14 +335,15 @@ namespace MiroRo.UI
                 return;
 
             // The text is read before the panel is hidden and callbacks cleared, so the completion
-            // callback receives exactly what was typed; onComplete is cleared after invoking, so a
-            // callback that opens a new popup has its own callbacks wiped.
+            // callback receives exactly what was typed; onComplete is cleared before invoking, so a
+            // callback that opens a new popup keeps its own callbacks.
             string text = inputField.text;
             isActive = false;
             inputPanel.SetActive(false);
-            onComplete?.Invoke(text);
+            var completeCallback = onComplete;
             onComplete = null;
             onCancel = null;
+            completeCallback?.Invoke(text);
         }
 
         private void Cancel()
@@ -353,9 +354,10 @@ namespace MiroRo.UI
             // Cancel hands no text back; whatever was typed is discarded.
             isActive = false;
             inputPanel.SetActive(false);
-            onCancel?.Invoke();
+            var cancelCallback = onCancel;
             onComplete = null;
             onCancel = null;
+            cancelCallback?.Invoke();
         }
 
         public void Hide()
