@@ -18,7 +18,7 @@ namespace MiroRo.UI
         static bool _running;
 
         public static int Port { get; private set; }
-        public static bool IsRunning => _running;
+        public static bool IsRunning => _running && _proc != null && !_proc.HasExited;
         /// <summary>
         /// Served on the local network too, so a phone on the same Wi-Fi can
         /// open the theater (DEC-030). Only meaningful while IsRunning.
@@ -61,7 +61,7 @@ namespace MiroRo.UI
         /// </param>
         public static void Start(int port, bool lan = false)
         {
-            if (_running) return;
+            if (IsRunning) return;
 
             string shellRoot = Path.Combine(UnityEngine.Application.streamingAssetsPath, "theater");
             string exportRoot = ExportArchiver.ResolveExportRoot();
