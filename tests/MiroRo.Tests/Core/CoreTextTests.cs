@@ -11,7 +11,7 @@ namespace MiroRo.Tests.Core
         [Fact]
         public void LocReadsTheLanguageFileAndFallsBackToEnglish()
         {
-            // The fixture ships as StreamingAssets/EditorText/editor_spanish.csv beside the tests.
+            // The fixtures ship as StreamingAssets/EditorText/editor_spanish.csv and editor_de.csv beside the tests.
             Loc.Set("es");
             try
             {
@@ -23,6 +23,9 @@ namespace MiroRo.Tests.Core
                 Assert.Equal("Empty", Loc.T("Empty"));        // an empty cell is untranslated
                 Assert.Equal("Not here", Loc.T("Not here"));
                 Assert.Equal("Broken 7", Loc.F("Broken {0}", 7)); // a bad translation falls back
+                // editor_de.csv, named by the language's code, is read as German's file.
+                Loc.Set("German");
+                Assert.Equal("Speichern", Loc.T("Save"));
             }
             finally
             {

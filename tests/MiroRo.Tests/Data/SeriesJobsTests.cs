@@ -8,6 +8,7 @@ using System.Reflection;
 using MiroRo.Data;
 using MiroRo.Data.Banks;
 using MiroRo.Data.Undo;
+using MiroRo.Flow;
 using UnityEngine;
 using Xunit;
 
@@ -221,6 +222,61 @@ namespace MiroRo.Tests.Data
             System.Threading.Thread.Sleep(700);
             bm.ProcessFileChanges();
             Assert.Equal((2, 0), (changed, external));
+        }
+
+        [Fact]
+        public void SecondChapter_KeepsItsStartAndItsNewElementsAcrossAReload()
+        {
+            StoryRegistry registry = CreateTale();
+            registry.CreateElementAt(ElementType.Beginning, Vector2.zero);
+            string second = Chapter("Chapter 2");
+
+            registry.SetCurrentChapter(second);
+            string start = registry.CreateElementAt(ElementType.Beginning, new Vector2(10, 0)).id;
+            registry.SetStartElement(start);
+            registry.SaveAll();
+            registry.LoadStory(ProjectFolderManager.BanksPath);
+
+            Assert.Equal(second, registry.ChapterOf(start));
+            Assert.Equal(start, registry.StartElementId);
+        }
+
+        [Fact]
+        public void ChaptersNamedAlike_GetFoldersOfTheirOwn()
+        {
+            CreateTale();
+            // With chapter 2 of three deleted, the board names the next chapter "Chapter 3" again.
+            string third = ChapterFolderManager.CreateChapterFolder("ch_3", "Chapter 3");
+            string fourth = ChapterFolderManager.CreateChapterFolder("ch_4", "Chapter 3");
+
+            ChapterFolderManager.RefreshCache();
+            Assert.NotEqual(third, fourth);
+            Assert.Equal(third, ChapterFolderManager.GetChapterFolderPath("ch_3"));
+        }
+
+        [Fact]
+        public void ChapterLoop_SeversTheLinkThatClosesIt_NotTheOneLeadingIn()
+        {
+            StoryRegistry registry = CreateTale();
+            string[] chapters = { "ch_1", Chapter("Chapter 2"), Chapter("Chapter 3") };
+            string Make(ElementType type, int chapter) => registry.CreateElementAt(type, Vector2.zero, null, chapters[chapter]).id;
+            string two = Make(ElementType.Beginning, 1), three = Make(ElementType.Beginning, 2);
+            string back = Make(ElementType.EndOfChapter, 2);
+
+            // 2 → 3 and 3 → 2 close the loop; 1 → 2, linked last, only leads into it.
+            BankManager.Instance.SetChapterLink(Make(ElementType.EndOfChapter, 1), three);
+            BankManager.Instance.SetChapterLink(back, two);
+            BankManager.Instance.SetChapterLink(Make(ElementType.EndOfChapter, 0), two);
+
+            Assert.Equal(new[] { back }, ChapterLoops.SeveredEndings());
+        }
+
+        private static string Chapter(string name)
+        {
+            ChapterConfigData chapter = BankManager.Instance.ChapterConfig.Create();
+            chapter.name = name;
+            BankManager.Instance.ChapterConfig.Update(chapter);
+            return chapter.Id;
         }
     }
 }

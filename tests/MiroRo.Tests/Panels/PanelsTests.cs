@@ -247,6 +247,38 @@ namespace MiroRo.Tests.Panels
             Assert.Empty(Rows()[0].GetComponentsInChildren<Button>().Where(b => b.name == "Side_×"));
         }
 
+        [Fact]
+        public void Deets_ClickOnANumberField_TakesATypedValue()
+        {
+            StoryRegistry registry = CreateTale();
+            string sound = registry.CreateElementAt(ElementType.Sound, new Vector2(0, 0)).id;
+            var events = new GameObject("EventSystem");
+            events.AddComponent<EventSystem>();
+            events.AddComponent<StandaloneInputModule>();
+            new GameObject("TextInput").AddComponent<SimpleTextInput>();
+            var deets = new GameObject("Deets").AddComponent<DeetsPanel>();
+            deets.OnSelectionChanged(sound);
+            EngineLoop.RunFrames(30);
+
+            DeetsNumberField field = deets.GetComponentsInChildren<DeetsNumberField>().First(f => f.name == "NumberField_spotlight");
+            var corners = new Vector3[4];
+            ((RectTransform)field.transform).GetWorldCorners(corners);
+            foreach (bool down in new[] { false, true, false })
+            {
+                UnityEngine.Input.SetMousePosition((corners[0] + corners[2]) * 0.5f);
+                UnityEngine.Input.SetMouseButton(0, down);
+                EngineLoop.RunFrame();
+            }
+            Assert.True(SimpleTextInput.Instance.IsEditing);
+            UnityEngine.Input.SetInputString("2.5");
+            EngineLoop.RunFrame();
+            UnityEngine.Input.SetKey(KeyCode.Return, true);
+            EngineLoop.RunFrame();
+            UnityEngine.Input.SetKey(KeyCode.Return, false);
+
+            Assert.Equal(2.5f, BankManager.Instance.Sounds.Get(sound).spotlight);
+        }
+
         private static void WriteWav(string path, int seconds)
         {
             const int rate = 8000;

@@ -79,5 +79,18 @@ namespace MiroRo.Tests.Writer
             Assert.Equal(settled, line.position.x, 3);
             Assert.DoesNotContain(_warnings, w => w.Contains("still changing"));
         }
+
+        [Fact]
+        public void EndingLeftOfAFork_StillTakesTheForksBranch()
+        {
+            StoryRegistry reg = CreateTale();
+            Element At(ElementType type, float x) => reg.CreateElementAt(type, new Vector2(x, 0), "sheet_s");
+            Element start = At(ElementType.Beginning, 0), ending = At(ElementType.EndOfChapter, 1), fork = At(ElementType.Choice, 2);
+            fork.outgoingConnections = new List<string> { "co_branch" };
+
+            // The ending goes last in the page's column, after the fork, so the fork's empty branch runs into it.
+            List<Connection> wiring = CardinalResolver.ResolveConnections(new List<Element> { start, ending, fork });
+            Assert.Contains(wiring, c => c.fromElementId == "co_branch" && c.toElementId == ending.id);
+        }
     }
 }
