@@ -555,7 +555,7 @@ namespace MiroRo.Flow
         private void DeleteSelectedFrame()
         {
             PathEntry sel = SelectedEntry;
-            if (sel == null || sel.elementType != PathEntryType.Frame) return;
+            if (sel == null || sel.elementType != ElementType.Frame) return;
             DeleteFrame(sel.elementId);
         }
 
@@ -606,7 +606,7 @@ namespace MiroRo.Flow
         private FrameSketchCanvas GetCurrentFrameCanvas()
         {
             PathEntry sel = SelectedEntry;
-            if (sel == null || sel.elementType != PathEntryType.Frame) return null;
+            if (sel == null || sel.elementType != ElementType.Frame) return null;
             return FrameSketchCanvasRegistry.GetByFrameId(sel.elementId);
         }
 

@@ -146,7 +146,7 @@ namespace MiroRo.Flow
             for (int i = _layers.Count - 1; i >= 0; i--)
             {
                 LayoutMakerLayer layer = _layers[i];
-                if (layer == null || layer.ElementType != LayoutMakerViewMode.LayoutElementType.Frame) continue;
+                if (layer == null || layer.ElementType != ElementType.Frame) continue;
                 if (ArtBeatsQuad(layer)) continue;              // locked for this panel
 
                 FrameData data = BankManager.Instance?.Frames.Get(layer.ElementId);
@@ -343,7 +343,7 @@ namespace MiroRo.Flow
             for (int i = _layers.Count - 1; i >= 0; i--)
             {
                 LayoutMakerLayer layer = _layers[i];
-                if (layer == null || layer.ElementType != LayoutMakerViewMode.LayoutElementType.Frame) continue;
+                if (layer == null || layer.ElementType != ElementType.Frame) continue;
                 if (ArtBeatsQuad(layer)) continue;
 
                 FrameData data = BankManager.Instance?.Frames.Get(layer.ElementId);
