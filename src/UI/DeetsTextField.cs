@@ -103,16 +103,15 @@ namespace MiroRo.UI
                 trigger.triggers.Add(exitEntry);
             }
 
-            // Calculate text sizes for label and value
-            float labelHeight = panel.FieldHeight * 3f;
-            float fieldLabelSize = labelHeight;
-            float valueSize = labelHeight + 5;
+            // The label's width, and the value's left edge just past it
+            float labelWidth = panel.FieldHeight * 3f;
+            float valueLeft = labelWidth + 5;
 
-            // Create label above
-            CreateLabel(transform, fieldLabel, fieldLabelSize);
+            // Create label on the left
+            CreateLabel(transform, fieldLabel, labelWidth);
 
-            // Create value text below
-            valueText = CreateValueText(transform, currentValue, valueSize);
+            // Create value text beside it
+            valueText = CreateValueText(transform, currentValue, valueLeft);
 
             // Style read-only fields differently (dimmed)
             if (isReadOnly)
