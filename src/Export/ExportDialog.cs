@@ -13,7 +13,7 @@ namespace MiroRo.Export
     using Input = UnityEngine.Input;
 
     /// <summary>
-    /// T703: Modal dialog for exporting the story to PSD.
+    /// Modal dialog for exporting the story to PSD.
     /// Shows language/artist checkboxes and Export button.
     /// </summary>
     public class ExportDialog : MonoBehaviour

@@ -43,7 +43,7 @@ namespace MiroRo.Grid
         /// Final rotation the drop animation slerps to; it carries the counter-roll but no tilt, so
         /// the card lands flat.
         /// </summary>
-        private Quaternion _restRot = Quaternion.identity; // view-locked counter-roll (#35)
+        private Quaternion _restRot = Quaternion.identity; // view-locked counter-roll
 
         // Drop animation state
         private bool _isDropping;
@@ -121,12 +121,12 @@ namespace MiroRo.Grid
             // zero roll.
             float counterRoll = el != null && CardManager.CountersRoll(el) ? viewRoll : 0f;
             _restRot = Quaternion.Euler(0, 0, counterRoll);
-            _ghost.transform.rotation = Quaternion.Euler(TiltAngleX, 0, counterRoll); // #35
+            _ghost.transform.rotation = Quaternion.Euler(TiltAngleX, 0, counterRoll);
             _blocked = false;
             _isActive = true;
         }
 
-        // #92: dim/gray tint while the drop is blocked
+        // Dim/gray tint while the drop is blocked
         public void SetBlocked(bool blocked)
         {
             // Repeated calls with the same state do nothing; the flag is still stored while
@@ -167,7 +167,7 @@ namespace MiroRo.Grid
             _onDropComplete = onComplete;
             _dropStartPos = _ghost.transform.position;
             _dropStartRot = _ghost.transform.rotation;
-            // Land at view-locked roll (#35).
+            // Land at view-locked roll.
             _dropEndPos = CoordinateMapper.DataToWorld(dataPosition, 0.03f);
         }
 

@@ -87,7 +87,7 @@ namespace MiroRo.Grid
 
         private void Update()
         {
-            // World Asleep (#49): freeze the pulse/skew animation while the
+            // World Asleep: freeze the pulse/skew animation while the
             // world is asleep.
             if (Flow.WriterViewMode.WorldAsleep) return;
 

@@ -6,7 +6,7 @@ using UnityEngine.Events;
 namespace MiroRo.UI
 {
     /// <summary>
-    /// Nothing is ever cut off (DEC-066). Single-line fields grow into a
+    /// Nothing is ever cut off. Single-line fields grow into a
     /// horizontal viewport and multi-line fields grow upward to a line budget.
     /// While the user types into a focused field, an edit that lengthens the
     /// text past what the field can show is rejected.

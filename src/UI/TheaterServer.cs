@@ -21,11 +21,11 @@ namespace MiroRo.UI
         public static bool IsRunning => _running && _proc != null && !_proc.HasExited;
         /// <summary>
         /// Served on the local network too, so a phone on the same Wi-Fi can
-        /// open the theater (DEC-030). Only meaningful while IsRunning.
+        /// open the theater. Only meaningful while IsRunning.
         /// </summary>
         public static bool IsOnNetwork { get; private set; }
 
-        // ---- The play trail (DEC-238) ----------------------------------
+        // ---- The play trail ----------------------------------
         // Every play is APPENDED to one log, whose path is handed to the
         // server, so earlier runs survive in it. The file is deleted once it
         // outgrows about 200 KB, so it stays small.
@@ -57,7 +57,7 @@ namespace MiroRo.UI
         }
 
         /// <param name="lan">
-        /// Serve the local network too (DEC-030).
+        /// Serve the local network too.
         /// </param>
         public static void Start(int port, bool lan = false)
         {
