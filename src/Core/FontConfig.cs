@@ -237,19 +237,19 @@ namespace MiroRo.Core
                 return GetSecondaryTMPFontAsset();
             }
 
-            TMP_FontAsset tma = TMP_FontAsset.CreateFontAsset(db);
-            if (tma == null)
+            TMP_FontAsset fontAsset = TMP_FontAsset.CreateFontAsset(db);
+            if (fontAsset == null)
             {
                 Debug.LogWarning($"FontConfig: could not build TMP font asset for {role} ({file}); using fallback.");
                 return GetSecondaryTMPFontAsset();
             }
-            tma.name = $"Writer_{role}";
+            fontAsset.name = $"Writer_{role}";
             // The Japanese face is attached as the only fallback. Glyphs missing from the Latin
             // face are looked up there, and the companion is built on first use by any role.
             TMP_FontAsset cjk = GetCjkCompanion(role);
             if (cjk != null)
-                tma.fallbackFontAssetTable = new List<TMP_FontAsset> { cjk };
-            return tma;
+                fontAsset.fallbackFontAssetTable = new List<TMP_FontAsset> { cjk };
+            return fontAsset;
         }
     }
 }

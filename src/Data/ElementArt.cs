@@ -38,10 +38,10 @@ namespace MiroRo.Data
             {
                 case ArtKind.DialogueBubble:
                     var card = BankManager.Instance?.Dialogues?.Get(elementId);
-                    string canon1 = StoryRegistry.Instance?.SourceLanguage;
-                    if (card == null || string.IsNullOrEmpty(canon1)) return "";
+                    string sourceLanguage = StoryRegistry.Instance?.SourceLanguage;
+                    if (card == null || string.IsNullOrEmpty(sourceLanguage)) return "";
                     // Returns "" when there is no source language, rather than guessing one.
-                    return TruncateUtf8(VoiceFileResolver.BuildReadableName(canon1, card), NameByteBudget);
+                    return TruncateUtf8(VoiceFileResolver.BuildReadableName(sourceLanguage, card), NameByteBudget);
 
                 case ArtKind.Sound:
                     var elem = BankManager.Instance?.ElementPositions?.Get(elementId);

@@ -614,7 +614,7 @@ namespace MiroRo.Export
             const int cornerRadius = 40;
             // One pixel beyond the corner radius, so corners are not stretched when the tag is
             // sliced.
-            const float sliceIsh = cornerRadius + 1f;
+            const float slicePx = cornerRadius + 1f;
 
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
             tex.filterMode = FilterMode.Bilinear;
@@ -632,7 +632,7 @@ namespace MiroRo.Export
             tex.SetPixels(pixels);
             tex.Apply();
 
-            float border = sliceIsh;
+            float border = slicePx;
             _nametagSprite = Sprite.Create(tex, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f), 400f,
                 0, SpriteMeshType.FullRect, new Vector4(border, border, border, border));
             return _nametagSprite;

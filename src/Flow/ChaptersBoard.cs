@@ -14,7 +14,6 @@ using MiroRo.Data.Undo;
 using MiroRo.Grid;
 using MiroRo.UI;
 using MiroRo.UI.Quiz;
-using R = MiroRo.Core.WriterArt;
 
 namespace MiroRo.Flow
 {
@@ -138,7 +137,7 @@ namespace MiroRo.Flow
             prt.anchorMin = Vector2.zero; prt.anchorMax = Vector2.one;
             prt.offsetMin = Vector2.zero; prt.offsetMax = Vector2.zero;
             _paper = paperGo.AddComponent<RawImage>();
-            _paper.texture = R.Parchment;
+            _paper.texture = WriterArt.Parchment;
             _paper.color = Palette.Blackboard.Background;
             _paper.raycastTarget = true;
 
@@ -761,7 +760,7 @@ namespace MiroRo.Flow
                 {
                     string key = OutletKey(o);
                     // Every arrow leaves the card's right edge at its ending row's height.
-                    var norigin = new Vector2(cp.x + CARD_W * 0.5f, cp.y + o.rowY);
+                    var arrowOrigin = new Vector2(cp.x + CARD_W * 0.5f, cp.y + o.rowY);
                     ChapterInlet target = null;
                     if (o.IsWired) _graph.inletById.TryGetValue(o.targetBeginningId, out target);
                     // A link whose target beginning or card is missing is treated the same as a
@@ -770,24 +769,24 @@ namespace MiroRo.Flow
                     {
                         // Nowhere in particular to aim yet: poke the arrow out to the
                         // right and leave a tile to release on.
-                        var poke = norigin + new Vector2(POKE_LEN, 0f);
+                        var poke = arrowOrigin + new Vector2(POKE_LEN, 0f);
                         // A loose arrow being dragged is not drawn, but its tile still is, so
                         // there is somewhere to drop it.
-                        if (!IsBeingDragged(key)) DrawArrow(norigin, poke, o, key);
+                        if (!IsBeingDragged(key)) DrawArrow(arrowOrigin, poke, o, key);
                         AddNewChapterZone(key, poke);
                     }
                     else if (IsBeingDragged(key))
                     {
                         // While its arrow is picked up, the tile sits where a loose
                         // arrow from this outlet would end.
-                        AddNewChapterZone(key, norigin + new Vector2(POKE_LEN, 0f));
+                        AddNewChapterZone(key, arrowOrigin + new Vector2(POKE_LEN, 0f));
                     }
                     else
                     {
                         // A linked arrow stops 5 px short of the target card's left edge, at the
                         // height of the target beginning's row.
                         var tip = new Vector2(tp.x - CARD_W * 0.5f - ARROW_TIP_GAP, tp.y + target.rowY);
-                        DrawArrow(norigin, tip, o, key);
+                        DrawArrow(arrowOrigin, tip, o, key);
                     }
                 }
             }

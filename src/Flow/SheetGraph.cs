@@ -301,36 +301,36 @@ namespace MiroRo.Flow
                     { nx.depth = cur.depth + 1; reached.Add(nx); q.Enqueue(nx); }
             }
 
-            var orph = new List<SheetNode>();
-            foreach (var n in nodes) if (!reached.Contains(n)) { n.isOrphan = true; n.depth = -1; orph.Add(n); }
+            var orphans = new List<SheetNode>();
+            foreach (var n in nodes) if (!reached.Contains(n)) { n.isOrphan = true; n.depth = -1; orphans.Add(n); }
 
             // Orphan depth: hop count from an orphan that no other orphan leads to, following any exit.
             var hasOrphParent = new HashSet<SheetNode>();
             // Among orphans, any exit kind counts as a link, unlike the main pass.
-            foreach (var n in orph)
+            foreach (var n in orphans)
                 foreach (var ex in n.exits)
                     if (!string.IsNullOrEmpty(ex.toSheetId) && byId.TryGetValue(ex.toSheetId, out var tgt) && tgt.isOrphan)
                         hasOrphParent.Add(tgt);
-            var rootq = new Queue<SheetNode>();
-            foreach (var n in orph) if (!hasOrphParent.Contains(n)) { n.depth = 0; rootq.Enqueue(n); }
-            while (rootq.Count > 0)
+            var rootQueue = new Queue<SheetNode>();
+            foreach (var n in orphans) if (!hasOrphParent.Contains(n)) { n.depth = 0; rootQueue.Enqueue(n); }
+            while (rootQueue.Count > 0)
             {
-                var cur = rootq.Dequeue();
+                var cur = rootQueue.Dequeue();
                 foreach (var ex in cur.exits)
                     if (!string.IsNullOrEmpty(ex.toSheetId) && byId.TryGetValue(ex.toSheetId, out var tgt)
                         && tgt.isOrphan && tgt.depth < 0)
-                    { tgt.depth = cur.depth + 1; rootq.Enqueue(tgt); }
+                    { tgt.depth = cur.depth + 1; rootQueue.Enqueue(tgt); }
             }
             // Orphans only reachable around a cycle with no entry get no depth from the walk and
             // are put in column 0.
-            foreach (var n in orph) if (n.depth < 0) n.depth = 0;   // unrooted remainder (a pure cycle)
+            foreach (var n in orphans) if (n.depth < 0) n.depth = 0;   // unrooted remainder (a pure cycle)
 
             var main = new List<SheetNode>();
             foreach (var n in nodes) if (!n.isOrphan) main.Add(n);
 
             float mainBottom = PositionColumns(main, colSpacing, rowSpacing, topY: 0f);
-            if (orph.Count > 0)
-                PositionColumns(orph, colSpacing, rowSpacing, topY: mainBottom - rowSpacing * 1.5f);
+            if (orphans.Count > 0)
+                PositionColumns(orphans, colSpacing, rowSpacing, topY: mainBottom - rowSpacing * 1.5f);
         }
 
         /// <summary>Buckets a list by its own depth and stacks each column top→bottom (y DESCENDING — the

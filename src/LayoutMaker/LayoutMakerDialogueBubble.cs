@@ -826,7 +826,7 @@ namespace MiroRo.LayoutMaker
             const int res = 128;
             var tex = new Texture2D(res, res, TextureFormat.RGBA32, false);
             tex.filterMode = FilterMode.Bilinear;
-            var px32 = new Color[res * res];
+            var pixels = new Color[res * res];
             const float r = 56f;
             // The solid core spans pixels 56 to 71. Alpha then falls by smoothstep over r = 56 px,
             // reaching 0 exactly at pixels 0 and 127 on both axes.
@@ -840,10 +840,10 @@ namespace MiroRo.LayoutMaker
                     float dist0 = Mathf.Sqrt(dx0 * dx0 + dy0 * dy0);
                     float t0 = Mathf.Clamp01(dist0 / r);
                     float s0 = t0 * t0 * (3f - 2f * t0);
-                    px32[py * res + px] = Palette.WhiteAlpha(1f - s0);
+                    pixels[py * res + px] = Palette.WhiteAlpha(1f - s0);
                 }
             }
-            tex.SetPixels(px32);
+            tex.SetPixels(pixels);
             tex.Apply();
             // A slice of 57 keeps the whole falloff in the fixed border. Only the 14 px core band
             // stretches, so the soft edge stays 56 px wide however large the line rect gets.

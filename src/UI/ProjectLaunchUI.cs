@@ -588,17 +588,17 @@ namespace MiroRo.UI
             if (langs.Count < 2) return;
 
             // Right-aligned column. Example: guiW 1641 gives x = 1641 − 34 − 340 = 1267.
-            float re = guiW - VIEW_PICKER_PAD - VIEW_PICKER_W;
-            float re0 = VIEW_PICKER_PAD;
-            GUI.Label(new Rect(re, re0, VIEW_PICKER_W, 32f), Loc.T("Editor language"), langHeaderStyle);
-            re0 += 38f;
+            float columnX = guiW - VIEW_PICKER_PAD - VIEW_PICKER_W;
+            float rowY = VIEW_PICKER_PAD;
+            GUI.Label(new Rect(columnX, rowY, VIEW_PICKER_W, 32f), Loc.T("Editor language"), langHeaderStyle);
+            rowY += 38f;
 
             foreach (string code in langs)
             {
                 var rs = code == Loc.Current ? langActiveStyle : langStyle;
-                if (GUI.Button(new Rect(re, re0, VIEW_PICKER_W, VIEW_ROW_H), Loc.DisplayName(code), rs))
+                if (GUI.Button(new Rect(columnX, rowY, VIEW_PICKER_W, VIEW_ROW_H), Loc.DisplayName(code), rs))
                     Loc.Set(code);
-                re0 += VIEW_ROW_H;
+                rowY += VIEW_ROW_H;
             }
         }
 
