@@ -550,7 +550,7 @@ namespace MiroRo.Export
                     int dx = Mathf.Max(0, Mathf.Max(radius - x, x - (size - 1 - radius)));
                     int dy = Mathf.Max(0, Mathf.Max(radius - y, y - (size - 1 - radius)));
                     float dist = Mathf.Sqrt(dx * dx + dy * dy);
-                    float t = Mathf.Clamp01(dist / (float)radius);
+                    float t = Mathf.Clamp01(dist / radius);
                     // Smoothstep of the distance gives full alpha at the square and falls to 0 at
                     // radius px away. The result is a soft edge rather than a hard rim.
                     float a = 1f - (t * t * (3f - 2f * t));

@@ -929,8 +929,8 @@ namespace MiroRo.Flow
         private static void BuildChaliceOpenTopBorder(Mesh dst, Vector2 bl, Vector2 br, Vector2 tr, Vector2 tl, float thickness, float z)
         {
             // Three edges of 4 vertices and 6 indices each match the 12 and 18 capacities.
-            var vs = new List<Vector3>((12));
-            var ts = new List<int>((18));
+            var vs = new List<Vector3>(12);
+            var ts = new List<int>(18);
 
             // Bottom edge BL→BR
             AppendThickLine(vs, ts, bl, br, thickness, z);

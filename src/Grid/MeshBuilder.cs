@@ -184,7 +184,7 @@ namespace MiroRo.Grid
             {
                 // As with the ring, the last perimeter vertex repeats the first at 2π. This closes
                 // the fan with plain i + 2 indexing.
-                float angle = (float)i / (float)segments * Mathf.PI * 2f;
+                float angle = (float)i / segments * Mathf.PI * 2f;
                 float x = Mathf.Cos(angle) * radius;
                 float y = Mathf.Sin(angle) * radius;
                 vertices[i + 1] = new Vector3(x, y, 0f);
@@ -223,7 +223,7 @@ namespace MiroRo.Grid
             {
                 // The loop runs to i == segments, so the last pair duplicates the first at angle
                 // 2π. The strip closes without wrapping indices.
-                float angle = (float)i / (float)segments * Mathf.PI * 2f;
+                float angle = (float)i / segments * Mathf.PI * 2f;
                 float cos = Mathf.Cos(angle);
                 float sin = Mathf.Sin(angle);
                 vertices[i * 2] = new Vector3(cos * radius, sin * radius, 0f);
@@ -459,7 +459,7 @@ namespace MiroRo.Grid
                 // the default 6, that is 28 boundary vertices plus the center, and 28 triangles.
                 for (int s = 0; s <= cornerSegments; s++)
                 {
-                    float t = (float)s / (float)cornerSegments;
+                    float t = (float)s / cornerSegments;
                     float angle = cornerStartAngles[c] + t * Mathf.PI * 0.5f;
                     float x = cornerCenters[c].x + Mathf.Cos(angle) * r;
                     float y = cornerCenters[c].y + Mathf.Sin(angle) * r;
@@ -539,7 +539,7 @@ namespace MiroRo.Grid
             {
                 for (int s = 0; s <= cornerSegments; s++)
                 {
-                    float t = (float)s / (float)cornerSegments;
+                    float t = (float)s / cornerSegments;
                     float angle = cornerStartAngles[c] + t * Mathf.PI * 0.5f;
                     float cosA = Mathf.Cos(angle);
                     float sinA = Mathf.Sin(angle);
@@ -823,7 +823,7 @@ namespace MiroRo.Grid
 
             for (int i = 0; i <= segments; i++)
             {
-                float t = (float)i / (float)segments;
+                float t = (float)i / segments;
                 float angle = startAngleRad + t * sweepAngleRad;
                 // sin(t·π) is 0 at both ends, so the first and last quads taper to a point. Those
                 // end triangles have a zero-width side. For example, with segments 24 the full
@@ -923,7 +923,7 @@ namespace MiroRo.Grid
         /// plus a sine bump so the connector reads as curved rather than a straight
         /// segment. Points stay in raw data space; callers convert to world.
         /// </summary>
-        public static List<Vector2> ConnectorCurve(Vector2 start, Vector2 end, int segments = 12, float strength = 0.3f)
+        public static List<Vector2> ConnectorCurve(Vector2 start, Vector2 end, int segments = ConnectorCurveSegments, float strength = 0.3f)
         {
             // The start point is added directly, so the result holds segments + 1 points.
             List<Vector2> result = new List<Vector2>(segments + 1);
@@ -935,7 +935,7 @@ namespace MiroRo.Grid
 
             for (int i = 1; i <= segments; i++)
             {
-                float t = (float)i / (float)segments;
+                float t = (float)i / segments;
                 float x = Mathf.Lerp(start.x, end.x, t);
                 // This is smoothstep 3t² − 2t³: flat at both ends, so the connector leaves and
                 // arrives horizontally.
