@@ -420,8 +420,8 @@ namespace MiroRo.Flow
         private static void ApplyTone(float[] x, int fs, Tone tone)
         {
             if (tone == Tone.Neutral) return;
-            float presenceDb = tone == Tone.Crisper ? 2f : -2f;
-            VoiceProduction.Biquad.Peaking(3000f, fs, presenceDb, 0.7f).Run(x);
+            float presenceDb = tone == Tone.Crisper ? TRIM_DB : -TRIM_DB;
+            VoiceProduction.Biquad.Peaking(PRESENCE_HZ, fs, presenceDb, 0.7f).Run(x);
             VoiceProduction.Biquad.HighShelf(AIR_HZ, fs, presenceDb).Run(x);
         }
 

@@ -39,7 +39,7 @@ namespace MiroRo.Data.Banks
         public int z_index;
 
         public string animation = "rtl";
-        public float slide_speed = 312.5f;
+        public float slide_speed = SPEED_ANCHOR_PX_S;
 
         public string quad = "";
         public string variation_ids = "";   // comma-sep, empty = no variation
