@@ -199,8 +199,8 @@ namespace MiroRo.Flow
         {
             if (!IsActive) return;
             // The step is a fraction of a full fade per frame. It uses unscaled time, so fades
-            // still move while timeScale is 0. With FADE_S = 0.25 at 60 fps, each frame moves
-            // alpha by about 0.067, so a full fade takes 15 frames.
+            // still move while timeScale is 0. With FADE_S = 0.24 at 60 fps, each frame moves
+            // alpha by about 0.069, so a full fade takes 15 frames.
             float step = Time.unscaledDeltaTime / FADE_S;
             TickWords(_overheadLabel, step);
             TickWords(_announce, step);
