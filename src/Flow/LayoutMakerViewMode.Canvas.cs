@@ -206,16 +206,16 @@ namespace MiroRo.Flow
             // board.
             fitter.aspectRatio = 1600f / 900f;
 
-            var art608 = new GameObject(name);
-            art608.transform.SetParent(mat.transform, false);
-            var artRT = art608.AddComponent<RectTransform>();
+            var phoneArt = new GameObject(name);
+            phoneArt.transform.SetParent(mat.transform, false);
+            var artRT = phoneArt.AddComponent<RectTransform>();
             // The art reaches 13.76% past the mat on each side and 5.9% above and below, so the
             // bezel wraps around the 16:9 screen area.
             artRT.anchorMin = new Vector2(-0.1376f, -0.059f);
             artRT.anchorMax = new Vector2(1.1376f, 1.059f);
             artRT.offsetMin = Vector2.zero;
             artRT.offsetMax = Vector2.zero;
-            Image img = art608.AddComponent<Image>();
+            Image img = phoneArt.AddComponent<Image>();
             img.sprite = art;
             img.color = Palette.TrueWhite;
             // The art is decoration only and must not take clicks away from the captions beneath

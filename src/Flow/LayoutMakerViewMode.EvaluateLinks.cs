@@ -59,8 +59,8 @@ namespace MiroRo.Flow
                 {
                     // An empty string stands in for a missing audio id, so the lookup key is never
                     // null.
-                    var asd = banks.AudioManager?.Get(banks.Sounds?.Get(elementId)?.audio_id ?? "");
-                    return Loc.F("\"{0}\" played", Snip(asd?.description));
+                    var audio = banks.AudioManager?.Get(banks.Sounds?.Get(elementId)?.audio_id ?? "");
+                    return Loc.F("\"{0}\" played", Snip(audio?.description));
                 }
                 case ElementType.ChoiceCase:
                     return Loc.F("the reader chose \"{0}\"", Snip(story.GetLocalizedText(elementId)));

@@ -59,8 +59,8 @@ namespace MiroRo.Flow
         // fork took.
         private static string AnnouncementFor(string elementId)
         {
-            var stamp = StoryRegistry.Instance;
-            var el = stamp?.GetElement(elementId);
+            var reg = StoryRegistry.Instance;
+            var el = reg?.GetElement(elementId);
             if (el == null) return null;
             switch (el.elementType)
             {
@@ -75,11 +75,11 @@ namespace MiroRo.Flow
                     return null;
                 case ElementType.Risk:
                     string riskChosen = ChosenCaseOf(el);
-                    if (!string.IsNullOrEmpty(riskChosen)) return Loc.T("Random outcome:", null) + "\n" + SheetGraph.CaseLabel(stamp, riskChosen);
+                    if (!string.IsNullOrEmpty(riskChosen)) return Loc.T("Random outcome:", null) + "\n" + SheetGraph.CaseLabel(reg, riskChosen);
                     return null;
                 case ElementType.Evaluate:
                     string evalChosen = ChosenCaseOf(el);
-                    if (!string.IsNullOrEmpty(evalChosen)) return Loc.T("Evaluate:", null) + "\n" + SheetGraph.CaseLabel(stamp, evalChosen);
+                    if (!string.IsNullOrEmpty(evalChosen)) return Loc.T("Evaluate:", null) + "\n" + SheetGraph.CaseLabel(reg, evalChosen);
                     return null;
                 default:
                     return null;

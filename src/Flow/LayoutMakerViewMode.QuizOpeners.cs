@@ -362,8 +362,8 @@ namespace MiroRo.Flow
         private Dictionary<string, string> _sheetNavMemory = new Dictionary<string, string>();
         private List<SheetRoutes.Route> _routes = new List<SheetRoutes.Route>();
         private float _playheadT = 1f;
-        private readonly Dictionary<string, (string edge, float extent)> _sheetPlayhead
-            = new Dictionary<string, (string edge, float extent)>();
+        private readonly Dictionary<string, (string route, float t)> _sheetPlayhead
+            = new Dictionary<string, (string route, float t)>();
 
         /// <summary>
         /// -1 means nothing is selected.
@@ -386,7 +386,7 @@ namespace MiroRo.Flow
         private readonly HashSet<string> _wasShowing = new HashSet<string>();
 
         // Layers that left _layers but have not been reset yet.
-        private readonly List<(LayoutMakerLayer layer, float coverAtFade)> _retiring
+        private readonly List<(LayoutMakerLayer layer, float fade)> _retiring
             = new List<(LayoutMakerLayer, float)>();
 
         private static readonly Vector2 EMBEDDED_ANCHOR_MIN = new Vector2(0.219f, 0.315f);

@@ -268,11 +268,11 @@ public partial class LayoutMakerViewMode : MonoBehaviour
             // matching none of the four does nothing but still logs.
             if (_embedded && _sheetStripOpen && _timeline != null)
             {
-                ArrowKeys(out KeyCode fwd, out KeyCode back, out KeyCode brnPlus, out KeyCode brnMinus);
+                ArrowKeys(out KeyCode fwd, out KeyCode back, out KeyCode nextRoute, out KeyCode previousRoute);
                 if (key == fwd) Scrub(+1f);
                 else if (key == back) Scrub(-1f);
-                else if (key == brnMinus) StepRoute(-1);
-                else if (key == brnPlus) StepRoute(+1);
+                else if (key == previousRoute) StepRoute(-1);
+                else if (key == nextRoute) StepRoute(+1);
                 UnityEngine.Debug.Log($"[LayoutMaker] DriveArrow {dir}: t={_playheadT:0.###} "
                     + $"route={_routeIndex + 1}/{_routes.Count} cursor={SelectedElementId}");
             }
