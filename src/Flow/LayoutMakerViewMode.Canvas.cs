@@ -211,8 +211,8 @@ namespace MiroRo.Flow
             var artRT = phoneArt.AddComponent<RectTransform>();
             // The art reaches 13.76% past the mat on each side and 5.9% above and below, so the
             // bezel wraps around the 16:9 screen area.
-            artRT.anchorMin = new Vector2(-0.1376f, -0.059f);
-            artRT.anchorMax = new Vector2(1.1376f, 1.059f);
+            artRT.anchorMin = new Vector2(-PHONE_OVERHANG_X, -PHONE_OVERHANG_Y);
+            artRT.anchorMax = new Vector2(1f + PHONE_OVERHANG_X, 1f + PHONE_OVERHANG_Y);
             artRT.offsetMin = Vector2.zero;
             artRT.offsetMax = Vector2.zero;
             Image img = phoneArt.AddComponent<Image>();
@@ -351,13 +351,13 @@ namespace MiroRo.Flow
             rt.anchorMin = new Vector2(0f, 1f);
             rt.anchorMax = new Vector2(0f, 1f);
             rt.pivot = new Vector2(0f, 1f);
-            rt.anchoredPosition = new Vector2(30f, -22f);
+            rt.anchoredPosition = new Vector2(EXCHANGE_INSET_X, -EXCHANGE_INSET_Y);
 
             var label = go.AddComponent<TextMeshProUGUI>();
             TMP_FontAsset title = FontConfig.GetWriterFont(WriterFontRole.Title);
             if (title != null) label.font = title;
             LocalizedText.Apply(label, "Import / Export");
-            label.fontSize = 34f;
+            label.fontSize = EXCHANGE_FONT;
             label.color = Palette.Blackboard.Ink;
             label.alignment = TextAlignmentOptions.TopLeft;
             label.enableWordWrapping = false;
@@ -534,19 +534,19 @@ namespace MiroRo.Flow
             var promptRT = promptGo.AddComponent<RectTransform>();
             promptRT.anchorMin = new Vector2(0.06f, 1f);
             promptRT.anchorMax = new Vector2(0.94f, 1f);
-            promptRT.offsetMin = new Vector2(0f, -62f);
-            promptRT.offsetMax = new Vector2(0f, -18f);
+            promptRT.offsetMin = new Vector2(0f, -(PROMPT_DROP + PROMPT_H));
+            promptRT.offsetMax = new Vector2(0f, -PROMPT_DROP);
             var promptDim = promptGo.AddComponent<CanvasGroup>();
             promptDim.alpha = 0f;
 
             RectTransform promptCut = CutPlate(promptGo.transform);
             var promptInk = Words_Label(promptGo, size: PROMPT_FONT, minSize: CARDINAL_SNAP_DEG,
-                Palette.Blackboard.Ink, TextAlignmentOptions.Center, 22f, 3f);
+                Palette.Blackboard.Ink, TextAlignmentOptions.Center, PROMPT_PAD, 3f);
             promptGo.SetActive(value: false);
             _prompt = new Words
             {
                 Rect = promptRT, Label = promptInk, Ink = promptDim,
-                Plate = promptCut, PlateH = PROMPT_H, PlatePad = 22f,
+                Plate = promptCut, PlateH = PROMPT_H, PlatePad = PROMPT_PAD,
             };
             // The plate is resized each time the prompt text is fitted, so it always matches the
             // current line.
@@ -584,7 +584,7 @@ namespace MiroRo.Flow
             rt.anchorMin = new Vector2(0f, IllustratorTimeline.BandMax.y);
             rt.anchorMax = new Vector2(0f, IllustratorTimeline.BandMax.y);
             rt.pivot = new Vector2(0f, 0f);
-            rt.anchoredPosition = new Vector2(30f, 22f);
+            rt.anchoredPosition = new Vector2(PLAY_INSET_X, PLAY_INSET_Y);
 
             var label = go.AddComponent<TextMeshProUGUI>();
             TMP_FontAsset title = FontConfig.GetWriterFont(WriterFontRole.Title);

@@ -134,10 +134,9 @@ namespace MiroRo.Flow
 
 
             var brushPalette = Palette.Brush.All;
-            const int cols = 6;
             // Clamped to at least one row so an empty palette never divides by zero in the anchor
             // maths below.
-            int rows = Mathf.Max(1, Mathf.CeilToInt(brushPalette.Length / (float)cols));
+            int rows = Mathf.Max(1, Mathf.CeilToInt(brushPalette.Length / (float)SWATCH_COLUMNS));
             // Indexed the same way as Palette.Brush.All, so a palette index is also a border
             // index.
             _swatchBorders = new Image[brushPalette.Length];
@@ -158,8 +157,8 @@ namespace MiroRo.Flow
                 var brt = border.rectTransform;
                 // Anchors span one grid cell, measured down from the top: row 0 covers y from 1 -
                 // 1/rows to 1.
-                brt.anchorMin = new Vector2(col / (float)cols, 1f - (row + 1) / (float)rows);
-                brt.anchorMax = new Vector2((col + 1) / (float)cols, 1f - row / (float)rows);
+                brt.anchorMin = new Vector2(col / (float)SWATCH_COLUMNS, 1f - (row + 1) / (float)rows);
+                brt.anchorMax = new Vector2((col + 1) / (float)SWATCH_COLUMNS, 1f - row / (float)rows);
                 brt.pivot = new Vector2(0.5f, 0.5f);
                 // The 1-unit inset on every side leaves a thin gap between neighbouring cells.
                 brt.offsetMin = new Vector2(1f, 1f);

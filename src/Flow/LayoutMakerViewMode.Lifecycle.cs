@@ -477,7 +477,7 @@ namespace MiroRo.Flow
             {
                 _headerRect.anchorMin = new Vector2(EMBEDDED_BAND_INSET, 1f);
                 _headerRect.anchorMax = new Vector2(0.98f, 1f);
-                _headerRect.offsetMin = new Vector2(0f, -76f);
+                _headerRect.offsetMin = new Vector2(0f, -EMBEDDED_HEADER_PX);
                 _headerRect.offsetMax = Vector2.zero;
             }
             if (_footerRect != null)
@@ -492,7 +492,7 @@ namespace MiroRo.Flow
                 _innerViewportRect.anchorMin = Vector2.zero;
                 _innerViewportRect.anchorMax = Vector2.one;
                 _innerViewportRect.offsetMin = new Vector2(0f, EMBEDDED_FOOTER_PX);
-                _innerViewportRect.offsetMax = new Vector2(0f, -76f);
+                _innerViewportRect.offsetMax = new Vector2(0f, -EMBEDDED_HEADER_PX);
             }
         }
 

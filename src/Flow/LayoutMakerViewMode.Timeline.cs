@@ -646,9 +646,8 @@ public partial class LayoutMakerViewMode : MonoBehaviour
             back.transform.SetParent(host.transform, false);
             var br = back.AddComponent<RectTransform>();
             br.anchorMin = Vector2.zero; br.anchorMax = Vector2.one;
-            // The backdrop reaches 14 units past the box on the left and bottom and DEETS_PAD on
-            // the right and top.
-            br.offsetMin = new Vector2(-14f, -14f); br.offsetMax = new Vector2(DEETS_PAD, DEETS_PAD);
+            // The backdrop reaches DEETS_PAD past the box on every side.
+            br.offsetMin = new Vector2(-DEETS_PAD, -DEETS_PAD); br.offsetMax = new Vector2(DEETS_PAD, DEETS_PAD);
             var cut = back.AddComponent<Cutout>();
             cut.color = Palette.WithAlpha(Palette.Blackboard.Background, 0.88f);
             // A few notches break the border edge so it never reads as a UI panel rim.
@@ -658,9 +657,9 @@ public partial class LayoutMakerViewMode : MonoBehaviour
             // or board below.
             cut.raycastTarget = true;
 
-            _deetsTitle = DeetsRow(host, "Kind", 0f, 30f, DEETS_TITLE_FONT, TextAlignmentOptions.Top, false);
+            _deetsTitle = DeetsRow(host, "Kind", 0f, DEETS_TITLE_H, DEETS_TITLE_FONT, TextAlignmentOptions.Top, false);
             _sentenceLabel = DeetsRow(host, "Sentence", 36f, DEETS_SENTENCE_H,
-                                      22f, TextAlignmentOptions.TopLeft, true);
+                                      DEETS_FONT, TextAlignmentOptions.TopLeft, true);
             // Clicks on the sentence go to its handler.
             var clickable = _sentenceLabel.gameObject.AddComponent<FrameSentenceClickHandler>();
             clickable.host = this; clickable.tmp = _sentenceLabel;
@@ -677,7 +676,7 @@ public partial class LayoutMakerViewMode : MonoBehaviour
             _deetsExtras.offsetMax = new Vector2(0f, -146f);
 
             // Riders' removal button, along the box's bottom edge.
-            _removeLabel = DeetsRow(host, "Remove", 0f, 34f, DEETS_TITLE_FONT,
+            _removeLabel = DeetsRow(host, "Remove", 0f, DEETS_REMOVE_H, DEETS_TITLE_FONT,
                                     TextAlignmentOptions.Bottom, true, true);
             _removeLabel.color = Palette.Frame.Highlight;
             _removeRoot = _removeLabel.gameObject;
@@ -748,8 +747,8 @@ public partial class LayoutMakerViewMode : MonoBehaviour
             host.transform.SetParent(parent, false);
             var rect = host.AddComponent<RectTransform>();
             rect.anchorMin = new Vector2(0f, 1f); rect.anchorMax = new Vector2(1f, 1f);
-            rect.offsetMin = new Vector2(0f, 30f);
-            rect.offsetMax = new Vector2(0f, 92f);
+            rect.offsetMin = new Vector2(0f, OVERHEAD_LIFT);
+            rect.offsetMax = new Vector2(0f, OVERHEAD_LIFT + OVERHEAD_H);
             var group = host.AddComponent<CanvasGroup>();
             // Kept transparent and inactive until it is revealed.
             group.alpha = 0f;      // starts transparent
