@@ -407,7 +407,7 @@ namespace MiroRo.Flow
 
             var bgGo = CreatePanel(_canvasRoot.transform, "Background",
                 Palette.Transparent, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-            ((Graphic)bgGo.GetComponent<Image>()).raycastTarget = false;
+            bgGo.GetComponent<Image>().raycastTarget = false;
 
             _toolbar = LayoutMakerToolbar.Create(_canvasRoot.transform);
 
@@ -436,7 +436,7 @@ namespace MiroRo.Flow
             // fitted inside it.
             var innerArea = CreatePanel(chromeWrapperGo.transform, "InnerViewport",
                 Palette.Transparent, new Vector2(0f, FooterHeightFraction), new Vector2(1f, 1f), Vector2.zero, Vector2.zero);
-            ((Graphic)innerArea.GetComponent<Image>()).raycastTarget = false;
+            innerArea.GetComponent<Image>().raycastTarget = false;
             // The inner area starts above the footer band, so the viewport never overlaps the
             // footer.
             _innerViewportRect = innerArea.GetComponent<RectTransform>();
@@ -471,7 +471,7 @@ namespace MiroRo.Flow
             edgeRingRT.anchorMax = Vector2.one;
             edgeRingRT.offsetMin = new Vector2(-6f, -6f);
             edgeRingRT.offsetMax = new Vector2(6f, 6f);
-            var edgeRing = (Graphic)edgeRingGo.AddComponent<Image>();
+            var edgeRing = edgeRingGo.AddComponent<Image>();
             edgeRing.color = Palette.Transparent;
             // The ring is invisible but still a raycast target, so pointer events along the
             // board's border land here and not on whatever lies beneath.
@@ -503,7 +503,7 @@ namespace MiroRo.Flow
             announceRT.anchorMax = Vector2.one;
             announceRT.offsetMin = Vector2.zero;
             announceRT.offsetMax = Vector2.zero;
-            var announceBg = (Graphic)announceGo.AddComponent<Image>();
+            var announceBg = announceGo.AddComponent<Image>();
             announceBg.color = Palette.WithAlpha(Palette.TrueBlack, 0.86f);
             announceBg.raycastTarget = false;
             var announceDim = announceGo.AddComponent<CanvasGroup>();

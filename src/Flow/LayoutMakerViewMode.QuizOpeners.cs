@@ -328,8 +328,7 @@ namespace MiroRo.Flow
         {
             Element el = StoryRegistry.Instance?.GetElement(frameId);
             // With no stencil name, frame "f12" uses the key "f12_sketch".
-            string stem = !string.IsNullOrEmpty(el?.stencilName) ? el.stencilName : frameId + "_sketch";
-            return stem;
+            return !string.IsNullOrEmpty(el?.stencilName) ? el.stencilName : frameId + "_sketch";
         }
 
         // Refreshes the toolbar dimming, the swatches and the bubble of the selected frame

@@ -642,8 +642,7 @@ namespace MiroRo.Flow
                 go.transform.SetParent(_handleOverlay, false);
                 bar = go.AddComponent<RectTransform>();
                 image = go.AddComponent<Image>();
-                var img = image;
-                img.raycastTarget = false;
+                image.raycastTarget = false;
                 _grabBars.Add(bar);
             }
             if (image != null)
