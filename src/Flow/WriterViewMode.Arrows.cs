@@ -85,7 +85,7 @@ public partial class WriterViewMode : MonoBehaviour
                     DrawArrow(tip, end, ex, n);
                 AddNewSheetZone(ZoneKeyFor(ex, n), end);
                 AddDragHint(ZoneKeyFor(ex, n), tip,
-                    _blackboardArrowRoot.TryGetValue(ExitRowKey(n, ex), out RectTransform dhr) ? dhr : null);
+                    _blackboardArrowRoot.TryGetValue(ExitRowKey(n, ex), out RectTransform arrowRoot) ? arrowRoot : null);
                 continue;
             }
             if (!stubQueue.TryGetValue(ex.toSheetId, out var members))
@@ -229,16 +229,16 @@ public partial class WriterViewMode : MonoBehaviour
     {
         const float zoneSize = 52f;
         // The zone's left edge starts 24 units past the tip and is centred vertically on it.
-        Rect roomy = new Rect(arrowTip.x + 24f, arrowTip.y - zoneSize * 0.5f,
+        Rect zoneRect = new Rect(arrowTip.x + 24f, arrowTip.y - zoneSize * 0.5f,
             zoneSize, zoneSize);
-        _blackboardZoneRects[key] = roomy;
+        _blackboardZoneRects[key] = zoneRect;
         var zone = new GameObject("NewSheetZone");
         zone.transform.SetParent(_blackboardArrowLayer, false);
         var zrt = zone.AddComponent<RectTransform>();
         zrt.anchorMin = zrt.anchorMax = new Vector2(0.5f, 0.5f);
         zrt.pivot = new Vector2(0.5f, 0.5f);
         zrt.sizeDelta = new Vector2(zoneSize, zoneSize);
-        zrt.anchoredPosition = roomy.center;
+        zrt.anchoredPosition = zoneRect.center;
         Image fill = NewInkImage(zrt, "ZoneFill", MiroRo.Core.Palette.Transparent);
         RectTransform frt = fill.rectTransform;
         frt.anchorMin = Vector2.zero; frt.anchorMax = Vector2.one;
@@ -253,8 +253,8 @@ public partial class WriterViewMode : MonoBehaviour
         lrt.offsetMin = Vector2.zero; lrt.offsetMax = Vector2.zero;
         var label = labelGO.AddComponent<TextMeshProUGUI>();
         // Keeps the TMP default font if the writer font is missing.
-        TMP_FontAsset ff = FontConfig.GetWriterFont(WriterFontRole.PrePrinted);
-        if (ff != null) label.font = ff;
+        TMP_FontAsset font = FontConfig.GetWriterFont(WriterFontRole.PrePrinted);
+        if (font != null) label.font = font;
         label.text = "+";
         label.fontSize = 34f;
         label.color = MiroRo.Core.Palette.WithAlpha(MiroRo.Core.Palette.Blackboard.Ink, 0.75f);
@@ -264,7 +264,7 @@ public partial class WriterViewMode : MonoBehaviour
         var cg = zone.AddComponent<CanvasGroup>();
         // Alpha is carried over from the last rebuild, so a repaint mid-fade continues where it
         // was instead of popping.
-        cg.alpha = _blackboardZoneAlpha.TryGetValue(key, out float za) ? za : 0f;
+        cg.alpha = _blackboardZoneAlpha.TryGetValue(key, out float zoneAlpha) ? zoneAlpha : 0f;
         // The zone never takes raycasts. Drop detection relies on _blackboardZoneRects, not on the
         // graphic.
         cg.blocksRaycasts = false;       // INERT by default

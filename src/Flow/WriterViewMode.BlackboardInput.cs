@@ -18,10 +18,9 @@ namespace MiroRo.Flow
     {
         private static Vector2 Rotate(Vector2 v, float rad)
         {
-            // s holds the cosine and c the sine. The result is a counter-clockwise rotation by
-            // rad.
-            float s = Mathf.Cos(rad), c = Mathf.Sin(rad);
-            return new Vector2(v.x * s - v.y * c, v.x * c + v.y * s);
+            // The result is a counter-clockwise rotation by rad.
+            float cos = Mathf.Cos(rad), sin = Mathf.Sin(rad);
+            return new Vector2(v.x * cos - v.y * sin, v.x * sin + v.y * cos);
         }
 
         private string BlackboardCurrentSheetId(SheetGraph g)

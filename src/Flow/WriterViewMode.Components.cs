@@ -64,17 +64,17 @@ namespace MiroRo.Flow
                 // Height is the start height plus how far the pointer moved down in stage space.
                 // Starting at 300 with a grab at y 500, a pointer at 560 gives 360, before
                 // clamping to [MinH, MaxH].
-                float nh = Mathf.Clamp(_startH + (cur - _grabY), MinH, MaxH);
+                float newHeight = Mathf.Clamp(_startH + (cur - _grabY), MinH, MaxH);
                 Element el = StoryRegistry.Instance?.GetElement(CaseId);
-                if (el != null) el.cardHeight = nh;
-                CardRoot.sizeDelta = new Vector2(CardRoot.sizeDelta.x, nh);
+                if (el != null) el.cardHeight = newHeight;
+                CardRoot.sizeDelta = new Vector2(CardRoot.sizeDelta.x, newHeight);
                 // Re-cut the photo to the new card height.
                 if (FrontCrop != null)
-                    FrontCrop.uvRect = CropUv(ResizeBaseCardSprite, nh / MaxH);
+                    FrontCrop.uvRect = CropUv(ResizeBaseCardSprite, newHeight / MaxH);
                 // Resize the shadow too so its bottom edge tracks the card.
                 var sh = CardRoot.Find("CardShadow") as RectTransform;
                 // The shadow is kept 52 units taller than the card.
-                if (sh != null) sh.sizeDelta = new Vector2(sh.sizeDelta.x, nh + 52f);
+                if (sh != null) sh.sizeDelta = new Vector2(sh.sizeDelta.x, newHeight + 52f);
                 Owner.ReleaseMembersOffCard(CaseId);        // a shrunk card may no longer contain them
                 Owner.ReapplyElementBounds();               // case cards + every door
                 Owner.RelabelOrderIfChanged();              // one RT may read before another
@@ -149,9 +149,9 @@ namespace MiroRo.Flow
                 Owner._blackboardCardDrag = null;
                 Owner._dragging = false;             // and NEVER the sheet viewport scroll —
                 Owner._chaptersBoard?.CancelPan();   // the chapters board's too.
-                Element ent = StoryRegistry.Instance?.GetElement(ElementId);
+                Element dragged = StoryRegistry.Instance?.GetElement(ElementId);
                 // A null element is treated like a fork and is never lifted.
-                _canLift = ent != null && !ent.IsFork;     // forks are fixtures, they don't lift off
+                _canLift = dragged != null && !dragged.IsFork;     // forks are fixtures, they don't lift off
                 if (_canLift) LiftAboveBlackboard(Target.gameObject, 0); // user may drop it back on the blackboard
                 Owner._dragCarry = this;           // off-stage DOOR creation carries it too
                 _colliding = new System.Collections.Generic.HashSet<string>(Owner.UnitsOverlapping(ElementId));
@@ -161,17 +161,17 @@ namespace MiroRo.Flow
             {
                 if (Owner == null || Stage == null || Target == null) return;
                 Vector2 cur = Owner.StageTopLeft(Stage, e);
-                float nl = VerticalOnly ? _fixedLeft : cur.x - _grab.x;
-                float nt = cur.y - _grab.y;
-                // The top is negated back, because anchoredPosition.y grows upward while nt grows
+                float newLeft = VerticalOnly ? _fixedLeft : cur.x - _grab.x;
+                float newTop = cur.y - _grab.y;
+                // The top is negated back, because anchoredPosition.y grows upward while newTop grows
                 // downward.
-                Target.anchoredPosition = new Vector2(nl, -nt);
+                Target.anchoredPosition = new Vector2(newLeft, -newTop);
                 // Riding members + centre-based membership, all LIVE (whole-group move).
-                Owner.RecomputeMembershipLive(ElementId, _ridingMembers, nl - _lastLeft, nt - _lastTop);
-                _lastLeft = nl;
-                _lastTop = nt;
-                bool on = Owner.IsContentOnSheet(ElementId, nl, nt);   // native display, no scale
-                Owner.SetWriterPos(ElementId, nl, nt, on);
+                Owner.RecomputeMembershipLive(ElementId, _ridingMembers, newLeft - _lastLeft, newTop - _lastTop);
+                _lastLeft = newLeft;
+                _lastTop = newTop;
+                bool on = Owner.IsContentOnSheet(ElementId, newLeft, newTop);   // native display, no scale
+                Owner.SetWriterPos(ElementId, newLeft, newTop, on);
                 Owner.SetUnitOnSheet(ElementId, on);    // off => weightlessly parked off-stage
                 // A fork re-derives its bounds against the sheet it is now over.
                 // Forks only: real cards' widths are user choices, never clobbered.
@@ -185,12 +185,12 @@ namespace MiroRo.Flow
                 // that unit to the top (leaving an earlier pop-up stays).
                 if (_colliding != null)
                 {
-                    var now2 = Owner.UnitsOverlapping(ElementId);
+                    var overlappingNow = Owner.UnitsOverlapping(ElementId);
                     bool newHit = false;
                     // Only a unit missing from the previous set counts as new. Leaving a unit, or
                     // staying on one, never bumps.
-                    foreach (string k in now2) if (!_colliding.Contains(k)) { newHit = true; break; }
-                    _colliding = new System.Collections.Generic.HashSet<string>(now2);
+                    foreach (string k in overlappingNow) if (!_colliding.Contains(k)) { newHit = true; break; }
+                    _colliding = new System.Collections.Generic.HashSet<string>(overlappingNow);
                     if (newHit) Owner.BumpToTop(ElementId);
                 }
             }
@@ -260,10 +260,10 @@ namespace MiroRo.Flow
                 _ridingMembers = null;
                 // Forks are ingrained: raise z-order so they render over pages and
                 // don't get buried under later-created things.
-                Element fel = StoryRegistry.Instance?.GetElement(ElementId);
+                Element dragged = StoryRegistry.Instance?.GetElement(ElementId);
                 // Only forks bump on drop. The earlier collision bump was released at the start of
                 // OnEndDrag.
-                if (fel != null && fel.IsFork) Owner.BumpToTop(ElementId);
+                if (dragged != null && dragged.IsFork) Owner.BumpToTop(ElementId);
                 MiroRo.Analytics.StructureTrail.Dropped(ElementId);
                 // A drag grants authority over where it LANDS — claim membership
                 // on the current sheet when it lands on it.

@@ -96,14 +96,14 @@ namespace MiroRo.Flow
             // art.
             crt.sizeDelta = new Vector2(CROWN_HIT_PX, CROWN_HIT_PX);
             crt.anchoredPosition = anchoredPos;
-            Graphic cg2 = crown.AddComponent<Image>();
-            cg2.color = Palette.Transparent; cg2.raycastTarget = true;
+            Graphic hitTarget = crown.AddComponent<Image>();
+            hitTarget.color = Palette.Transparent; hitTarget.raycastTarget = true;
             var art = new GameObject("Art");
             art.transform.SetParent(crown.transform, false);
-            var art2 = art.AddComponent<RectTransform>();
-            art2.anchorMin = new Vector2(0.5f, 0.5f); art2.anchorMax = new Vector2(0.5f, 0.5f);
-            art2.pivot = new Vector2(0.5f, 0.5f); art2.sizeDelta = new Vector2(34f, 34f);
-            art2.localRotation = Quaternion.Euler(0f, 0f, 12f);
+            var artRt = art.AddComponent<RectTransform>();
+            artRt.anchorMin = new Vector2(0.5f, 0.5f); artRt.anchorMax = new Vector2(0.5f, 0.5f);
+            artRt.pivot = new Vector2(0.5f, 0.5f); artRt.sizeDelta = new Vector2(34f, 34f);
+            artRt.localRotation = Quaternion.Euler(0f, 0f, 12f);
             var icon = art.AddComponent<Image>();
             var sprite = CrownSprite;
             if (sprite != null) icon.sprite = sprite;
@@ -200,14 +200,14 @@ namespace MiroRo.Flow
             prt.anchorMin = new Vector2(0f, 1f); prt.anchorMax = new Vector2(1f, 1f); prt.pivot = new Vector2(0.5f, 1f);
             prt.sizeDelta = new Vector2(0f, 36f);
             prt.anchoredPosition = new Vector2(0f, -6f);
-            var ptmp = prompt.AddComponent<TextMeshProUGUI>();
+            var promptLabel = prompt.AddComponent<TextMeshProUGUI>();
             var font = FontConfig.GetSecondaryTMPFontAsset();
-            if (font != null) ptmp.font = font;
-            ptmp.text = "What's next?";
-            ptmp.fontSize = 22f;
-            ptmp.color = Palette.WithAlpha(Palette.Parchment.Shadow, 0.7f);
-            ptmp.alignment = TextAlignmentOptions.Center;
-            ptmp.raycastTarget = false;
+            if (font != null) promptLabel.font = font;
+            promptLabel.text = "What's next?";
+            promptLabel.fontSize = 22f;
+            promptLabel.color = Palette.WithAlpha(Palette.Parchment.Shadow, 0.7f);
+            promptLabel.alignment = TextAlignmentOptions.Center;
+            promptLabel.raycastTarget = false;
 
             for (int i = 0; i < count; i++)
             {

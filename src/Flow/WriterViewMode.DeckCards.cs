@@ -198,12 +198,12 @@ namespace MiroRo.Flow
             {
                 EvaluateCaseData evaluateCaseData = BankManager.Instance?.EvaluateCases.Get(caseEl.id);
                 bool isElse = evaluateCaseData != null && evaluateCaseData.is_else;
-                string ocid = caseEl.id;
+                string cid = caseEl.id;
                 // The else case is always checked last and cannot be reordered, so its tag gets no
                 // click handler.
                 AddCheckOrderTag(frontObj.transform, isElse ? "checked last" : ("checked " + OrdinalWord(CheckOrderOf(caseEl))), isElse ? null : (Action)delegate
                 {
-                    OpenCheckOrderQuiz(ocid);
+                    OpenCheckOrderQuiz(cid);
                 }, yOffset);
             }
             if (caseEl != null && fork != null && fork.elementType == ElementType.Choice && !isEmpty)
@@ -211,21 +211,21 @@ namespace MiroRo.Flow
                 ChoiceCaseData choiceCaseData = BankManager.Instance?.ChoiceCases.Get(caseEl.id);
                 if (choiceCaseData != null && !choiceCaseData.is_skip)
                 {
-                    string gid = caseEl.id;
+                    string cid = caseEl.id;
                     // Choice and Risk tags use a fixed offset of 60 rather than yOffset. Skip
                     // cases get no gate tag.
-                    AddCardCornerTag(frontObj.transform, GateTagText(gid), delegate
+                    AddCardCornerTag(frontObj.transform, GateTagText(cid), delegate
                     {
-                        EditCaseShowIf(gid);
+                        EditCaseShowIf(cid);
                     }, 60f);
                 }
             }
             if (caseEl != null && fork != null && fork.elementType == ElementType.Risk && !isEmpty)
             {
-                string wid = caseEl.id;
-                AddCardCornerTag(frontObj.transform, WeightTagText(wid), delegate
+                string cid = caseEl.id;
+                AddCardCornerTag(frontObj.transform, WeightTagText(cid), delegate
                 {
-                    EditCaseWeight(wid);
+                    EditCaseWeight(cid);
                 }, 60f);
             }
             // This row is built even without a case. A null id then yields unclickable pieces with
@@ -338,10 +338,10 @@ namespace MiroRo.Flow
             // example, with available 340 and total 300, the cursor starts at −130 and the last
             // piece ends at 170, the right edge.
             float cursor = available * 0.5f - totalWidth;
-            foreach (var item2 in list)
+            foreach (var item in list)
             {
-                item2.Item1.anchoredPosition = new Vector2(cursor + item2.Item2 * 0.5f, 0f);
-                cursor += item2.Item2;
+                item.Item1.anchoredPosition = new Vector2(cursor + item.Item2 * 0.5f, 0f);
+                cursor += item.Item2;
             }
             // When the pieces are too wide, the row is scaled down about its bottom-centre pivot
             // and then shifted right by (1 − scale)·available/2 so its right edge stays put. For

@@ -486,8 +486,8 @@ namespace MiroRo.Flow
             // was.
             if (graph.nodes.Count == 0) return;
             graph.Layout(360f, 300f);
-            string beginningId = BlackboardCurrentSheetId(graph);
-            _blackboardCurrentSheetId = beginningId;
+            string currentSheetId = BlackboardCurrentSheetId(graph);
+            _blackboardCurrentSheetId = currentSheetId;
             StoryRegistry r = StoryRegistry.Instance;
 
             bool single = graph.nodes.Count <= 1;
@@ -546,7 +546,7 @@ namespace MiroRo.Flow
             _blackboardArrowLayer = alRt;
             foreach (SheetNode n in nodes)
             {
-                DrawSheetCard(n, n.sheetId == beginningId);
+                DrawSheetCard(n, n.sheetId == currentSheetId);
             }
             ApplyAutoLayout(nodes);
             // A fresh board is placed for reading only while the view is untouched (pan zero, zoom
@@ -611,14 +611,14 @@ namespace MiroRo.Flow
                 float age = now - _blackboardCardGone[id];
                 // Departures past 0.6 s, or whose node is missing from graph.byId, are dropped
                 // without being drawn.
-                if (age >= 0.6f || !graph.byId.TryGetValue(id, out SheetNode n0))
+                if (age >= 0.6f || !graph.byId.TryGetValue(id, out SheetNode goneNode))
                 {
                     _blackboardCardGone.Remove(id);
                     continue;
                 }
                 // The leaving card is drawn only so it can fade out. It is then taken out of the
                 // card maps, so later lookups by sheet id do not find it.
-                DrawSheetCard(n0, false, ghost: true);
+                DrawSheetCard(goneNode, false, ghost: true);
                 if (_blackboardCardRT.TryGetValue(id, out RectTransform rt)
                     && rt != null)
                     StartCoroutine(FadeBlackboardCard(rt.gameObject, age, false));

@@ -241,12 +241,12 @@ namespace MiroRo.Flow
             if (_stage == null) return;
             GameObject stack = new GameObject("ForkPlacementGhost");
             stack.transform.SetParent(_stage, false);
-            RectTransform strt = stack.AddComponent<RectTransform>();
-            strt.anchorMin = new Vector2(0f, 1f);
-            strt.anchorMax = new Vector2(0f, 1f);
-            strt.pivot = new Vector2(0f, 1f);
+            RectTransform stackRt = stack.AddComponent<RectTransform>();
+            stackRt.anchorMin = new Vector2(0f, 1f);
+            stackRt.anchorMax = new Vector2(0f, 1f);
+            stackRt.pivot = new Vector2(0f, 1f);
             float w = 717.5f, h = 540f;
-            strt.sizeDelta = new Vector2(w, h);
+            stackRt.sizeDelta = new Vector2(w, h);
             Element fork = StoryRegistry.Instance?.GetElement(_pendingPlacementId);
             // _pendingPlacementId holds a case here, so its type is mapped back to the fork type
             // for the color; Boolean is the fallback when the element is gone.
@@ -264,7 +264,7 @@ namespace MiroRo.Flow
             cg.interactable = false;
             stack.transform.SetAsLastSibling();
             LiftAboveBlackboard(stack);
-            _placementPreview = strt;
+            _placementPreview = stackRt;
             FollowPlacementPreview();
         }
 

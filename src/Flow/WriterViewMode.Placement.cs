@@ -246,7 +246,7 @@ namespace MiroRo.Flow {
             if (IsForkCase(el.elementType)) cy -= 68f;
             // Taken while the preview still exists, because the preview is destroyed a few lines
             // down.
-            float drop = PendingContentCenterX(el);
+            float contentCenterX = PendingContentCenterX(el);
             // Pending state is cleared before the overlay update so UpdatePlacementOverlay sees
             // nothing pending and removes the overlay.
             _pendingPlacementId = null; _pendingIsMove = false;
@@ -262,7 +262,7 @@ namespace MiroRo.Flow {
             // pushes px below sheetFlow.
             el.pageLoc = Mathf.Max(0f, px - sheetFlow);
             float left = local.x + 360f;
-            el.writerX = left - drop;
+            el.writerX = left - contentCenterX;
             el.sheetId = bubble.syntheticSheetId;
             // Fork cases keep their own branchId; every other element takes the branch that claims
             // the drop point.

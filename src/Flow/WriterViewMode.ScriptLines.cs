@@ -339,17 +339,17 @@ namespace MiroRo.Flow
             annGo.transform.SetParent(slip.transform, false);
             var aRt = annGo.AddComponent<RectTransform>();
             aRt.anchorMin = new Vector2(0, 1); aRt.anchorMax = new Vector2(0, 1); aRt.pivot = new Vector2(0, 1);
-            var ann2 = annGo.AddComponent<TextMeshProUGUI>();
-            if (tmpFont != null) ann2.font = tmpFont;
-            ann2.text = annText;
-            ann2.fontSize = 24.7104f;
-            ann2.color = announced ? Palette.OffBlack : Palette.WithAlpha(Palette.OffBlack, 0.45f);
-            ann2.fontStyle = announced ? FontStyles.Italic : FontStyles.Normal;
-            ann2.alignment = TextAlignmentOptions.TopLeft;
-            ann2.enableWordWrapping = true;
-            ann2.raycastTarget = true;
+            var annLabel = annGo.AddComponent<TextMeshProUGUI>();
+            if (tmpFont != null) annLabel.font = tmpFont;
+            annLabel.text = annText;
+            annLabel.fontSize = 24.7104f;
+            annLabel.color = announced ? Palette.OffBlack : Palette.WithAlpha(Palette.OffBlack, 0.45f);
+            annLabel.fontStyle = announced ? FontStyles.Italic : FontStyles.Normal;
+            annLabel.alignment = TextAlignmentOptions.TopLeft;
+            annLabel.enableWordWrapping = true;
+            annLabel.raycastTarget = true;
             // A 30px minimum keeps a tappable target even when the text measures shorter.
-            float annH = Mathf.Max(30f, ann2.GetPreferredValues(annText, inner, 0).y);
+            float annH = Mathf.Max(30f, annLabel.GetPreferredValues(annText, inner, 0).y);
             aRt.sizeDelta = new Vector2(inner, annH);
             float annY = bodyBottom + 3 + 8;
             aRt.anchoredPosition = new Vector2(24, -annY);
@@ -505,7 +505,7 @@ namespace MiroRo.Flow
             // being rendered.
             if (owner == null || string.IsNullOrEmpty(sheetId)) return;
 
-            List<(Element kid, float floc)> laid = null;
+            List<(Element kid, float savedPageLoc)> laid = null;
             // This has to run before sheetId is reassigned, because it tests the old sheet. It
             // records each non-case fork member that has no rendered rect yet, along with that
             // member's pageLoc, so the member can be placed after the move.
@@ -540,12 +540,12 @@ namespace MiroRo.Flow
             if (laid != null)
             {
                 float srcBase = BubbleManager.Instance != null ? BubbleManager.Instance.SheetSourceFlow(_renderBubble) : 0;
-                foreach (var (kid, floc) in laid)
+                foreach (var (kid, savedPageLoc) in laid)
                 {
-                    kid.pageLoc = floc;
+                    kid.pageLoc = savedPageLoc;
                     // Each unrendered member's x is rebuilt as the sheet's source flow plus its
                     // saved pageLoc. Its y is kept.
-                    kid.position = new Vector2(srcBase + floc, kid.position.y);
+                    kid.position = new Vector2(srcBase + savedPageLoc, kid.position.y);
                 }
             }
 
