@@ -31,7 +31,7 @@ public partial class WriterViewMode : MonoBehaviour
             Vector2 fwd = to - from;
             // A near-zero span has no usable direction. Falling back to Vector2.right avoids
             // normalizing a zero vector.
-            Vector2 dir = fwd.sqrMagnitude <= FLOW_TIE_STEP
+            Vector2 dir = fwd.sqrMagnitude <= MIN_ARROW_SPAN_SQR
                 ? Vector2.right : fwd.normalized;
             // The grab tip sits 14 units (20 × 0.7) back from the arrow's end, on the shaft rather
             // than past the head.

@@ -297,13 +297,13 @@ namespace MiroRo.Flow
             string key = turnElementId ?? ("stub:" + fromSheetId);
             Vector2 spawn;
             // The drawn drop zone's centre is preferred. Otherwise the handle tip, shifted along x
-            // by BOOK_Y_OFFSET, is used.
+            // by NEW_SHEET_SPAWN_DX, is used.
             if (_blackboardZoneRects.TryGetValue(key, out var drawnRect)) spawn = drawnRect.center;
             else
             {
                 var h = _blackboardHandles.Find(m => m.departureTurnId == turnElementId && m.fromSheetId == fromSheetId);
                 if (h == null) return;
-                spawn = h.tip + new Vector2(BOOK_Y_OFFSET, 0f);
+                spawn = h.tip + new Vector2(NEW_SHEET_SPAWN_DX, 0f);
             }
             // When there is no turn element, a stem departure is minted from the source sheet.
             string turnId = turnElementId ?? MintStemDeparture(fromSheetId);

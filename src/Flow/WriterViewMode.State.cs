@@ -43,7 +43,7 @@ namespace MiroRo.Flow
         /// <summary>The longest step a glide takes in one frame, so a slow frame can't jump it.</summary>
         private const float GLIDE_MAX_STEP = 1f / 30f;
         private const float DRAG_HINT_BEAT = 1.1f;
-        private const float FLOW_TIE_STEP = 0.0001f;
+        private const float MIN_ARROW_SPAN_SQR = 0.0001f;
         private const float SEAT_TOL = 0.001f;
 
         // The page: a 720×1200 stage in page pixels (x right, y down from the top).
@@ -70,7 +70,7 @@ namespace MiroRo.Flow
         private const float BIN_W = 325f;
         private const float BIN_H = 440f;
         private const float BIN_CONTENT_SCALE = 0.3f;
-        private const float BOOK_Y_OFFSET = 64f;
+        private const float NEW_SHEET_SPAWN_DX = 64f;
         /// <summary>The deck card height when a case has none of its own.</summary>
         private const float CASE_CARD_H = 360f;
         private const float CASE_CARD_MIN_H = 200f;
@@ -84,7 +84,7 @@ namespace MiroRo.Flow
 
         private const float FADE_DURATION = 0.25f;
         private const float CARET_PULSE_SPEED = 4f;
-        private const float FORK_ADD_COVERED = 0.2f;
+        private const float CARET_PULSE_DEPTH = 0.2f;
         private const float DESK_GRADIENT_ALPHA = 0.28f;
         private const float PAN_KEY_SPEED_PX = 900f;
         /// <summary>Below the embedded layout maker (120), the chapters popup (135) and the crown cursor (990).</summary>

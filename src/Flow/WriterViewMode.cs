@@ -337,9 +337,9 @@ namespace MiroRo.Flow
             // The caret breathes around 0.75 alpha; skipped while rendering is idle.
             if (GameManager.RenderingIdle) return;
             if (_activeCaretImage == null) return;
-            // The alpha swings between 0.75 − FORK_ADD_COVERED and 0.75 + FORK_ADD_COVERED, with a
+            // The alpha swings between 0.75 − CARET_PULSE_DEPTH and 0.75 + CARET_PULSE_DEPTH, with a
             // period of 2π / CARET_PULSE_SPEED seconds.
-            float k = 0.75f + FORK_ADD_COVERED * Mathf.Cos(Time.time * CARET_PULSE_SPEED);
+            float k = 0.75f + CARET_PULSE_DEPTH * Mathf.Cos(Time.time * CARET_PULSE_SPEED);
             _activeCaretImage.color = Palette.WithAlpha(Palette.Dialogue.Standard, k);
         }
 
