@@ -779,7 +779,7 @@ namespace MiroRo.Flow
             {
                 return 0f;
             }
-            return 26f * (float)rank;
+            return 26f * rank;
         }
 
         private static float TabStaggerY(int rank)

@@ -407,7 +407,7 @@ namespace MiroRo.Flow
             if (_recycled.Count == 0) return;
             string id = _recycled[_recycled.Count - 1];
             Element e = StoryRegistry.Instance?.GetElement(id);
-            WriterUnit? unit = e == null ? (WriterUnit?)null : BuildUnitFor(e);
+            WriterUnit? unit = e == null ? null : BuildUnitFor(e);
             if (unit == null) return;
             // Same cleanup as the placement preview: map entries created for other ids while
             // laying out in the bin are removed.
