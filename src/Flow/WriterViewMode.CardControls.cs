@@ -54,9 +54,7 @@ namespace MiroRo.Flow
             rt.anchoredPosition = new Vector2(0f, y);
             if (live)
             {
-                // Copied into a local so the closure holds this call's id.
-                string cid = caseId;
-                AddClick(go, () => AddConditionViaQuiz(cid));
+                AddClick(go, () => AddConditionViaQuiz(caseId));
             }
         }
 
@@ -235,14 +233,12 @@ namespace MiroRo.Flow
             // the state.
             if (!string.IsNullOrEmpty(caseId))
             {
-                string cid = caseId;
-                bool val = valueIfClicked;
                 AddClick(go, () =>
                 {
                     // Checked at click time rather than build time, because an edit can open after
                     // the row is built.
                     if (_editingElementId != null) return;
-                    SetCaseTurns(cid, val);
+                    SetCaseTurns(caseId, valueIfClicked);
                     BuildFilmstrip();
                 });
             }
@@ -281,8 +277,7 @@ namespace MiroRo.Flow
             if (editId != null)
             {
                 txt.raycastTarget = true;
-                string id = editId;
-                AddEditGesture(go, () => EditCaseViaQuiz(id));
+                AddEditGesture(go, () => EditCaseViaQuiz(editId));
             }
             else if (onClick != null)
             {

@@ -388,9 +388,8 @@ namespace MiroRo.Flow
             // The lane follows the first walked element. The flow is returned unchanged and only
             // pushes end markers.
             lane = first.position.y;
-            float flow = desiredFlow;
-            SlideEndMarkersPastContent(bubble.syntheticSheetId, flow);
-            return flow;
+            SlideEndMarkersPastContent(bubble.syntheticSheetId, desiredFlow);
+            return desiredFlow;
         }
 
         private void SlideEndMarkersPastContent(string sheetId, float newestFlow)

@@ -17,7 +17,6 @@ namespace MiroRo.Flow
     {
         private RectTransform AddDeckCard(Transform deck, Element fork, Element caseEl, int caseIndex, float x, float y, float cardW, float cardH, Color frontTint, bool isFront, bool beckon)
         {
-            Color color = frontTint;
             GameObject cardObj = new GameObject((isFront ? "FrontCard_" : "TuckedCard_") + caseIndex.ToString());
             cardObj.transform.SetParent(deck, false);
             RectTransform cardRT = cardObj.AddComponent<RectTransform>();
@@ -56,7 +55,7 @@ namespace MiroRo.Flow
                 backImage.sprite = indexCardBackSprite;
                 backImage.type = Image.Type.Simple;
             }
-            backImage.color = color;
+            backImage.color = frontTint;
             backImage.raycastTarget = false;
             GameObject frontObj = new GameObject("FrontFace");
             frontObj.transform.SetParent(flipperObj.transform, false);
@@ -65,7 +64,7 @@ namespace MiroRo.Flow
             frontRT.anchorMax = Vector2.one;
             frontRT.offsetMin = Vector2.zero;
             frontRT.offsetMax = Vector2.zero;
-            RawImage cardFace = AddCroppedCardFace(frontObj.transform, cardH, color, showPaperNub: true);
+            RawImage cardFace = AddCroppedCardFace(frontObj.transform, cardH, frontTint, showPaperNub: true);
             if (isFront)
             {
                 // Positive raycast padding shrinks the hit area, and here it trims only the right
@@ -250,12 +249,11 @@ namespace MiroRo.Flow
                 Image hitImage = hitObj.AddComponent<Image>();
                 hitImage.color = Palette.Transparent;
                 hitImage.raycastTarget = true;
-                Element fk = fork;
                 AddClick(hitObj, delegate
                 {
                     if (_editingElementId == null)
                     {
-                        OnCycleBandClicked(fk);
+                        OnCycleBandClicked(fork);
                     }
                 });
                 // This 26-wide strip on the right edge matches the 26-per-rank offset in TabPokeX.
@@ -275,7 +273,7 @@ namespace MiroRo.Flow
                 {
                     if (_editingElementId == null)
                     {
-                        OnCycleBandClicked(fk);
+                        OnCycleBandClicked(fork);
                     }
                 });
                 HoverArm arm = peekObj.AddComponent<HoverArm>();
@@ -418,8 +416,6 @@ namespace MiroRo.Flow
                     hover.target = pieceRT;
                     hover.scaleFromCenter = true;
                 }
-                string cid = caseId;
-                int mode = modeIfClicked;
                 AddClick(pieceObj, delegate
                 {
                     if (_editingElementId == null)
@@ -428,11 +424,11 @@ namespace MiroRo.Flow
                         // destination sheet, or nudges the exit arrow when the turn has no
                         // destination. It only switches the mode when the branch does not turn
                         // yet.
-                        if (mode == 2)
+                        if (modeIfClicked == 2)
                         {
-                            if (LeafTurnsToNewPage(cid))
+                            if (LeafTurnsToNewPage(caseId))
                             {
-                                Element turn = FindBranchTurn(cid);
+                                Element turn = FindBranchTurn(caseId);
                                 string destSheetId = TurnDestinationSheetId(turn);
                                 if (destSheetId != null)
                                 {
@@ -445,12 +441,12 @@ namespace MiroRo.Flow
                             }
                             else
                             {
-                                SetCaseLeaf(cid, 2);
+                                SetCaseLeaf(caseId, 2);
                             }
                         }
                         else
                         {
-                            SetCaseLeaf(cid, mode);
+                            SetCaseLeaf(caseId, modeIfClicked);
                         }
                     }
                 });

@@ -357,8 +357,7 @@ namespace MiroRo.Flow
                 AddEditGesture(annGo, () => EditAnnouncement(annId));
             // BLACKBOARD_REPEL_BUFFER adds empty paper below the announcement, and that height is
             // then rounded up into whole rows.
-            float stackH = annY + annH + BLACKBOARD_REPEL_BUFFER;
-            float slipH = stackH;
+            float slipH = annY + annH + BLACKBOARD_REPEL_BUFFER;
             srt.sizeDelta = new Vector2(slipW, slipH);
 
             // Thin edge around the slip, under the paper.
