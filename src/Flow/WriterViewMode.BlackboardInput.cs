@@ -434,7 +434,7 @@ namespace MiroRo.Flow
             Debug.Log($"[Mint] commit {commitMs}ms, {(spliced ? "splice+" : "")}centre {centreMs}ms. " +
                 $"pan {_blackboardPanDuration:0.###}s over " +
                 $"{(_blackboardPanTarget == null ? 0f : (_blackboardPanTarget.Value - _blackboardNav.Pan).magnitude):0.#}px, " +
-                $"cards gliding {_blackboardGlide.Count} over {1.5f:0.###}s. " +
+                $"cards gliding {_blackboardGlide.Count} over {BLACKBOARD_GLIDE_S:0.###}s. " +
                 $"targetFrameRate={Application.targetFrameRate} " +
                 $"renderFrameInterval={UnityEngine.Rendering.OnDemandRendering.renderFrameInterval} " +
                 $"vSync={QualitySettings.vSyncCount}\n" +

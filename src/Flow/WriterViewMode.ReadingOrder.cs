@@ -463,7 +463,7 @@ namespace MiroRo.Flow
             // The height never goes below zero. A top at or past the box bottom leaves a
             // zero-height cover.
             float h = Mathf.Max(0f, _coverBottomPx - topPx);       // gone entirely once past the box bottom
-            _turnCover.sizeDelta = new Vector2(720f, h);
+            _turnCover.sizeDelta = new Vector2(STACK_W, h);
             _turnCover.anchoredPosition = new Vector2(0f, -topPx);
         }
 
@@ -596,7 +596,7 @@ namespace MiroRo.Flow
             // The + is moved to the first sibling so it draws behind the header and the cards.
             if (addGO != null) addGO.transform.SetAsFirstSibling();
 
-            deckRT.sizeDelta = new Vector2(720f, boxH);
+            deckRT.sizeDelta = new Vector2(STACK_W, boxH);
 
             WriterDraggable wd = page.gameObject.GetComponent<WriterDraggable>();
             if (wd == null) wd = page.gameObject.AddComponent<WriterDraggable>();

@@ -21,7 +21,7 @@ namespace MiroRo.Flow
             // The loop is inclusive, so GRID_ROWS rows get GRID_ROWS + 1 rules, which closes both
             // the top and bottom edges.
             for (int i = 0; i <= GRID_ROWS; i++)
-                AddGridLine(content, "GridRow", new Vector2(720f, 3f), new Vector2(0f, -(i * 60f)), 0.3f);
+                AddGridLine(content, "GridRow", new Vector2(STACK_W, 3f), new Vector2(0f, -(i * 60f)), 0.3f);
         }
         private void AddGridLine(RectTransform content, string name, Vector2 size, Vector2 pos, float alpha)
         {
