@@ -19,6 +19,11 @@ namespace MiroRo.Data.Banks
         /// leaves it set.
         /// </summary>
         private bool _isDirty;
+        /// <summary>
+        /// Set while the file stands on disk but its last read failed; Save leaves such a file as
+        /// it is, since writing the bank would replace rows it never read.
+        /// </summary>
+        private bool _unread;
 
         public event Action OnBankChanged;
         public event Action<string> OnEntryChanged; // Entry ID
@@ -59,6 +64,7 @@ namespace MiroRo.Data.Banks
             {
                 _entries.Clear();
                 _nextIdNumber = 1;
+                _unread = false;
                 SaveHeaders();
                 return;
             }
@@ -67,9 +73,11 @@ namespace MiroRo.Data.Banks
             {
                 // When the read throws, the entries already in memory are left as they were.
                 LoadFromText(File.ReadAllText(_filePath));
+                _unread = false;
             }
             catch (Exception e)
             {
+                _unread = true;
                 Debug.LogError($"[CSVBank] Error loading {_filePath}: {e.Message}");
             }
         }
@@ -160,6 +168,12 @@ namespace MiroRo.Data.Banks
 
         public void Save()
         {
+            if (_unread)
+            {
+                // Left dirty, so the story still counts as unsaved.
+                Debug.LogError($"[CSVBank] Not saving {Path.GetFileName(_filePath)}: its rows could not be read, and writing it would lose them");
+                return;
+            }
             string tempPath = null;
             try
             {

@@ -47,6 +47,28 @@ namespace MiroRo.Tests.Data
         }
 
         [Fact]
+        public void Csv_FileUnreadableAtLoad_IsNotOverwrittenByTheNextSave()
+        {
+            string path = TempCsv();
+            try
+            {
+                File.WriteAllText(path, string.Join(",", LanguageBankData.CsvColumns) + "\nlb_7,true\n");
+                var bank = LanguageBank(path);
+                using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    bank.Load();
+                bank.Create();
+                bank.Save();
+
+                Assert.Contains("lb_7,true", File.ReadAllText(path));
+                Assert.True(bank.IsDirty);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
         public void Csv_NumbersAreWrittenTheSameUnderAnyCulture()
         {
             string path = TempCsv();
