@@ -154,8 +154,8 @@ namespace MiroRo.Spell
         public void ReadOwnWords(string seriesPath)
         {
             _own.Clear();
-            // With no project path, additions stay in memory only, because WriteOwn returns early
-            // when _ownPath is null.
+            // With no project path, or a list that can't be read, additions stay in memory only,
+            // because WriteOwn returns early when _ownPath is null.
             _ownPath = string.IsNullOrEmpty(seriesPath) ? null
                 : Path.Combine(seriesPath, OwnFolder, Token + ".txt");
             if (_ownPath == null || !File.Exists(_ownPath)) return;
@@ -172,6 +172,7 @@ namespace MiroRo.Spell
             catch (Exception e)
             {
                 UnityEngine.Debug.LogWarning($"[Spell] couldn't read {_ownPath}: {e.Message}");
+                _ownPath = null;
             }
         }
 

@@ -51,6 +51,14 @@ namespace MiroRo.Tests.Export
                 d.RemoveOwnWord("zorblax");
                 d.ReadOwnWords(project);
                 Assert.False(d.Knows("zorblax"));
+
+                // A list that can't be read at open is not written over by the next word learned.
+                string list = Path.Combine(project, "Spelling", "english.txt");
+                File.WriteAllText(list, "quillet\n");
+                using (new FileStream(list, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    d.ReadOwnWords(project);
+                d.AddOwnWord("zorblax");
+                Assert.Equal(new[] { "quillet" }, File.ReadAllLines(list));
             }
             finally
             {
