@@ -44,6 +44,8 @@ namespace MiroRo.LayoutMaker
         /// <summary>The quad string the pixels were last painted from; null before the first paint.</summary>
         private string _paintedQuad;
         private bool _dirty;
+        /// <summary>True when the stencil stood on disk but couldn't be read; SaveToDisk then leaves it.</summary>
+        private bool _unread;
         /// <summary>True once this mouse press has pushed its undo checkpoint, so a drag is one undo step.</summary>
         private bool _checkpointTaken;
 
@@ -93,6 +95,7 @@ namespace MiroRo.LayoutMaker
             catch (Exception ex)
             {
                 Debug.LogWarning($"[FrameSketchCanvas] Couldn't read sketch for {_frameId}: {ex.Message}");
+                _unread = true;
             }
 
             if (onDisk == null)
@@ -270,6 +273,11 @@ namespace MiroRo.LayoutMaker
             if (string.IsNullOrEmpty(path))
             {
                 Debug.LogWarning($"[FrameSketchCanvas] No sketch path for {_frameId}; not saved");
+                return;
+            }
+            if (_unread)
+            {
+                Debug.LogWarning($"[FrameSketchCanvas] Sketch for {_frameId} couldn't be read; not written over");
                 return;
             }
             try

@@ -134,6 +134,14 @@ namespace MiroRo.Tests.LayoutMaker
             Assert.Equal(255, PixelAt(path, 0.95f, 0.95f).b);
             Assert.Equal(0, PixelAt(path, 0.2f, 0.3f).a);
             Assert.Equal(0xE5, PixelAt(path, 0.6f, 0.3f).r);
+
+            // A stencil that can't be read when its frame opens is not written over by a save.
+            UnityEngine.Object.Destroy(canvas.gameObject);
+            EngineLoop.RunFrame();
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                canvas = FrameSketchCanvas.Create(Viewport(), frame.id);
+            canvas.SaveToDisk();
+            Assert.Equal(255, PixelAt(path, 0.95f, 0.95f).b);
         }
 
         [Fact]
